@@ -68,7 +68,7 @@ namespace evveto {
 					// Repeats are expanded inline when timing, info or non-precompile passes need
 					// real step counts; otherwise repeat markers are emitted.
 					if(c.GetTimeCompile || c.InfoCompile || !c.PreCompile && c.RepeatMode[c.TrackIndex]<=0)
-						RepeatDeploy();
+						c.RepeatDeploy();
 					else
 						RepeatStart(true);
 					break;
@@ -82,7 +82,7 @@ namespace evveto {
 					AtCommandRhythm();
 					break;
 				case 'J':
-					SetJump();
+					SetJump(0);
 					break;
 				case '?':
 					SelectStepMacro();

@@ -1,0 +1,168 @@
+using System.Linq;
+using evveto;
+using Xunit;
+
+namespace Evveto.Tests
+{
+    /// <summary>
+    /// The compiler classes as the program joins them: definitions through CompileVoice, one track
+    /// through CompileMML or CompileRhythmMML on a Core holding that track's text.
+    /// </summary>
+    public class CompileTests
+    {
+        private readonly Core c = new Core();
+        private readonly CompileVoice cv;
+
+        public CompileTests()
+        {
+            cv = new CompileVoice(c);
+            // the 12-byte song header that Compiler.CompileTracks reserves
+            c.Address = 12;
+            for (int i = 0; i < 16; i++)
+            {
+                c.VoiceData.Add(new byte[0]);
+                c.VoiceDataUsePM.Add(0);
+                c.VoiceDataUseHENVHarfVolume.Add(false);
+            }
+        }
+
+        // Each line is preceded by '\0' and its 4-digit line number, as SetPlayLine reads it.
+        private void Track(int TrackIndex, params string[] Lines)
+        {
+            c.TrackIndex = TrackIndex;
+            c.LineBuffer = string.Concat(Lines.Select((l, i) => "\0" + (i + 1).ToString("D4") + l));
+            c.StartTrack(false);
+            if (TrackIndex == 0)
+                new CompileRhythmMML(c).Compile();
+            else
+                new CompileMML(c).Compile();
+        }
+
+        // The track's bytes, from the offset StartTrack wrote into its header slot.
+        private byte[] TrackData(int TrackIndex, int Count)
+        {
+            return c.BGMData.Skip(c.BGMData[TrackIndex * 2] + c.BGMData[TrackIndex * 2 + 1] * 256).Take(Count).ToArray();
+        }
+
+        [Fact]
+        public void VoiceDefinitionRegistersItsData()
+        {
+            cv.Registration("@3=FEDCBA98L7", 4, '@', true);
+
+            Assert.Null(c.Message);
+            Assert.True(c.RegisteredVoice[3]);
+            Assert.Equal(5, c.RegisteredVoiceLineNumber[3]);
+            Assert.NotEmpty(c.VoiceData[3]);
+        }
+
+        [Fact]
+        public void NotesRestsOctaveLengthAndTempoGiveFramesAndBytes()
+        {
+            Track(1, "T120 O5 C L8 D R4 >E16.");
+
+            Assert.Null(c.Message);
+            // 30 + 15 + 30 + 11.25 frames; the quarter frame is carried
+            Assert.Equal(86, c.TrackFrame[1, 0]);
+            int Note = 12 * 4 + 1;
+            Assert.Equal(new byte[] { 0x70, (byte)Note, 30, (byte)(Note + 2), 15, 0, 30, (byte)(Note + 12 + 4), 11 },
+                TrackData(1, 9));
+        }
+
+        [Fact]
+        public void LongNotesAreSplitInto255FrameChunks()
+        {
+            Track(1, "T60 C1^1");
+
+            Assert.Equal(480, c.TrackFrame[1, 0]);
+            Assert.Equal(new byte[] { 255, 225 }, TrackData(1, 4).Skip(2));
+        }
+
+        [Fact]
+        public void RhythmTrackPlaysADefinedCode()
+        {
+            cv.Registration("@R:B=N5 V15,V12", 0, '@', true);
+            Track(0, "T120 B8 R8 B");
+
+            Assert.Null(c.Message);
+            Assert.True(c.UseRhythmVoice[0]);
+            Assert.Equal(60, c.TrackFrame[0, 0]);
+            Assert.Equal(new byte[] { 32, 15, 0, 15, 32, 30 }, TrackData(0, 6));
+        }
+
+        [Fact]
+        public void RepeatCountsItsFramesForEveryPass()
+        {
+            c.GetTimeCompile = true;
+            Track(1, "T120 [C D / E]3");
+            Assert.Equal(30 * 8, c.TrackFrame[1, 0]);
+
+            // driver repeats keep the body once and count it in RepeatEnd
+            c.GetTimeCompile = false;
+            c.PreCompile = true;
+            Track(1, "T120 [C D / E]3");
+            Assert.Null(c.Message);
+            Assert.Equal(30 * 8, c.TrackFrame[1, 0]);
+        }
+
+        [Fact]
+        public void LoopPointSetsBeforeLoopFrameAndAddress()
+        {
+            Track(2, "T120 C @L D E");
+
+            Assert.Equal(30, c.BeforeLoopFrame[2, 0]);
+            Assert.Equal(60, c.TrackFrame[2, 0]);
+            Assert.Equal(3, c.LoopAddress[2] - c.BGMData[4]);
+            Assert.Equal(0, c.BGMData[11] & 1);
+        }
+
+        [Fact]
+        public void ValueOutOfRangeGivesTheRangeNotice()
+        {
+            Track(1, "C", "V16 C");
+
+            Assert.Contains("0 ～ 15", c.Message);
+            Assert.Equal("V16", c.ErrorString);
+            Assert.Equal(2, c.LineNumber);
+        }
+
+        [Fact]
+        public void BadCharacterIsAGrammarError()
+        {
+            Track(1, "C D", "E", "F ! G");
+
+            Assert.NotNull(c.Message);
+            Assert.Equal(3, c.LineNumber);
+        }
+
+        [Fact]
+        public void UndefinedRhythmCodeAndEnvelopeAreRefused()
+        {
+            Track(0, "B");
+            Assert.Contains("リズム音色が定義されていません", c.Message);
+            Assert.Equal("B", c.ErrorString);
+
+            c.Message = null;
+            Track(1, "@N3 C");
+            Assert.NotNull(c.Message);
+        }
+
+        [Fact]
+        public void UnclosedRepeatIsAnError()
+        {
+            c.GetTimeCompile = true;
+            Track(1, "[C D");
+
+            Assert.NotNull(c.Message);
+            Assert.Equal("[", c.ErrorString);
+        }
+
+        [Fact]
+        public void RepeatCountGivenTwiceIsAnError()
+        {
+            c.GetTimeCompile = true;
+            Track(1, "[3 C]2");
+
+            Assert.Equal("リピート回数が重複指定されています。", c.Message);
+        }
+    }
+}
