@@ -43,7 +43,7 @@ namespace evveto
 				c.VoiceDataUsePM.Add(0);
 				c.VoiceDataUseHENVHarfVolume.Add(false);
 				string MML = Evveto.VoiceEditWindow.GenerateMML(i);
-				cv.Registration(MML);
+				cv.Registration(MML, -1);
 				if (ErrorCheck())
 				{
 					return false;
@@ -53,7 +53,7 @@ namespace evveto
 			// 編集中のリズム音色ごとに コンパイル
 			foreach (System.Collections.Generic.KeyValuePair<char, string> RhythmData in Evveto.RhythmVoiceEditWindow.RhythmDataList)
 			{
-				cv.Registration("@R:" + RhythmData.Key + "=" + RhythmData.Value);
+				cv.Registration("@R:" + RhythmData.Key + "=" + RhythmData.Value, -1);
 				if (ErrorCheck())
 				{
 					return false;
@@ -116,7 +116,7 @@ namespace evveto
 				{
 					if (!c.RegisteredVoice[i])
 					{
-						cv.Registration(c.VoiceMMLFromFile[i]);
+						cv.Registration(c.VoiceMMLFromFile[i], -1);
 					}
 				}
 			}
@@ -125,11 +125,11 @@ namespace evveto
 				for (int i = 0; i < c.RhythmVoiceMMLFromFile.Count; i++)
 				{
 					// Index 3 is the rhythm code character after "@R:", and it is read only when
-					// the length is above 2.
-					if (c.RhythmVoiceMMLFromFile[i].Length > 2 &&
+					// the length is above 3.
+					if (c.RhythmVoiceMMLFromFile[i].Length > 3 &&
 						c.RegisteredRhythmCode.IndexOf(c.RhythmVoiceMMLFromFile[i][3]) < 0)
 					{
-						cv.Registration(c.RhythmVoiceMMLFromFile[i]);
+						cv.Registration(c.RhythmVoiceMMLFromFile[i], -1);
 					}
 				}
 			}
@@ -526,6 +526,461 @@ namespace evveto
 			}
 
 			return Macros;
+		}
+		// TrackSeparete が分けた R, 1, 2, 3 の MML と、効果音番号ごとの MML
+		private string[] TrackMML;
+		private SortedDictionary<int, string[]> SEMML;
+
+		/// <summary>
+		/// MML をトラックごとに分解し、定義行・ヘッダ・マクロを処理する
+		/// </summary>
+		internal void TrackSeparete(List<string> MMLLine, int TargetIndex, int TargetLineNumber, bool SoloPlay, bool MutePlay)
+		{
+			TrackMML = new string[] { "", "", "", "" };
+			SEMML = new SortedDictionary<int, string[]>();
+			c.TrackNameLength = new List<int>();
+			var TrackPrefix = new System.Text.RegularExpressions.Regex(@"^[\t ]*([123Rr]{1,4})(?=[\t ]|$)");
+
+			// コメントを除き、カーソル位置に '\f' を入れる
+			List<string> Lines = new List<string>();
+			bool InComment = false;
+			for (int i = 0; i < MMLLine.Count; i++)
+			{
+				string Line = "";
+				string Rest = MMLLine[i];
+				while (Rest != "")
+				{
+					int p = Rest.IndexOf(InComment ? "*/" : "/*");
+					if (!InComment)
+					{
+						Line += p < 0 ? Rest : Rest.Substring(0, p);
+					}
+					Rest = p < 0 ? "" : Rest.Substring(p + 2);
+					InComment = p < 0 ? InComment : !InComment;
+				}
+				Line = CommentProcess("//", CommentProcess(";", Line));
+				var Match = TrackPrefix.Match(Line);
+				c.TrackNameLength.Add(Match.Success ? Match.Length : 0);
+				if (i == TargetLineNumber && TargetIndex >= 0 && Match.Success)
+				{
+					// トラック名と空白の上のカーソルは、最初の MML の文字の位置にする
+					int Jindex = Math.Min(TargetIndex, Line.Length);
+					int Skipped = JindexSkipSearch(Match.Groups[1].Value, " \t", Line, Jindex);
+					Jindex = Skipped > Jindex ? Skipped - 1 : Jindex;
+					while (Jindex < Line.Length && "0123456789.^%".IndexOf(Line[Jindex]) >= 0)
+					{
+						Jindex++;
+					}
+					Line = Line.Insert(Math.Max(Jindex, Match.Length), "\f");
+					// カーソル行のトラックだけを鳴らす / 消す
+					if (SoloPlay || MutePlay)
+					{
+						for (int t = 0; t < 4; t++)
+						{
+							c.TrackEnable[t] = MutePlay ^ Match.Groups[1].Value.ToUpper().Contains("R123"[t]);
+						}
+					}
+				}
+				Lines.Add(Line);
+			}
+
+			for (int i = 0; i < Lines.Count; i++)
+			{
+				// { … } で囲まれた複数行はひとつの文
+				int First = i;
+				List<string> Pieces = new List<string> { Lines[i] };
+				if (Lines[i].Contains("{"))
+				{
+					Pieces[0] = Lines[i].Replace("{", "");
+					while (!Lines[i].Contains("}"))
+					{
+						if (++i >= Lines.Count)
+						{
+							c.Message = "「 { 」に対応する「 } 」がありません。";
+							c.ErrorString = "{";
+							c.ErrorLine = First + 1;
+							return;
+						}
+						Pieces.Add(Lines[i]);
+						c.MultiLineStartLine[i + 1] = First + 1;
+					}
+					Pieces[Pieces.Count - 1] = Pieces[Pieces.Count - 1].Replace("}", "");
+				}
+				string Text = string.Join(" ", Pieces).Trim(' ', '\t');
+				string Upper = Text.ToUpper().Replace('\t', ' ');
+				c.ErrorLine = i + 1;
+				if (Text == "")
+				{
+					continue;
+				}
+				if (Text[0] == '#')
+				{
+					ReadHeader(Text);
+				}
+				else if (Text[0] == '$' || Text[0] == '?')
+				{
+					// $名前=MML はマクロ、?名前=MML,MML,… はステップマクロの定義
+					int e = Upper.IndexOf('=');
+					string Name = e < 0 ? "" : Upper.Substring(1, e - 1).Trim();
+					if (Name == "" || Name.Any(ch => ch < '0' || (ch > '9' && ch < 'A') || ch > 'Z'))
+					{
+						c.Message = (Text[0] == '$' ? "マクロ" : "ステップマクロ") + "の定義は 「 " + Text[0] + "＜名前＞=＜MML＞ 」 の書式で、名前には 0～9, A～Z を使用できます。";
+						c.ErrorString = Text;
+						return;
+					}
+					if (Text[0] == '$')
+					{
+						c.MacroMML[Name] = Upper.Substring(e + 1);
+						c.MacroLine[Name] = First + 1;
+					}
+					else
+					{
+						c.StepMacroMML[Name] = Upper.Substring(e + 1).Split(',').ToList();
+					}
+				}
+				else if (Upper.StartsWith("!S"))
+				{
+					// !S番号=トラック名 MML は効果音の定義
+					int e = Upper.IndexOf('=');
+					int Number;
+					var Match = TrackPrefix.Match(e < 0 ? "" : Upper.Substring(e + 1));
+					if (e < 0 || !int.TryParse(Upper.Substring(2, e - 2), out Number) || !Match.Success)
+					{
+						c.Message = "効果音の定義は 「 !S＜番号＞=＜トラック名＞ ＜MML＞ 」 の書式です。";
+						c.ErrorString = "!S";
+						return;
+					}
+					if (Number < 1 || Number > 99)
+					{
+						c.RangeNotice("効果音の番号", 1, 99);
+						c.ErrorString = "!S" + Number;
+						return;
+					}
+					if (!SEMML.ContainsKey(Number))
+					{
+						SEMML[Number] = new string[4];
+					}
+					AddTrackMML(SEMML[Number], Match.Groups[1].Value, First, new List<string> { Upper.Substring(e + 1 + Match.Length) });
+				}
+				else if (Upper[0] == '@' || Upper.StartsWith("VS") || Upper.StartsWith("QS"))
+				{
+					cv.Registration(Upper, i, Text[0], true);
+					if (c.Message != null)
+					{
+						return;
+					}
+				}
+				else
+				{
+					var Match = TrackPrefix.Match(Pieces[0]);
+					if (!Match.Success)
+					{
+						c.Message = "行頭にトラック名 (R, 1, 2, 3) がありません。";
+						c.ErrorString = Text.Split(' ', '\t')[0];
+						return;
+					}
+					Pieces[0] = Pieces[0].Substring(Match.Length);
+					AddTrackMML(TrackMML, Match.Groups[1].Value, First, Pieces);
+				}
+				if (c.Message != null)
+				{
+					return;
+				}
+			}
+			c.ErrorLine = 0;
+
+			// マクロを展開する
+			foreach (string[] Tracks in new[] { TrackMML }.Concat(SEMML.Values))
+			{
+				for (int t = 0; t < 4; t++)
+				{
+					c.LineBuffer = Tracks[t] ?? "";
+					int p;
+					while ((p = c.LineBuffer.IndexOf('$')) >= 0)
+					{
+						c.Index = p;
+						MacroDeploy(t);
+						if (c.Message != null)
+						{
+							c.TrackIndex = t;
+							c.ErrorLine = c.LineBuffer.LastIndexOf('\0', p) >= 0 ? int.Parse(c.LineBuffer.Substring(c.LineBuffer.LastIndexOf('\0', p) + 1, 4)) : 0;
+							return;
+						}
+					}
+					Tracks[t] = Tracks[t] == null ? null : c.LineBuffer;
+				}
+			}
+
+			if (c.ReverseTrack[0] > 0 && c.ReverseTrack[1] > 0)
+			{
+				string Temp = TrackMML[c.ReverseTrack[0]];
+				TrackMML[c.ReverseTrack[0]] = TrackMML[c.ReverseTrack[1]];
+				TrackMML[c.ReverseTrack[1]] = Temp;
+			}
+			cv.EnablePitchEnvelopePreset();
+		}
+
+		/// <summary>
+		/// トラック名の各トラックに、行番号 ('\0' + 4 桁) を付けた MML を加える
+		/// </summary>
+		private void AddTrackMML(string[] Tracks, string Names, int First, List<string> Pieces)
+		{
+			foreach (char Name in Names.ToUpper().Distinct())
+			{
+				int t = "R123".IndexOf(Name);
+				for (int k = 0; k < Pieces.Count; k++)
+				{
+					Tracks[t] += "\0" + (First + k + 1).ToString("D4") + Pieces[k].ToUpper().Replace('\t', ' ');
+				}
+			}
+		}
+
+		/// <summary>
+		/// # で始まるヘッダを読む。名前の区切りの - と _ は省略できる
+		/// </summary>
+		private void ReadHeader(string Text)
+		{
+			string[] sp = Text.Split(new[] { ' ', '\t' }, 2);
+			string Name = sp[0].ToUpper().Replace("-", "").Replace("_", "");
+			string Value = sp.Length > 1 ? sp[1].Trim() : "";
+			if (Value.Length > 1 && Value.StartsWith("\"") && Value.EndsWith("\""))
+			{
+				Value = Value.Substring(1, Value.Length - 2);
+			}
+			c.ErrorString = sp[0];
+			decimal Number;
+			decimal.TryParse(Value, out Number);
+			string[] Meta = { "#TITL", "#COMP", "#ARRA", "#PROG", "#MEMO" };
+			for (int i = 0; i < Meta.Length; i++)
+			{
+				if (Name.StartsWith(Meta[i]))
+				{
+					c.MetaData[i] = Value;
+					return;
+				}
+			}
+			if (Name.StartsWith("#BSAV")) c.BsaveFileName = Value;
+			else if (Name.StartsWith("#ADDRESSD")) c.DefineAddressAbsolute = ReadAddress(Value);
+			else if (Name.StartsWith("#ADDRESSS")) c.SEAddressAbsolute = ReadAddress(Value);
+			else if (Name.StartsWith("#ADJUSTPI")) c.AdjustPianoRoll = (int)Number;
+			else if (Name.StartsWith("#RHYTHMA")) c.UseRhythmAllAlphabet = true;
+			else if (Name.StartsWith("#RESETV")) c.DefaultVibrato = 1;
+			else if (Name.StartsWith("#RESETP")) c.DefaultPitchEnvelope = 1;
+			else if (Name.StartsWith("#SKIPSE")) c.SkipSE = true;
+			else if (Name.StartsWith("#SKIPD")) c.SkipDefine = true;
+			else if (Name.StartsWith("#SKIPF")) c.SkipF = true;
+			else if (Name.StartsWith("#DEFA")) c.DefaultOn = false;
+			else if (Name.StartsWith("#FAST")) c.FastForwardMode = true;
+			else if (Name.StartsWith("#SHAR")) c.SharpFrameMode = true;
+			else if (Name.StartsWith("#JUMP")) c.JumpOffset = (double)Number;
+			else if (Name.StartsWith("#SEEK")) c.StartTime = (double)Number;
+			else if (Name.StartsWith("#RAND") || Name.StartsWith("#SEED")) c.SetRandomSeed((int)Number);
+			else if (Name.StartsWith("#OCTA"))
+			{
+				c.Command_OctaveDown = '>';
+				c.Command_OctaveUp = '<';
+			}
+			else if (Name.StartsWith("#MUTE") || Name.StartsWith("#SOLO"))
+			{
+				for (int t = 0; t < 4; t++)
+				{
+					c.TrackEnable[t] = Name.StartsWith("#MUTE") ^ Value.ToUpper().Contains("R123"[t]);
+				}
+			}
+			else if (Name.StartsWith("#TRAC"))
+			{
+				var Tracks = Value.Where(ch => ch >= '1' && ch <= '3').ToArray();
+				if (Tracks.Length != 2)
+				{
+					c.Message = "入れ替えるトラックを 2 つ (1 ～ 3) 指定してください。";
+					return;
+				}
+				c.ReverseTrack = new[] { Tracks[0] - '0', Tracks[1] - '0' };
+			}
+			else if (Name.StartsWith("#KEYSIGN"))
+			{
+				c.LineBuffer = Value.ToUpper().Replace(" ", "").Replace("\t", "");
+				c.Index = -1;
+				c.InitialKeySign = c.SetKeySignSub();
+			}
+			else if (Name.StartsWith("#TEMP")) c.InitialTempo = HeaderValue("テンポ", Number, 1, 999);
+			else if (Name.StartsWith("#TIME")) c.InitialTempo = 3600 / Math.Max(HeaderValue("タイムベース", Number, 4, 100), 1);
+			else if (Name.StartsWith("#TRAN")) c.InitialKeyShift = (int)HeaderValue("トランスポーズの値", Number, -84, 84);
+			else if (Name.StartsWith("#KEYS")) c.InitialRelativeKeyShift = (int)HeaderValue("相対トランスポーズの値", Number, -24, 24);
+			else if (Name.StartsWith("#REPE")) c.InitialRepeatMode = (int)HeaderValue("リピートモード", Number, 0, 2);
+			else if (Name.StartsWith("#VOF")) c.InitialVolumeOffset = (int)HeaderValue("音量オフセット値", Number, -15, 15);
+			else if (Name.StartsWith("#RVO"))
+			{
+				int Offset = (int)HeaderValue("リリース音量オフセット値", Number, -15, 15);
+				for (int t = 0; t < 5; t++) c.ReleaseVolumeOffset[t] = Offset;
+			}
+			else if (Name.StartsWith("#INCL")) IncludeVoice(Value);
+			else c.Message = "ヘッダ 「 " + sp[0] + " 」 は存在しません。";
+		}
+
+		private decimal HeaderValue(string Name, decimal Number, int Min, int Max)
+		{
+			if (Number < Min || Number > Max)
+			{
+				c.RangeNotice(Name, Min, Max);
+			}
+			return Number;
+		}
+
+		/// <summary>
+		/// 10 進数、または &amp;H / 0x で始まる 16 進数のアドレス
+		/// </summary>
+		private int ReadAddress(string Value)
+		{
+			string Hex = Value.ToUpper().StartsWith("&H") || Value.ToUpper().StartsWith("0X") ? Value.Substring(2) : null;
+			int Address;
+			if (!(Hex != null ? int.TryParse(Hex, System.Globalization.NumberStyles.HexNumber, null, out Address) : int.TryParse(Value, out Address)) || Address < 0 || Address > 0xffff)
+			{
+				c.RangeNotice("アドレス", 0, 0xffff);
+			}
+			return Address;
+		}
+
+		/// <summary>
+		/// #INCLUDE-VOICE の音色ファイル (.ndv) またはリズム音色ファイル (.ndr) を読み込む
+		/// </summary>
+		private void IncludeVoice(string FileName)
+		{
+			string FilePath = Path.Combine(c.MMLFilePath == null ? Directory.GetCurrentDirectory() : Path.GetDirectoryName(c.MMLFilePath), FileName);
+			if (!File.Exists(FilePath))
+			{
+				c.Message = "ファイル 「 " + FileName + " 」 が見つかりません。";
+				return;
+			}
+			string[] FileLines = File.ReadAllText(FilePath).Replace("\r", "").Split('\n');
+			if (!FilePath.ToLower().EndsWith(".ndv"))
+			{
+				c.RhythmVoiceMMLFromFile.AddRange(FileLines.Where(l => l.Trim() != ""));
+				return;
+			}
+			// 1 行 1 音色 「 ループ開始,ループ終了,音量の 16 進数 」 (VoiceEditor と同じ形式)
+			for (int i = 0; i < 16 && i < FileLines.Length; i++)
+			{
+				string[] Items = FileLines[i].Split(',');
+				int l0, l1;
+				if (Items.Length < 3 || !int.TryParse(Items[0], out l0) || !int.TryParse(Items[1], out l1))
+				{
+					c.Message = "音色ファイル 「 " + FileName + " 」 が壊れています。";
+					return;
+				}
+				string Data = Items[2].Trim().PadRight(Math.Max(l0, l1) + 1, '0');
+				c.VoiceMMLFromFile.Add("@" + i + "=" + Data.Substring(0, Math.Min(l0, l1)) + "L" + Data.Substring(Math.Min(l0, l1), Math.Abs(l1 - l0) + 1));
+			}
+		}
+
+		/// <summary>
+		/// 1 パス分のコンパイル。曲のトラック、定義データ、効果音の順に BGMData へ書き込む
+		/// </summary>
+		internal void CompileTracks()
+		{
+			// ヘッダ: トラック R, 1, 2, 3 と定義データへのオフセット、11 バイト目 bit0 はループなし
+			c.BGMData = new byte[0x4000];
+			c.BGMData[11] = 1;
+			c.Address = 12;
+			c.StartAddress = 0;
+			c.SoundId = 0;
+			c.VoiceBinData = null;
+			c.SEData = null;
+			c.SEAddress = Enumerable.Repeat(-1, 100).ToArray();
+			c.SEUseAddress.Clear();
+			c.SEUseLine.Clear();
+			c.SEUseNumber.Clear();
+			c.ParameterText.Clear();
+			c.SelectStepMacroName = new string[4, 3];
+			c.HardwareEnvelopeOctave = 3;
+			c.HardwareEnvelopeDetune = 0;
+			c.HardwareEnvelopeKeyShift = 0;
+			c.UseRhythmTrackAtC = 2;
+			if (!CompileSound(TrackMML))
+			{
+				return;
+			}
+
+			int DefineStart = c.Address;
+			cv.GenerateBinaryVoice();
+			if (c.DefineAddressAbsolute > 0)
+			{
+				c.VoiceBinData = c.BGMData.Skip(DefineStart).Take(c.Address - DefineStart).ToArray();
+				Array.Clear(c.BGMData, DefineStart, c.VoiceBinData.Length);
+				c.Address = DefineStart;
+			}
+
+			// 効果音: 番号ごとに R, 1, 2, 3 のオフセット (8 バイト) とトラックのデータ
+			int[] LoopAddress = (int[])c.LoopAddress.Clone();
+			int SEStart = c.Address;
+			foreach (var SE in SEMML)
+			{
+				if (c.SkipSE)
+				{
+					break;
+				}
+				c.SoundId = SE.Key;
+				c.StartAddress = c.Address;
+				c.SEAddress[SE.Key] = c.Address - SEStart;
+				c.Address += 8;
+				if (!CompileSound(SE.Value))
+				{
+					return;
+				}
+			}
+			c.LoopAddress = LoopAddress;
+			c.SoundId = 0;
+			c.StartAddress = 0;
+			if (c.Address > SEStart)
+			{
+				c.SEData = c.BGMData.Skip(SEStart).Take(c.Address - SEStart).ToArray();
+				c.Address = SEStart;
+				if (c.SEAddressAbsolute > 0)
+				{
+					Array.Clear(c.BGMData, SEStart, c.SEData.Length);
+				}
+			}
+			if (c.Message == null)
+			{
+				WriteSEAddress(c.SEAddressAbsolute > 0 ? c.SEAddressAbsolute : SEStart);
+			}
+			if (c.Message != null)
+			{
+				c.ErrorLine = c.LineNumber;
+			}
+			c.FastForward = c.FastForwardMode && c.UseJ.Any(u => u);
+		}
+
+		/// <summary>
+		/// トラック 0 をリズム、1 ～ 3 を PSG としてコンパイルする。効果音で使わないトラックは飛ばす
+		/// </summary>
+		private bool CompileSound(string[] Tracks)
+		{
+			for (int t = 0; t < 4; t++)
+			{
+				if (Tracks[t] == null)
+				{
+					continue;
+				}
+				c.TrackIndex = t;
+				c.LineBuffer = Tracks[t];
+				c.StartTrack(false);
+				if (t == 0)
+				{
+					cr.Compile();
+				}
+				else
+				{
+					cm.Compile();
+				}
+				if (c.Message != null)
+				{
+					c.ErrorLine = c.LineNumber;
+					return false;
+				}
+				c.EndTrack(true);
+			}
+			return c.Message == null;
 		}
 	}
 }

@@ -11,16 +11,12 @@ using AvalonEditB.Document;
 using AvalonEditB.Rendering;
 using AvalonEditB.Editing;
 using AvalonEditB.Highlighting;
-using static evveto.MiscAssist;
-using static evveto.MarkerFilter;
 using Un4seen.Bass;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Documents;
 using static System.Runtime.CompilerServices.RuntimeHelpers;
 using System.Windows.Forms;
-using static evveto.MusicPlay;
-using static evveto.Form_Assist;
 
 namespace evveto
 {

@@ -3,10 +3,6 @@ using System.IO;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Rendering;
-using ICSharpCode.AvalonEdit.Highlighting;
 using System.Windows.Media;
 
 namespace evveto

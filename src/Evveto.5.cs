@@ -1,5 +1,3 @@
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Highlighting;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -380,7 +378,7 @@ namespace evveto
 					PlayTime = 0;
 				}
 				PlayTimeStopWatch.Restart();
-				PlayWithSetTime(fadeValid: false, SeekFromStart: true, StopFlag: false);
+				PlayWithSetTime(false, true, false);
 			}
 		}
 		#endregion

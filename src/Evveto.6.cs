@@ -18,67 +18,6 @@ namespace evveto
     public partial class Evveto : Form
     {
         //----------------------------------------------------------------
-        //  Evveto クラスのオブジェクト定義
-        //----------------------------------------------------------------
-
-        public const string AppTitle = "EVVETO MML Complier";
-        public ElementHost EditorHost;
-        public TextEditor Editor;
-        public ElementHost EditorHost2;
-        public TextEditor Editor2;
-        public Compiler Compiler;
-
-        public SearchPanel SearchWindow, SearchWindow2;
-
-        public ToolStripMenuItem SubMenu_MusicFastForward, SubMenu_MusicRewind, SubMenu_DualEditor, SubMenu_Information, SubMenu_CompileAfterFocusMMLEditor, SubMenu_CompileAfterFocusMMLEditor2, SubMenu_ReopenLastMML;
-
-        public int BassStream;
-        private bool PlayReadyFlag, TimerStopFlag;
-
-        private int PlayWaitCount = 0;
-
-        public Stopwatch PlayTimeStopWatch;
-        public long PlayStartPosition;
-
-        public int InformationSize;
-
-        public string MMLFilePath;
-        public string TempFilePath;
-
-        public Button 
-            Button_Stop, Button_Play, 
-            Button_Rewind, Button_FastForward;
-
-        public float DpiScale;
-        public Timer PlayTimer;
-
-        public int FrameRate, SubEditorMagnification;
-
-        public bool WithoutCompile;
-        public Label PlayTimeLabel;
-        public double PlayTime, PlayTimeOffset, PastPlayTime;
-
-        public Label Seekbar, SeekbarBack;
-
-        public MarkerList JumpMarkerList, SeekMarkerList;
-
-        public bool PauseValid, PauseButtonEnable;
-
-        public bool PlayHighlight;
-
-        public Information InformationArea;
-        public VoiceEditor VoiceEditWindow;
-        public RhythmVoiceEditor RhythmVoiceEditWindow;
-
-        public PianoRollWindow PianoRollWindow;
-
-        public Label InfoDragBorder, EditorDragBorder;
-
-        public bool EditorFocusInhibit;
-
-        public bool ForceTerminate;
-
-        //----------------------------------------------------------------
         //  設定ファイルの読み書き等
         //----------------------------------------------------------------
 

@@ -68,7 +68,7 @@ namespace evveto
 		{
 			// A time of 0 is replaced with 0.005.
 			Evveto.PlayTime = (MarkTime > 0) ? MarkTime : 0.005;
-			Evveto.PlayWithSetTime(FromCurrentPosition: false, UseKeyPressing: true, SkipPause: true);
+			Evveto.PlayWithSetTime(false, true, true);
 			Evveto.PlayTimer.Enabled = true;
 			Evveto.Editor.ScrollToLine(MarkLine);
 

@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.Linq;
+using evveto;
+using Xunit;
+
+namespace Evveto.Tests
+{
+    /// <summary>
+    /// Compiler's track logic as Compile joins it: TrackSeparete, then the compile passes. Compile
+    /// itself reads the voice editors off the form, whose class cannot load under Mono.
+    /// </summary>
+    public class SongTests
+    {
+        private Core c;
+
+        private void Compile(string Text, int TargetIndex = -1, int TargetLineNumber = 0)
+        {
+            var Compiler = new Compiler(null);
+            c = Compiler.c = new Core();
+            Compiler.cv = new CompileVoice(c);
+            Compiler.cm = new CompileMML(c);
+            Compiler.cr = new CompileRhythmMML(c);
+            for (int i = 0; i < 16; i++)
+            {
+                c.VoiceData.Add(new byte[0]);
+                c.VoiceDataUsePM.Add(0);
+                c.VoiceDataUseHENVHarfVolume.Add(false);
+            }
+            List<string> Lines = Text.Split('\n').ToList();
+            c.LinesIndex = Lines.Select(l => l.Length).ToList();
+            Compiler.TrackSeparete(Lines, TargetIndex, TargetLineNumber, false, false);
+            if (c.Message != null)
+                return;
+            c.RhythmVolume = new int[c.StoreRhythmCode.Length];
+            c.PreCompile = true;
+            c.GetTimeCompile = true;
+            Compiler.CompileTracks();
+            c.GetTimeCompile = false;
+            Compiler.CompileTracks();
+            if (c.Message != null)
+                return;
+            c.PreCompile = false;
+            Compiler.CompileTracks();
+        }
+
+        [Fact]
+        public void SongWithAllTracksCompiles()
+        {
+            Compile("#TEMPO 150\n@1=FFEEDDCCL8\n@R:B=N5 V15,V12\n$A=CDE\nR B4 B4\n1 @1 O5 $A @L F\n23 L8 C D");
+
+            Assert.Null(c.Message);
+            Assert.Equal(48, c.TrackFrame[0, 0]);
+            Assert.Equal(24, c.TrackFrame[1, 0]);
+            Assert.Equal(72, c.BeforeLoopFrame[1, 0]);
+            Assert.Equal(-1, c.BeforeLoopFrame[2, 0]);
+        }
+    }
+}
