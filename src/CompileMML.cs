@@ -221,7 +221,7 @@ namespace evveto
                 c.LinePlayLineNumber[c.TrackIndex].Add(c.LineNumber);
                 var BL = c.BeforeLoopFrame[c.TrackIndex, c.SoundId];
                 var LT = (BL > 0 ? BL : 0) + c.TrackFrame[c.TrackIndex, c.SoundId];
-                c.LinePlayTime[c.TrackIndex].Add(LT / 62d);
+                c.LinePlayTime[c.TrackIndex].Add(LT / 59.94);
             }
             c.Index += 4;
         }
@@ -497,7 +497,7 @@ namespace evveto
                             {
                                 ODT = (int) CT;
                                 var DT = (int) (CT + c.Detune[c.TrackIndex]);
-                                if (DT < 127 || DT > 127)
+                                if (DT < -127 || DT > 127)
                                 {
                                     var NM2 = (short) CT + c.Detune[c.TrackIndex];
 
@@ -573,7 +573,7 @@ namespace evveto
                             LengthData = new List<byte>();
                             while (NL > 254)
                             {
-                                LengthData.Add((byte) NL);
+                                LengthData.Add(255);
                                 NL -= 255;
                             }
                             LengthData.Add((byte) NL);
@@ -1857,7 +1857,7 @@ namespace evveto
                         if (ParamU < 0)
                         {
                             ParamU = 1;
-                            while (c.CheckNextCharacter('-'))
+                            while (c.CheckNextCharacter('+'))
                                 ParamU++;
                         }
                         if (ParamU > 15)
@@ -2673,7 +2673,7 @@ namespace evveto
                 if (c.DefaultOn && Param <= -32769)
                 {
                     Param = 0;
-                    c.QuantizeNumber[c.TrackIndex] = 0;
+                    c.AtQuantizeNumber[c.TrackIndex] = 0;
                 }
                 if (Param < 0 || Param > 128)
                 {
@@ -2752,7 +2752,7 @@ namespace evveto
             {
                 c.AtQuantizeCount[c.TrackIndex] = c.AtQuantizeNumber[c.TrackIndex];
                 if (c.AtQuantizeCount[c.TrackIndex] == 0)
-                    c.AtQuantize[c.TrackIndex] = Param;
+                    c.AtQuantize[c.TrackIndex] = c.AtQuantizeBackup[c.TrackIndex];
             }
 
             AtQuantizeSequenceOff();
@@ -3124,7 +3124,7 @@ namespace evveto
                         RF = c.RepeatFrame1[c.TrackIndex, R, RM] + c.RepeatFrame2[c.TrackIndex, R, RM];
                     }
                 }
-                var MF = (double) (c.TrackFrame[c.TrackIndex, 0] + c.BeforeLoopFrame[c.TrackIndex, 0] + RF) / 59.94;
+                var MF = (double) (c.TrackFrame[c.TrackIndex, 0] + Math.Max(c.BeforeLoopFrame[c.TrackIndex, 0], 0) + RF) / 59.94;
 
                 if (c.SeekMarker.ContainsKey(M))
                 {
@@ -3180,7 +3180,7 @@ namespace evveto
                         RF = c.RepeatFrame1[c.TrackIndex, R, RM] + c.RepeatFrame2[c.TrackIndex, R, RM];
                     }
                 }
-                c.JumpStartTime[Param] = (double)(c.TrackFrame[c.TrackIndex, 0] + c.BeforeLoopFrame[c.TrackIndex, 0] + RF) / 59.94;
+                c.JumpStartTime[Param] = (double)(c.TrackFrame[c.TrackIndex, 0] + Math.Max(c.BeforeLoopFrame[c.TrackIndex, 0], 0) + RF) / 59.94;
                 c.JumpStartLine[Param] = c.LineNumber;
             }
         }
@@ -3342,7 +3342,7 @@ namespace evveto
                     Param = 0;
                 if (Param < 0 || Param > 2)
                 {
-                    c.RangeNotice("リピートモードの値は", 0, 3, "\n0: コンパイル時に展開し、ドライバのリピート機能は使用しない\n1: ドライバのリピート機能を使用（フレーム補正せずにエラー検出）\n2: ドライバのリピート機能を使用（1 フレーム未満の端数は切り捨て）");
+                    c.RangeNotice("リピートモードの値は", 0, 2, "\n0: コンパイル時に展開し、ドライバのリピート機能は使用しない\n1: ドライバのリピート機能を使用（フレーム補正せずにエラー検出）\n2: ドライバのリピート機能を使用（1 フレーム未満の端数は切り捨て）");
                     c.ErrorParameter("@RM", Param);
                     return true;
                 }
@@ -4419,7 +4419,7 @@ namespace evveto
                 var bar = new PianoRollNote
                 {
                     Track = c.TrackIndex,
-                    StartPoint = c.TrackFrame[c.TrackIndex, 0]
+                    StartPoint = c.GetFrame()
                 };
                 c.PianoRollBars.Add(bar);
             }

@@ -25,7 +25,7 @@ namespace evveto {
 						if("JLRTVY".IndexOf(Char) >= 0 && !c.UseRhythmAllAlphabet) {
 							c.Message = "「 " + Char + " 」 にリズム音色を定義する場合は #RHYTHM-ATOZ ヘッダを併用してください。\n\nヘッダを併用すると、既存のコマンドと重複する文字でもリズム音色として定義できます。\n\n定義した文字は基本的にリズム音として認識されるようになりますが、既存の " + Char + " コマンドなども 「 '" + Char + " 」 のようにアポストロフィを付けて記述すれば使用可能です。";
 							c.ErrorString = "@R:" + Char + " =";
-							c.LineNumber = c.RegisteredRhythmCodeLineNumber[Char];
+							c.RegisteredRhythmCodeLineNumber.TryGetValue(Char, out c.LineNumber);
 						} else {
 							RhythmKeyOn(Index);
 							c.UseRhythmVoice[Index] = true;

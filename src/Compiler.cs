@@ -83,20 +83,20 @@ namespace evveto
 			if (CaretOffset < Text.Length)
 			{
 				// 編集中の行の先頭の見出し文字の後ろを調べる 
-				int LineStartIndex = 0;
+				int LineStartIndex = -1;
 				for (int i = 0; i < CaretOffset; i++)
 				{
 					if (Text[i] == '\n')
 					{
 						TargetLineNumber++;
-						// LineStartIndex lands on the newline itself, so TargetIndex counts from
-						// that character.
+						// LineStartIndex lands on the newline itself (-1 before the first line), so
+						// TargetIndex is the caret's column.
 						LineStartIndex = i;
 					}
 				}
 				if (CaretOffset - LineStartIndex >= 0)
 				{
-					TargetIndex = Text.Substring(LineStartIndex, CaretOffset - LineStartIndex).Length - 1;
+					TargetIndex = CaretOffset - LineStartIndex - 1;
 				}
 			}
 
@@ -211,7 +211,7 @@ namespace evveto
 					c.InfinityLoop = true;
 				}
 
-				int len = c.TrackFrame[t, 0] + c.BeforeLoopFrame[t, 0];
+				int len = c.TrackFrame[t, 0] + Math.Max(c.BeforeLoopFrame[t, 0], 0);
 
 				if (c.TotalFrame < len)
 				{

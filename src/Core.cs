@@ -492,7 +492,7 @@ namespace evveto
         //----------------------------------------------------------------
         public void RangeNotice(string Name, int Min, int Max, string Note = "")
         {
-            Message = Name + "は " + Min + " ～ " + Max + " です。" + (Note == "" || Note.StartsWith("\n") ? "" : "\n") + Note;
+            Message = Name + (Name.EndsWith("は") ? " " : " は ") + Min + " ～ " + Max + " です。" + (Note == "" || Note.StartsWith("\n") ? "" : "\n") + Note;
         }
 
         public void ErrorParameter(string Command, decimal Param1, decimal? Param2 = null)

@@ -54,5 +54,58 @@ namespace Evveto.Tests
             Assert.Equal(72, c.BeforeLoopFrame[1, 0]);
             Assert.Equal(-1, c.BeforeLoopFrame[2, 0]);
         }
+
+        [Fact]
+        public void JumpMarkerSetsItsTimeAndTracks()
+        {
+            Compile("1 T120 C C J2 D\n2 T120 C");
+
+            Assert.Equal(60 / 59.94, c.JumpStartTime[2], 6);
+            Assert.Equal(1, c.JumpStartLine[2]);
+            Assert.True(c.UseJump);
+            Assert.True(c.SetJumpNumber[1, 2]);
+            Assert.False(c.SetJumpNumber[2, 2]);
+        }
+
+        [Fact]
+        public void SoundEffectIsCompiledIntoSEDataAndItsUsePatched()
+        {
+            Compile("!S3=2 O5 C16 D16\n1 C !S3 D");
+
+            Assert.Null(c.Message);
+            Assert.Equal(0, c.SEAddress[3]);
+            Assert.NotNull(c.SEData);
+            int Use = c.SEUseAddress.Single();
+            Assert.Equal(0xac, c.BGMData[Use]);
+            // the operand is the effect's offset from the song start
+            Assert.Equal(c.Address, c.BGMData[Use + 1] + c.BGMData[Use + 2] * 256);
+        }
+
+        [Fact]
+        public void PlayFromCursorStartsAtTheCaretLine()
+        {
+            Compile("1 T120 C D\n1 E F G", 4, 1);
+
+            Assert.Equal(60 / 59.94 + 30 / 59.94, c.JumpStartTime[6], 6);
+            Assert.Equal(2, c.JumpStartLine[6]);
+        }
+
+        [Fact]
+        public void ErrorNamesItsLine()
+        {
+            Compile("1 C D\n\n2 E\n1 V99 C");
+
+            Assert.Contains("0 ～ 15", c.Message);
+            Assert.Equal(4, c.ErrorLine);
+        }
+
+        [Fact]
+        public void CommentsAreIgnored()
+        {
+            Compile("1 C ; V99\n1 D // V99\n/* 1 V99\n V99 */ 1 E");
+
+            Assert.Null(c.Message);
+            Assert.Equal(90, c.TrackFrame[1, 0]);
+        }
     }
 }
