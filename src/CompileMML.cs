@@ -1626,7 +1626,7 @@ namespace evveto
             if (Param < 1 || Param > 8)
             {
                 c.RangeNotice("オクターブ", 1, 8);
-                c.ErrorParameter("0", Param);
+                c.ErrorParameter("O", Param);
             }
             c.Octave[c.TrackIndex] = Param;
         }
@@ -2656,7 +2656,7 @@ namespace evveto
                         if (ParamS < 32 && !c.RegisteredAtQuantizeSequence[ParamS])
                         {
                             c.Message = ParamS.ToString() + " 番の@Qシーケンスは定義されていません。";
-                            c.ErrorParameter("QS", ParamS);
+                            c.ErrorParameter("@QS", ParamS);
                             return true;
                         }
                         c.AtQuantizeSequenceNumber[c.TrackIndex] = ParamS;
@@ -3462,7 +3462,7 @@ namespace evveto
             if (Param2 < 0 || Param2 > 15)
             {
                 c.RangeNotice("@R コマンドのリリース音量", 0, 15);
-                c.ErrorParameter("@R", Param2 + 1);
+                c.ErrorParameter("@R", Param2);
                 return true;
             }
             Param2 += c.ReleaseVolumeOffset[c.TrackIndex];

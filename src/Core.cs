@@ -408,7 +408,8 @@ namespace evveto
         }
 
         /// <summary>
-        /// Reads the integer after Index and leaves Index on its last digit. Unsigned leaves a sign
+        /// Reads the integer after Index and leaves Index on its last digit, or past the end of the
+        /// text when the number ends it. Unsigned leaves a sign
         /// to the caller; SkipBlank skips blanks first. Without digits it returns -32769 minus the
         /// code of the next character and Index stays where it was.
         /// </summary>
@@ -450,7 +451,8 @@ namespace evveto
                     p++;
                 Value += decimal.Parse("0." + LineBuffer.Substring(FractionStart, p - FractionStart));
             }
-            Index = p - 1;
+            // 行末まで数値のときは行末の外に出る (定義データの終わりの判定はこれを見る)
+            Index = p < LineBuffer.Length ? p - 1 : p;
             return Sign * Value;
         }
 
@@ -734,7 +736,7 @@ namespace evveto
                 // カーソル位置は最初の回にだけ残す
                 Deployed += i == 0 ? Part : Part.Replace("\f", "");
             }
-            LineBuffer = LineBuffer.Substring(0, Start) + Deployed + LineBuffer.Substring(Index + 1);
+            LineBuffer = LineBuffer.Substring(0, Start) + Deployed + LineBuffer.Substring(Math.Min(Index + 1, LineBuffer.Length));
             Index = Start - 1;
         }
 
