@@ -911,7 +911,10 @@ namespace evveto
 			}
 
 			// 効果音: 番号ごとに R, 1, 2, 3 のオフセット (8 バイト) とトラックのデータ
+			// 効果音の行は再生行とピアノロールに記録しない
 			int[] LoopAddress = (int[])c.LoopAddress.Clone();
+			bool GetTimeCompile = c.GetTimeCompile;
+			c.GetTimeCompile = false;
 			int SEStart = c.Address;
 			foreach (var SE in SEMML)
 			{
@@ -929,6 +932,7 @@ namespace evveto
 				}
 			}
 			c.LoopAddress = LoopAddress;
+			c.GetTimeCompile = GetTimeCompile;
 			c.SoundId = 0;
 			c.StartAddress = 0;
 			if (c.Address > SEStart)

@@ -164,5 +164,51 @@ namespace Evveto.Tests
 
             Assert.Equal("リピート回数が重複指定されています。", c.Message);
         }
+
+        [Fact]
+        public void LengthSequenceFramesDotsAndTiesFollowTheRules()
+        {
+            // L8,16 cycles and starts again after its end; %10 is frames; the half frame of the 16th is carried
+            Track(1, "T120 L8,16 C D C%10 D4. E4^8 F");
+
+            Assert.Null(c.Message);
+            Assert.Equal(15 + 7 + 10 + 45 + 45 + 15, c.TrackFrame[1, 0]);
+        }
+
+        [Fact]
+        public void KeySignatureShiftsItsNotes()
+        {
+            Track(1, "KS-BE B E F");
+
+            Assert.Equal(new byte[] { 0x70, 48 - 1, 30, 41 - 1, 30, 42, 30 }, TrackData(1, 7));
+        }
+
+        [Fact]
+        public void UnknownAtCommandIsNamed()
+        {
+            Track(1, "C @X");
+
+            Assert.Equal("@X", c.ErrorString);
+        }
+
+        [Fact]
+        public void SequenceDefinitionReadsToTheEndOfTheLine()
+        {
+            cv.Registration("VS1=15,14,13", 0, 'V', true);
+
+            Assert.Null(c.Message);
+            Assert.True(c.RegisteredVolumeSequence[1]);
+            Assert.Equal(new[] { 15, 14, 13, 255 }, c.VolumeSequenceData[1]);
+        }
+
+        [Fact]
+        public void RepeatExpansionStopsAtTheEscapeOnTheLastPass()
+        {
+            c.GetTimeCompile = true;
+            Track(1, "T120 [C / D]3 [E]0 F");
+
+            Assert.Null(c.Message);
+            Assert.Equal(6 * 30, c.TrackFrame[1, 0]);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using evveto;
 using Xunit;
@@ -13,7 +14,7 @@ namespace Evveto.Tests
     {
         private Core c;
 
-        private void Compile(string Text, int TargetIndex = -1, int TargetLineNumber = 0)
+        private void Compile(string Text, int TargetIndex = -1, int TargetLineNumber = 0, bool SoloPlay = false)
         {
             var Compiler = new Compiler(null);
             c = Compiler.c = new Core();
@@ -28,7 +29,7 @@ namespace Evveto.Tests
             }
             List<string> Lines = Text.Split('\n').ToList();
             c.LinesIndex = Lines.Select(l => l.Length).ToList();
-            Compiler.TrackSeparete(Lines, TargetIndex, TargetLineNumber, false, false);
+            Compiler.TrackSeparete(Lines, TargetIndex, TargetLineNumber, SoloPlay, false);
             if (c.Message != null)
                 return;
             c.RhythmVolume = new int[c.StoreRhythmCode.Length];
@@ -106,6 +107,82 @@ namespace Evveto.Tests
 
             Assert.Null(c.Message);
             Assert.Equal(90, c.TrackFrame[1, 0]);
+        }
+
+        [Fact]
+        public void MacroErrorsAreReported()
+        {
+            Compile("1 C $Z");
+            Assert.Contains("Z", c.Message);
+            Assert.Equal(1, c.ErrorLine);
+
+            Compile("$A=C $B\n$B=D $A\n1 $A");
+            Assert.Contains("相互呼び出し", c.Message);
+        }
+
+        [Fact]
+        public void HeaderErrorsNameTheirLine()
+        {
+            Compile("1 C\n#NOSUCH 1");
+            Assert.NotNull(c.Message);
+            Assert.Equal(2, c.ErrorLine);
+
+            Compile("#TEMPO 1000\n1 C");
+            Assert.Contains("1 ～ 999", c.Message);
+        }
+
+        [Fact]
+        public void UndefinedSoundEffectIsRefused()
+        {
+            Compile("1 C\n1 !S5");
+
+            Assert.Equal("5 番の効果音は定義されていません。", c.Message);
+            Assert.Equal(2, c.ErrorLine);
+        }
+
+        [Fact]
+        public void MultiLineStatementKeepsItsLines()
+        {
+            Compile("1 { C D\n E V99 }");
+
+            Assert.Equal(2, c.ErrorLine);
+            Assert.Equal(1, c.MultiLineStartLine[2]);
+        }
+
+        [Fact]
+        public void CursorSoloPlaysOnlyTheCaretLineTracks()
+        {
+            Compile("1 C\n23 D E", 4, 1, true);
+
+            Assert.Equal(new[] { false, false, true, true }, c.TrackEnable);
+            Assert.True(c.Mute[1]);
+        }
+
+        [Fact]
+        public void TrackReverseSwapsTracks()
+        {
+            Compile("#TRACK-REV 1,2\n1 C\n2 C C");
+
+            Assert.Equal(new[] { 1, 2 }, c.ReverseTrack);
+            Assert.Equal(60, c.TrackFrame[1, 0]);
+            Assert.Equal(30, c.TrackFrame[2, 0]);
+        }
+
+        [Fact]
+        public void IncludedVoiceFileGivesVoiceDefinitions()
+        {
+            string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Dir);
+            File.WriteAllText(Path.Combine(Dir, "v.ndv"), string.Concat(Enumerable.Repeat("1,2,FED\n", 16)));
+            var Compiler = new Compiler(null) { c = new Core() };
+            Compiler.cv = new CompileVoice(Compiler.c);
+            Compiler.c.MMLFilePath = Path.Combine(Dir, "song.mml");
+
+            Compiler.TrackSeparete(new List<string> { "#INCLUDE-VOICE v.ndv" }, -1, 0, false, false);
+
+            Assert.Equal(16, Compiler.c.VoiceMMLFromFile.Count);
+            Assert.Equal("@0=FLED", Compiler.c.VoiceMMLFromFile[0]);
+            Directory.Delete(Dir, true);
         }
     }
 }
