@@ -184,5 +184,25 @@ namespace Evveto.Tests
             Assert.Equal("@0=FLED", Compiler.c.VoiceMMLFromFile[0]);
             Directory.Delete(Dir, true);
         }
+
+        [Fact]
+        public void InformationAndFrameAnalysisAreWrittenOnTheFinalPass()
+        {
+            Compile("1 T120 C @I D @F3 E8 F");
+
+            Assert.Null(c.Message);
+            Assert.Contains(c.ParameterText, l => l.Contains("トラック 1") && l.Contains("30フレーム目"));
+            Assert.Contains("%15", c.FrameAnalyzeText[1]);
+        }
+
+        [Fact]
+        public void PitchViewerShowsThePsgToneTable()
+        {
+            var Viewer = new PitchViewer();
+
+            // o4a is 440 Hz: 1789772.5 / 16 / 440
+            Assert.Equal("254", Viewer.Pitch[45].Text);
+            Assert.Equal("3420", Viewer.Pitch[0].Text);
+        }
     }
 }
