@@ -204,5 +204,14 @@ namespace Evveto.Tests
             Assert.Equal("254", Viewer.Pitch[45].Text);
             Assert.Equal("3420", Viewer.Pitch[0].Text);
         }
+
+        [Fact]
+        public void SampleSongCompiles()
+        {
+            Compile(File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "sample", "sample.mml")).Replace("\r", ""));
+
+            Assert.Null(c.Message);
+            Assert.All(Enumerable.Range(0, 4), t => Assert.True(c.BeforeLoopFrame[t, 0] >= 0 && c.TrackFrame[t, 0] > 0));
+        }
     }
 }
