@@ -102,7 +102,7 @@ namespace evveto
         public int[] HardwareEnvelopePeriod = new int[5];
         public int[] HardwareEnvelopeVolumeDecayFrame = new int[5];
         public bool[] HardwareEnvelopeAuto = new bool[5];
-        public int HardwareEnvelopeOctave;
+        public int HardwareEnvelopeOctave = 3;
         public int HardwareEnvelopeDetune;
         public int HardwareEnvelopeKeyShift;
         public int[] PitchEnvelopeNumber = new int[5];

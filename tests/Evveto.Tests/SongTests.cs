@@ -54,6 +54,16 @@ namespace Evveto.Tests
             Assert.Equal(24, c.TrackFrame[1, 0]);
             Assert.Equal(72, c.BeforeLoopFrame[1, 0]);
             Assert.Equal(-1, c.BeforeLoopFrame[2, 0]);
+            // looping song; its definitions block (header slot 4) holds rhythm voice B, voice 0 (tracks 2
+            // and 3 have no @) and voice 1, each as number, length, data
+            Assert.Equal(0, c.BGMData[11] & 1);
+            int Define = c.BGMData[8] + c.BGMData[9] * 256;
+            Assert.Equal(16, c.BGMData[Define]);
+            Define += 2 + c.BGMData[Define + 1];
+            Assert.Equal(0, c.BGMData[Define]);
+            Define += 2 + c.BGMData[Define + 1];
+            Assert.Equal(1, c.BGMData[Define]);
+            Assert.Equal(c.VoiceData[1], c.BGMData.Skip(Define + 2).Take(c.BGMData[Define + 1]));
         }
 
         [Fact]
