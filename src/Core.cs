@@ -409,9 +409,8 @@ namespace evveto
 
         /// <summary>
         /// Reads the integer after Index and leaves Index on its last digit, or past the end of the
-        /// text when the number ends it. Unsigned leaves a sign
-        /// to the caller; SkipBlank skips blanks first. Without digits it returns -32769 minus the
-        /// code of the next character and Index stays where it was.
+        /// text when the number ends it. Unsigned leaves a sign to the caller; SkipBlank skips
+        /// blanks first. Without digits it returns -32769 minus the code of the next character.
         /// </summary>
         public int NumberRead(bool Unsigned = false, bool SkipBlank = true)
         {
@@ -439,21 +438,26 @@ namespace evveto
                 p++;
             }
             int Start = p;
-            while (char.IsDigit(Read1(p)) && p - Start < 9)
+            while (IsDigit(Read1(p)) && p - Start < 9)
                 p++;
             if (p == Start)
                 return -32769 - (int)Read1(Index + 1);
             decimal Value = decimal.Parse(LineBuffer.Substring(Start, p - Start));
-            if (Fraction && Read1(p) == '.' && char.IsDigit(Read1(p + 1)))
+            if (Fraction && Read1(p) == '.' && IsDigit(Read1(p + 1)))
             {
                 int FractionStart = ++p;
-                while (char.IsDigit(Read1(p)) && p - FractionStart < 9)
+                while (IsDigit(Read1(p)) && p - FractionStart < 9)
                     p++;
                 Value += decimal.Parse("0." + LineBuffer.Substring(FractionStart, p - FractionStart));
             }
             // 行末まで数値のときは行末の外に出る (定義データの終わりの判定はこれを見る)
             Index = p < LineBuffer.Length ? p - 1 : p;
             return Sign * Value;
+        }
+
+        private static bool IsDigit(char ch)
+        {
+            return ch >= '0' && ch <= '9';
         }
 
         /// <summary>
