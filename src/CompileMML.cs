@@ -4095,7 +4095,8 @@ namespace evveto
             c.LoopSlur[c.TrackIndex] = c.Slur[c.TrackIndex];
             c.FrameMod[c.TrackIndex] = 0;
 
-            c.BGMData[11] = (byte) (c.BGMData[11] & 0xfe);
+            if (c.SoundId == 0)
+                c.BGMData[11] = (byte) (c.BGMData[11] & 0xfe);
             return true;
         }
 

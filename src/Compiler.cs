@@ -32,6 +32,7 @@ namespace evveto
 			cv = new CompileVoice(c);
 			cm = new CompileMML(c);
 			cr = new CompileRhythmMML(c);
+			cv.EnablePitchEnvelopePreset();
 
 			c.MMLFilePath = MMLFilePath;
 
@@ -140,6 +141,10 @@ namespace evveto
 			c.PreCompile = true;
 			c.GetTimeCompile = true;
 			CompileTracks();
+			if (ErrorCheck())
+			{
+				return false;
+			}
 			c.GetTimeCompile = false;
 			CompileTracks();
 
@@ -468,7 +473,7 @@ namespace evveto
 				int EndPosition = MacroPosition + IndexOffset;
 				// An expansion that starts inside the last recorded span on the same track extends
 				// that span instead of adding a new one.
-				if (LastPoint.TrackNumber == TrackNumber && LastPoint.StartIndex <= EndPosition && LastPoint.EndIndex >= EndPosition)
+				if (LastPoint.TrackNumber == TrackNumber && LastPoint.StartIndex <= EndPosition && LastPoint.EndIndex > EndPosition + 1)
 				{
 					int AddLength = MacroMML.Length - 1 - Symbol.Length;
 					c.MacroPoint[c.MacroPoint.Count - 1].EndIndex += AddLength;
@@ -539,7 +544,7 @@ namespace evveto
 			TrackMML = new string[] { "", "", "", "" };
 			SEMML = new SortedDictionary<int, string[]>();
 			c.TrackNameLength = new List<int>();
-			var TrackPrefix = new System.Text.RegularExpressions.Regex(@"^[\t ]*([123Rr]{1,4})(?=[\t ]|$)");
+			var TrackPrefix = new System.Text.RegularExpressions.Regex(@"^[\t ]*([123Rr]{1,4})(?=[\t \f]|$)");
 
 			// コメントを除き、カーソル位置に '\f' を入れる
 			List<string> Lines = new List<string>();
@@ -717,7 +722,6 @@ namespace evveto
 				TrackMML[c.ReverseTrack[0]] = TrackMML[c.ReverseTrack[1]];
 				TrackMML[c.ReverseTrack[1]] = Temp;
 			}
-			cv.EnablePitchEnvelopePreset();
 		}
 
 		/// <summary>
@@ -896,6 +900,7 @@ namespace evveto
 			c.HardwareEnvelopeDetune = 0;
 			c.HardwareEnvelopeKeyShift = 0;
 			c.UseRhythmTrackAtC = 2;
+			c.InitializePitchTable();
 			if (!CompileSound(TrackMML))
 			{
 				return;

@@ -288,7 +288,17 @@ namespace evveto
 
         public Core()
         {
-            // PSG のトーン周期 (o4a = 440Hz, クロック 1789772.5Hz)。エンベロープ周期は o1 のトーン周期の 1/16
+            InitializePitchTable();
+            for (int t = 0; t < 5; t++)
+                InitializeTrack(t);
+        }
+
+        /// <summary>
+        /// PSG のトーン周期 (o4a = 440Hz, クロック 1789772.5Hz)。エンベロープ周期は o1 のトーン周期の 1/16。
+        /// @NO が書き換えるので、パスごとに初期値へ戻す。
+        /// </summary>
+        public void InitializePitchTable()
+        {
             for (int i = 0; i < 96; i++)
             {
                 double Period = 1789772.5 / 16 / (440 * Math.Pow(2, (i - 45) / 12.0));
@@ -296,8 +306,6 @@ namespace evveto
                 if (i < 12)
                     HardwareEnvelopePitchTable[i] = (int)Math.Round(Period / 16);
             }
-            for (int t = 0; t < 5; t++)
-                InitializeTrack(t);
         }
 
         /// <summary>
@@ -737,8 +745,8 @@ namespace evveto
             for (int i = 0; i < Count; i++)
             {
                 string Part = Escape < 0 ? Body : i < Count - 1 ? Body.Remove(Escape - BodyStart, 1) : Body.Substring(0, Escape - BodyStart);
-                // カーソル位置は最初の回にだけ残す
-                Deployed += i == 0 ? Part : Part.Replace("\f", "");
+                // カーソル位置と J (ジャンプ・シークマーカー) は最初の回にだけ残す (? のステップマクロ名はそのまま)
+                Deployed += i == 0 ? Part : System.Text.RegularExpressions.Regex.Replace(Part, "(\\? *[0-9A-Z]*( *, *[0-9A-Z]*)*)|J(=\"[^\"]*\"| *[0-9]+)?|\f", "$1");
             }
             LineBuffer = LineBuffer.Substring(0, Start) + Deployed + LineBuffer.Substring(Math.Min(Index + 1, LineBuffer.Length));
             Index = Start - 1;

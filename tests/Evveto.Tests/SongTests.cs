@@ -21,6 +21,7 @@ namespace Evveto.Tests
             Compiler.cv = new CompileVoice(c);
             Compiler.cm = new CompileMML(c);
             Compiler.cr = new CompileRhythmMML(c);
+            Compiler.cv.EnablePitchEnvelopePreset();
             for (int i = 0; i < 16; i++)
             {
                 c.VoiceData.Add(new byte[0]);
@@ -36,6 +37,8 @@ namespace Evveto.Tests
             c.PreCompile = true;
             c.GetTimeCompile = true;
             Compiler.CompileTracks();
+            if (c.Message != null)
+                return;
             c.GetTimeCompile = false;
             Compiler.CompileTracks();
             if (c.Message != null)
@@ -203,6 +206,71 @@ namespace Evveto.Tests
             Assert.Null(c.Message);
             Assert.Contains(c.ParameterText, l => l.Contains("トラック 1") && l.Contains("30フレーム目"));
             Assert.Contains("%15", c.FrameAnalyzeText[1]);
+        }
+
+        [Fact]
+        public void PresetEnvelopesCanBeUsedInAVoice()
+        {
+            Compile("@1=FF@M0EE\n@2=FF@P1EE\n1 @1 C @2 D");
+
+            Assert.Null(c.Message);
+        }
+
+        [Fact]
+        public void RelativePitchNumberStartsFromTheTableOnEveryPass()
+        {
+            // o4c is 428
+            Compile("1 @NO4C=+5 C");
+
+            Assert.Equal(433, c.PitchTable[36]);
+        }
+
+        [Fact]
+        public void CursorBeforeTheTrackNameStartsAtTheLine()
+        {
+            Compile("@R:B=V15\nR T120 B4 B4\n1 T120 C C", 0, 1);
+            Assert.Null(c.Message);
+            Assert.Equal(2, c.JumpStartLine[6]);
+
+            Compile("1 C\n  1 T120 D E", 0, 1);
+            Assert.Null(c.Message);
+            Assert.Equal(30 / 59.94, c.JumpStartTime[6], 6);
+        }
+
+        [Fact]
+        public void ErrorInTheTimingPassKeepsItsLine()
+        {
+            Compile("@R:B=V15\n1 C\n\nR B\n1 V99");
+
+            Assert.Equal(5, c.ErrorLine);
+        }
+
+        [Fact]
+        public void LoopInASoundEffectLeavesTheSongUnlooped()
+        {
+            Compile("!S1=1 C @L D\n1 C D !S1");
+
+            Assert.Null(c.Message);
+            Assert.Equal(1, c.BGMData[11] & 1);
+        }
+
+        [Fact]
+        public void JumpInARepeatMarksTheFirstPass()
+        {
+            Compile("1 T120 [C J1 D J=\"X\"]2");
+            Assert.Equal(30 / 59.94, c.JumpStartTime[1], 6);
+            Assert.Equal(60 / 59.94, c.SeekMarker["X"], 6);
+
+            Compile("1 T120 @RM1 [C J1 D]2");
+            Assert.Equal(30 / 59.94, c.JumpStartTime[1], 6);
+        }
+
+        [Fact]
+        public void MacroOneBlankAfterAnotherGetsItsOwnSpan()
+        {
+            Compile("$A=C D E\n$B=C D\n1 $A $B $A$B");
+
+            Assert.Equal(new[] { "A", "B", "A", "B" }, c.MacroPoint.Select(p => p.Name));
         }
 
         [Fact]
