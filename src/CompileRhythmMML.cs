@@ -195,11 +195,11 @@ namespace evveto {
 						c.ErrorParameter("V" + Char, Volume);
 						return;
 					}
-					// The chip value is inverted from the written one, so V0 is stored as 15 and
-					// V15 as 0; the later +/- forms adjust this stored value.
+					// The chip value is inverted from the written one, so V0 is written as 15 and
+					// V15 as 0; RhythmVolume keeps the MML value that @I shows.
 					Volume = 15 - Volume;
 					c.DataWrite(Index + 160);
-					c.RhythmVolume[Index] = Volume;
+					c.RhythmVolume[Index] = 15 - Volume;
 				}
 				c.DataWrite(Volume);
 				return;
@@ -248,7 +248,7 @@ namespace evveto {
 				Volume = 15 - Volume;
 				c.DataWrite(191);
 				for(int i2 = 0; i2 < c.RhythmVolume.Length; i2++)
-					c.RhythmVolume[i2] = Volume;
+					c.RhythmVolume[i2] = 15 - Volume;
 			}
 			c.DataWrite(Volume);
 		}

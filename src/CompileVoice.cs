@@ -409,11 +409,11 @@ namespace evveto
                         return;
                     }
 
-                    // A pending run of the same level is flushed first, so the held frames start
-                    // as a new byte.
+                    // A pending run of the same level is flushed first, less its last frame, which
+                    // is the level held for n frames.
                     if (CurrentVol > 0)
                     {
-                        Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                        Data.Add((byte)(((CurrentVol - 1) * 16 + volume) & 255));
                         if (Loop)
                             Point++;
                         CurrentVol = 0;
@@ -524,6 +524,7 @@ namespace evveto
                             if (Loop)
                                 Point++;
                             CurrentVol = 0;
+                            volume = -1;
                         }
 
                         int interval = c.NumberRead();
@@ -571,6 +572,7 @@ namespace evveto
                             if (Loop)
                                 Point++;
                             CurrentVol = 0;
+                            volume = -1;
                         }
 
                         c.Index -= 1;
@@ -616,9 +618,12 @@ namespace evveto
                         }
                         else if (volume > -1)
                         {
-                            // A pending level is written without its repeat nibble here. This
-                            // differs from the flush path above, which keeps the count.
+                            // A pending single level is written and counted like the flush path
+                            // above, and it is the level held at the end.
                             Data.Add((byte)(volume & 255));
+                            if (Loop)
+                                Point++;
+                            nNoteLen = volume;
                         }
 
                         volume = -1;
@@ -784,6 +789,7 @@ namespace evveto
                                     {
                                         c.Message = "@" + @Type.ToString() + " の第 2 パラメータには 0 か 1 を指定してください。" + "\n" + "\n" + "キーオフ時にピッチを戻すかどうかの指定となります。" + "\n" + "(0: 戻さない 1: 戻す)";
                                         c.ErrorParameter(c.ErrorString += ",", Option);
+                                        return;
                                     }
 
                                     Option *= 128;
@@ -815,6 +821,8 @@ namespace evveto
                         else if (volume > -1)
                         {
                             Data.Add((byte)(volume & 255));
+                            if (Loop)
+                                Point++;
                         }
 
                         volume = -1;
@@ -853,6 +861,8 @@ namespace evveto
                         else if (volume > -1)
                         {
                             Data.Add((byte)(volume & 255));
+                            if (Loop)
+                                Point++;
                         }
 
                         nNoteLen = volume;
@@ -893,6 +903,8 @@ namespace evveto
                         else if (volume > -1)
                         {
                             Data.Add((byte)(volume & 255));
+                            if (Loop)
+                                Point++;
                         }
 
                         volume = -1;
@@ -928,6 +940,8 @@ namespace evveto
                         else if (volume > -1)
                         {
                             Data.Add((byte)(volume & 255));
+                            if (Loop)
+                                Point++;
                         }
 
                         nNoteLen = volume;
@@ -966,6 +980,8 @@ namespace evveto
                         else if (volume > -1)
                         {
                             Data.Add((byte)(volume & 255));
+                            if (Loop)
+                                Point++;
                         }
 
                         // nNoteLen becomes -1, so the end-of-line flush falls back to a rest byte
@@ -1034,10 +1050,12 @@ namespace evveto
                 int Clock = 0;
                 var TempData = new List<byte>();
                 int RepCnt = Data.Last() & 0xF;
+                bool isParam = false;
                 foreach (var item in Data)
                 {
-                    if (Clock < iVal || item > 159)
+                    if (Clock < iVal || item > 159 || isParam)
                     {
+                        isParam = !isParam && (item == 162 || item == 164 || item == 165);
                         TempData.Add(item);
                         Clock += 1;
                     }
@@ -1089,13 +1107,13 @@ namespace evveto
                     }
                     else
                     {
-                        // Codes 161 to 174 interrupt the step count for the next level byte, so a
+                        // Codes 161 to 174 interrupt the step count for the next byte, so a
                         // command's parameter byte is not treated as a level.
                         if (refByt > 160L && refByt < 175L)
                         {
                             isNext = false;
                         }
-                        else if (refByt < 16L)
+                        else if (refByt < 16L || !isNext)
                         {
                             if (isNext)
                             {
@@ -1596,6 +1614,7 @@ namespace evveto
                 }
             }
 
+            Data2.Add((byte)(prevCnt * 16 + prev));
             // 241 means loop length 1, so the envelope holds its last level.
             Data2.Add(241);
             if (Data2.Count > 255)
@@ -1963,32 +1982,10 @@ namespace evveto
                     Read = c.CheckNextCharacter(',') || c.CheckNextCharacter(' ') || c.CheckNextCharacter('\t') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|');
                 }
 
-                // Runs of any separator are skipped, in this fixed order. A separator sequence
-                // that does not fit this order is left in place.
-                do
+                // Runs of any separator are skipped, in any order.
+                while (c.CheckNextCharacter(' ') || c.CheckNextCharacter(',') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|') || c.CheckNextCharacter('\t'))
                 {
                 }
-                while (c.CheckNextCharacter(' '));
-                do
-                {
-                }
-                while (c.CheckNextCharacter(','));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('.'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('/'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('|'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('\t'));
             }
 
             // Input left over here means something that is neither a number nor L stopped the
@@ -2614,30 +2611,9 @@ namespace evveto
                     Read = c.CheckNextCharacter(',') || c.CheckNextCharacter(' ') || c.CheckNextCharacter('\t') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|');
                 }
 
-                do
+                while (c.CheckNextCharacter(' ') || c.CheckNextCharacter(',') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|') || c.CheckNextCharacter('\t'))
                 {
                 }
-                while (c.CheckNextCharacter(' '));
-                do
-                {
-                }
-                while (c.CheckNextCharacter(','));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('.'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('/'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('|'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('\t'));
             }
 
             if (c.Index < c.LineBuffer.Length)
@@ -2921,30 +2897,9 @@ namespace evveto
                 }
 
                 Read = c.CheckNextCharacter(',') || c.CheckNextCharacter(' ') || c.CheckNextCharacter('\t') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|');
-                do
+                while (c.CheckNextCharacter(' ') || c.CheckNextCharacter(',') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|') || c.CheckNextCharacter('\t'))
                 {
                 }
-                while (c.CheckNextCharacter(' '));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('.'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter(','));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('/'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('|'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('\t'));
             }
 
             if (c.Index < c.LineBuffer.Length)
@@ -3053,30 +3008,9 @@ namespace evveto
                 }
 
                 Read = c.CheckNextCharacter(',') || c.CheckNextCharacter(' ') || c.CheckNextCharacter('\t') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|');
-                do
+                while (c.CheckNextCharacter(' ') || c.CheckNextCharacter(',') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|') || c.CheckNextCharacter('\t'))
                 {
                 }
-                while (c.CheckNextCharacter(' '));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('.'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter(','));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('/'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('|'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('\t'));
             }
 
             if (c.Index < c.LineBuffer.Length)
@@ -3229,30 +3163,9 @@ namespace evveto
                 }
 
                 Read = c.CheckNextCharacter(',') || c.CheckNextCharacter(' ') || c.CheckNextCharacter('\t') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|');
-                do
+                while (c.CheckNextCharacter(' ') || c.CheckNextCharacter(',') || c.CheckNextCharacter('.') || c.CheckNextCharacter('/') || c.CheckNextCharacter('|') || c.CheckNextCharacter('\t'))
                 {
                 }
-                while (c.CheckNextCharacter(' '));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('.'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter(','));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('/'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('|'));
-                do
-                {
-                }
-                while (c.CheckNextCharacter('\t'));
             }
 
             if (c.Index < c.LineBuffer.Length)

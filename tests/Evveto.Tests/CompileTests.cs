@@ -210,5 +210,65 @@ namespace Evveto.Tests
             Assert.Null(c.Message);
             Assert.Equal(6 * 30, c.TrackFrame[1, 0]);
         }
+
+        [Fact]
+        public void AdsrEnvelopeEndsWithItsLastLevel()
+        {
+            cv.Registration("@E1=31,0,0,15", 0, '@', true);
+
+            Assert.Equal(new byte[] { 7, 15, 241 }, c.VoiceData[1]);
+        }
+
+        [Fact]
+        public void SingleLevelBeforeACommandIsCountedAndHeld()
+        {
+            cv.Registration("@P5=1,2", 0, '@', true);
+            cv.Registration("@1=FL8R8R", 1, '@', true);
+            cv.Registration("@2=8@P5", 2, '@', true);
+
+            Assert.Equal(new byte[] { 15, 8, 160, 8, 160, 244 }, c.VoiceData[1]);
+            Assert.Equal(new byte[] { 162, 0, 8, 162, 6, 8, 241 }, c.VoiceData[2]);
+        }
+
+        [Fact]
+        public void LevelBeforeHoldOrVIIsWrittenOnce()
+        {
+            cv.Registration("@1=FF:3", 0, '@', true);
+            cv.Registration("@2=FFVI1E", 1, '@', true);
+
+            // F for one frame, then F held for 3
+            Assert.Equal(new byte[] { 15, 47, 241 }, c.VoiceData[1]);
+            Assert.Equal(new byte[] { 165, 0, 31, 165, 1, 14, 241 }, c.VoiceData[2]);
+        }
+
+        [Fact]
+        public void LevelOffsetCopiesCommandParameters()
+        {
+            cv.Registration("@M6=1,2,3,0", 0, '@', true);
+            cv.Registration("@1=FI-1@M6FFFF", 1, '@', true);
+
+            Assert.Equal(new byte[] { 14, 162, 39, 13, 12, 11 }, c.VoiceData[1].Take(6));
+        }
+
+        [Fact]
+        public void SeparatorsMayHaveBlanksOnBothSides()
+        {
+            cv.Registration("@P9=1 , 2 | 3", 0, '@', true);
+            cv.Registration("VS9=15 , 14", 1, 'V', true);
+
+            Assert.Null(c.Message);
+            Assert.Equal(new byte[] { 1, 255, 254, 253, 128, 2 }, c.PitchEnvelopeData[9]);
+            Assert.Equal(new[] { 15, 14, 255 }, c.VolumeSequenceData[9]);
+        }
+
+        [Fact]
+        public void BadSecondParameterOfAnEnvelopeInAVoiceKeepsItsLine()
+        {
+            cv.Registration("@P5=1,2", 0, '@', true);
+            cv.Registration("@1=F@P5,3", 1, '@', true);
+
+            Assert.NotNull(c.Message);
+            Assert.Equal(2, c.ErrorLine);
+        }
     }
 }

@@ -274,6 +274,14 @@ namespace Evveto.Tests
         }
 
         [Fact]
+        public void InformationShowsRhythmVolumesAsWritten()
+        {
+            Compile("@R:B=V15\n@R:S=V15\nR V12 VB10 V+1 @I B4");
+
+            Assert.Contains(c.ParameterText, l => l.Contains("VB11 VS13"));
+        }
+
+        [Fact]
         public void PitchViewerShowsThePsgToneTable()
         {
             var Viewer = new PitchViewer();
