@@ -222,9 +222,8 @@ namespace evveto
             catch (Exception ex)
             {
                 _ = MessageBoxHelper.Show("ファイル保存時にエラーが発生しました。\n\n" + ex.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                return;
             }
-            // Runs even when Editor.Save threw, so the document is marked saved after a failed
-            // write too.
             SetEdited(false);
             MMLFilePath = FilePath;
             SetTitle(FilePath);
@@ -677,6 +676,7 @@ namespace evveto
                 return;
             }
             Bass.BASS_ChannelPlay(DecodeStream, false);
+            bool WavSaved = false;
             try
             {
                 using (FileStream FileStream = new FileStream(WavFile, FileMode.Create))
@@ -713,9 +713,10 @@ namespace evveto
                     if (Compiler.c.InfinityLoop) TotalTime *= 2;
                     else TotalTime += 44100 * 5;
                     double SeekRate = SeekbarBack.Width / TotalTime;
-                    while (NowReadPosition > 0 || NowFrame < TotalTime)
+                    while (NowWritePosition / 4 < TotalTime)
                     {
                         NowReadPosition = Bass.BASS_ChannelGetData(DecodeStream, ByteData, ByteData.Length);
+                        if (NowReadPosition <= 0) break;
                         int ByteCount = 0;
                         // Each 2-byte sample from the decode stream is written twice, so one input
                         // sample becomes a left and a right sample. This doubles the output, which
@@ -754,6 +755,7 @@ namespace evveto
                     FileStream.Seek(40, SeekOrigin.Begin);
                     w.Write((int)Header2);
                 }
+                WavSaved = true;
             }
             catch (Exception ex)
             {
@@ -765,6 +767,7 @@ namespace evveto
             Bass.BASS_ChannelStop(DecodeStream);
             Bass.BASS_StreamFree(DecodeStream);
             PlayTimeStopWatch.Stop();
+            if (!WavSaved) return;
             UpdateStatus("WAV ファイル保存完了", Path.GetFileName(WavFile));
             EnableInformation();
             MessageBoxHelper.Show(Path.GetFileName(WavFile) + " を保存しました。", AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -67,6 +67,7 @@ namespace evveto
             // コンパイル対象のファイルごとにループさせ、コンパイルし、KSS もしくは EVVETO ファイルを出力する
             int Success = 0, Error = 0;
             List<string> ErrorFiles = new List<string>();
+            List<string> PlayListFiles = new List<string>();
             string PlayList = "\r\n";
             foreach (string FilePath in Files)
             {
@@ -143,6 +144,7 @@ namespace evveto
                                 // The last field is 2 for an infinitely looping song and 1
                                 // otherwise, with two empty fields before it.
                                 PlayList += Compiler.c.InfinityLoop ? ",,2\r\n" : ",,1\r\n";
+                                PlayListFiles.Add(FilePath);
                             }
                             catch (Exception ex)
                             {
@@ -168,12 +170,11 @@ namespace evveto
                         ErrorFiles.Add(FilePath);
                         Error++;
                     }
-                    // This is reached only when nothing throws. After an exception
-                    // CompileProcessing stays true until the next file sets it again.
                     CompileProcessing = false;
                 }
                 catch (Exception ex)
                 {
+                    CompileProcessing = false;
                     UpdateStatus("例外発生", FilePath + "\n" + ex.Message);
                     ErrorFiles.Add(FilePath + " （例外発生）");
                     Error++;
@@ -232,11 +233,8 @@ namespace evveto
                 int FCount = 0;
                 // PlayList starts with "\r\n", so after splitting on '\n' entry 0 is an empty line
                 // and song N sits at index N; FCount is incremented before use for that reason.
-                // This pairing only holds when every file compiled, because failed files add no
-                // playlist line and later songs shift onto the wrong file or past the end of the
-                // array.
                 string[] PL = PlayList.Split('\n');
-                foreach (string FilePath in Files)
+                foreach (string FilePath in PlayListFiles)
                 {
                     FCount++;
                     try
@@ -287,8 +285,6 @@ namespace evveto
                             return;
                         Chara = "UTF-8（BOM付き）";
                     }
-                    // SaveTextFile catches its own errors, so OkFlag is set even when the write
-                    // fails; the failure shows only in the log.
                     SaveTextFile(Sfd.FileName, PlayList, Chara == "UTF-8（BOM付き）");
                     OkFlag = true;
                 }
@@ -409,6 +405,7 @@ namespace evveto
             catch (Exception ex)
             {
                 UpdateStatus("ファイル出力エラー", ex.Message);
+                throw;
             }
         }
 

@@ -43,8 +43,7 @@ namespace evveto
         private void Click_SaveNewWavFile(object sender, System.EventArgs e)
         {
 
-            // The WAV export runs only when compiling succeeds. A KSS build failure is reported,
-            // but GenerateWavFile is still called afterwards.
+            // The WAV export runs only when compiling and the KSS build succeed.
             if(Compile(0, false, false)){
 
                 var InstancedNewSaveWavFileDialog = new SaveFileDialog();
@@ -74,6 +73,8 @@ namespace evveto
                     {
                         UpdateStatus("バイナリ生成エラー検出", "");
                         MessageBoxHelper.Show(CompileError.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        this.TopMost = tempTopMost;
+                        return;
                     };
 
                     GenerateWavFile(InstancedNewSaveWavFileDialog.FileName);
@@ -845,9 +846,7 @@ namespace evveto
             {
                 try
                 {
-                    // DeleteSettingFile swallows its own exceptions, so this catch does not run
-                    // for a failed delete. A success message is shown either way.
-                    DeleteSettingFile();
+                    File.Delete(AppSettingFile);
                 }
                 catch
                 {
