@@ -150,6 +150,7 @@ namespace evveto
         }
         public byte[] MakeBsaveSEFile()
         {
+            byte[] SEData = this.Compiler.c.SEData;
             // With no absolute sound effect address, a pointer table is put in front of the effect
             // data. It holds one count byte followed by one two-byte, low-first offset for each
             // defined effect.
@@ -184,14 +185,11 @@ namespace evveto
                 byte[] newSEData = new byte[this.Compiler.c.SEData.Length + table.Length];
                 Array.Copy(table, 0, newSEData, 0, table.Length);
                 Array.Copy(this.Compiler.c.SEData, 0, newSEData, table.Length, this.Compiler.c.SEData.Length);
-                // This replaces SEData on the compiler itself. A second call rebuilds the table on
-                // top of data that already starts with one, and SEData.Length, which memory use
-                // and the song image read, grows by the table size.
-                this.Compiler.c.SEData = newSEData;
+                SEData = newSEData;
             }
             // If the table was built above, SEAddressAbsolute is zero, so the header's start
             // address is zero and its end is the length minus one.
-            int e = this.Compiler.c.SEAddressAbsolute + this.Compiler.c.SEData.Length - 1;
+            int e = this.Compiler.c.SEAddressAbsolute + SEData.Length - 1;
             byte[] prefix = new byte[]
             {
                 0xfe,
@@ -199,10 +197,10 @@ namespace evveto
                 (byte)(e & 0b11111111), (byte)((e / 256) & 0b11111111),
                 0x00, 0x00,
             };
-            byte[] output = new byte[prefix.Length + this.Compiler.c.SEData.Length];
+            byte[] output = new byte[prefix.Length + SEData.Length];
             Array.Copy(prefix, output, prefix.Length);
 
-            Array.Copy(this.Compiler.c.SEData, 0, output, prefix.Length, this.Compiler.c.SEData.Length);
+            Array.Copy(SEData, 0, output, prefix.Length, SEData.Length);
 
             return output;
         }
