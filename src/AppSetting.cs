@@ -103,7 +103,7 @@ namespace evveto
 			// The piano roll gets the same rule as the main window.
 			if (EvvetoForm.PianoRollWindow.WindowState == FormWindowState.Normal)
 			{
-				PianoRollWindowSize = EvvetoForm.PianoRollWindow.Size;
+				PianoRollWindowSize = EvvetoForm.PianoRollWindow.ClientSize;
 				PianoRollLocation = EvvetoForm.PianoRollWindow.Location;
 			}
 			else

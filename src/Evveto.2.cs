@@ -325,7 +325,7 @@ namespace evveto
                     }
                     if (at.PianoRollWindowSize != new Size(0, 0))
                     {
-                        PianoRollWindow.Size = at.PianoRollWindowSize;
+                        PianoRollWindow.ClientSize = at.PianoRollWindowSize;
                     }
                     PianoRollWindow.p.Magnification = at.PianoRollMagnification;
                     // A magnification of 0 comes from older setting files and would draw nothing,
@@ -531,14 +531,13 @@ namespace evveto
         private void Evveto_Shown(object sender, EventArgs e)
         {
             // The saved state is applied here, once the form is visible. The normal-mode size and
-            // location are recorded only when the state is Normal, so the size saved later is
-            // never the maximized one.
-            WindowState = DelaySetWindowState;
+            // location are recorded first, so a window that starts maximized keeps them.
             if (WindowState == FormWindowState.Normal)
             {
                 NormalClientSize = ClientSize;
                 NormalLocation = Location;
             }
+            WindowState = DelaySetWindowState;
         }
         private void InfoDragBorder_MouseLeave(object sender, EventArgs e)
         {

@@ -341,13 +341,13 @@ namespace evveto
         void PianoRollWindow_Shown(object sender, EventArgs e)
         {
             // The requested window state is applied only once the form is shown. The normal size
-            // and location are recorded only if it comes up in the normal state.
-            WindowState = DelaySetWindowState;
+            // and location are recorded first, so a window that starts maximized keeps them.
             if (WindowState == FormWindowState.Normal)
             {
                 NormalClientSize = ClientSize;
                 NormalLocation = Location;
             }
+            WindowState = DelaySetWindowState;
         }
         void Button_TopMost_Click(object sender, EventArgs e) { SetTopMost(!TopMost); }
         void Button_Play_Click(object sender, EventArgs e) { EvvetoForm.CompilePlay(0, false, false, true); }
