@@ -448,10 +448,10 @@ namespace evveto
                     VoiceStop();
                     break;
 
-                // Delete clears every selected grid cell unless the MML box has focus, where the
-                // key edits text instead.
+                // Delete clears every selected grid cell unless the MML box or the test-tone box
+                // has focus, where the key edits text instead.
                 case Keys.Delete:
-                    if (!MMLBox.Focused)
+                    if (!MMLBox.Focused && !TestToneBox.Focused)
                     {
                         foreach (DataGridViewCell c in RhythmDataGrid.SelectedCells)
                         {

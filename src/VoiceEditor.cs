@@ -687,7 +687,7 @@ namespace evveto
                 // Right-click sets both loop points to the clicked frame, giving a one-frame loop
                 // that the drag then widens.
                 LoopList[VoiceNumber.SelectedIndex][0] = LoopList[VoiceNumber.SelectedIndex][1] =
-                  (-VolumePanel.Location.X + position.X) / 8;
+                  Math.Max(0, Math.Min(Frame - 1, (-VolumePanel.Location.X + position.X) / 8));
                 RightDrag = true;
             }
             EditGraph();
@@ -736,7 +736,7 @@ namespace evveto
                 // While right-dragging only the loop end follows the pointer; the start was fixed
                 // on mouse-down, so the end may fall before the start and is swapped when drawn or
                 // written.
-                LoopList[VoiceNumber.SelectedIndex][1] = (-VolumePanel.Location.X + position.X) / 8;
+                LoopList[VoiceNumber.SelectedIndex][1] = Math.Max(0, Math.Min(Frame - 1, (-VolumePanel.Location.X + position.X) / 8));
                 Edited = true;
                 SetGraphColor();
                 UpdateMMLBox();
