@@ -324,6 +324,7 @@ namespace evveto
             }
 
             PlayTime = PlayTimeStopWatch.Elapsed.TotalSeconds;
+            PastPlayTime = PlayTime + PlayTimeOffset;  // 早送り／早戻しの基準となる現在位置
 
             if (PlayHighlight && !ShowOffPlayTrack) SetPlayTrack();
 

@@ -279,7 +279,7 @@ namespace evveto
 					MusicStop();
 				}
 				//
-				if (PauseValid || !PauseButtonEnable)
+				if (Button_Play.Text != "▷" || !PauseButtonEnable)
 				{
 					PlayTime = 0;
 					PastPlayTime = 0;
@@ -359,9 +359,9 @@ namespace evveto
 				TimerStopFlag = false;
 				PlayTimer.Enabled = true;
 				PlayTime += PlayTimeOffset + PlayTimeAdd;
-				// If the clock has drifted more than 2 s from the last seek, the step is taken
-				// from the last seek position instead, so one key press moves by exactly
-				// PlayTimeAdd.
+				// PastPlayTime is the position at the last play-timer tick or seek. A result more
+				// than 2 s away from it means no tick has run since the last seek (PlayTime still
+				// holds that target), so quick repeated presses step from the last target.
 				if (PlayTimeAdd != 0 && Math.Abs(PlayTime - PastPlayTime) > 2)
 				{
 					PlayTime = PastPlayTime + PlayTimeAdd;

@@ -567,8 +567,9 @@ namespace evveto
                 Button_Stop.Text = PianoRollWindow.Button_Stop.Text = "⏸️";
                 PauseValid = true;
                 // With the pause mode on, resuming starts from the time stored in PlayTimeOffset
-                // by the last pause, and the offset is then cleared so it is not counted twice.
-                PlayTime = PlayTimeOffset;
+                // by the last pause (or a seek-bar click); with no time stored the J, cursor or
+                // #SEEK start above is kept. The offset is then cleared so it is not counted twice.
+                if (PlayTimeOffset > 0) PlayTime = PlayTimeOffset;
                 PlayTimeOffset = 0;
             }
             // These flags are read by the play timer, which is enabled above, to begin playback.
@@ -657,9 +658,10 @@ namespace evveto
                     long TimeInBytes = Bass.BASS_ChannelSeconds2Bytes(BassStream, PlayTime);
                     Bass.BASS_ChannelSetPosition(BassStream, TimeInBytes);
                     Bass.BASS_ChannelPlay(BassStream, false);
-                    // After a seek the played time becomes the base offset from which elapsed
-                    // stream time is measured.
+                    // After a seek the played time becomes the base offset, and the stopwatch
+                    // restarts to measure the stream time elapsed from there.
                     PlayTimeOffset = PlayTime;
+                    PlayTimeStopWatch.Restart();
                     PlayStartPosition = Bass.BASS_ChannelGetPosition(BassStream);
                 }
             }
