@@ -81,11 +81,10 @@ namespace evveto
                 {
                     List<double> LineList = Compiler.c.LinePlayTime[i];
 
-                    // LineListの各項目をIndex番目を基準に、現在のIndexとIndex+1番目の広さを決める（その範囲にPlayTimeがあるのか）
+                    // LineListの各項目をIndex番目を基準に、現在のIndexとIndex+1番目の広さを決める（その範囲にPlayTimeがあるのか、最後の項目は終わりまで）
                     var SelectIndex = LineList
-                        .Take(LineList.Count - 1)
                         .Select((value, index) => (value, index))
-                        .FirstOrDefault(pair => LineList[pair.index] <= PlayTime && PlayTime < LineList[pair.index + 1])
+                        .FirstOrDefault(pair => LineList[pair.index] <= PlayTime && (pair.index == LineList.Count - 1 || PlayTime < LineList[pair.index + 1]))
                         .index;
 
                     // Guards against the index being outside the line-number list, including when
@@ -319,7 +318,7 @@ namespace evveto
 
                 SetMarkerLocation(true, true);
 
-                PlayTimeStopWatch.Stop();
+                PlayTimeStopWatch.Reset();
                 return;
             }
 

@@ -31,22 +31,11 @@ namespace evveto
                 int lc = 0;
                 if (this.Compiler.c.LinePlayTime[x].Count > 0)
                 {
-                    // Shows the line reached before the current index. The index is clamped into
-                    // the list so that index 0, or an index past the end, cannot go out of range.
-                    int lci = this.PlayLineIndex[x] - 1;
-                    lc = this.Compiler.c.LinePlayLineNumber[x][Math.Max(Math.Min(lci, this.Compiler.c.LinePlayLineNumber[x].Count - 1), 0)];
-                    // Moves to the next event only once playback time reaches it. This is a single
-                    // step per call, so it can catch up by at most one entry per tick.
-                    if (this.Compiler.c.LinePlayTime[x][this.PlayLineIndex[x]] <= this.PlayTime + this.PlayTimeOffset)
-                    {
-                        this.PlayLineIndex[x]++;
-                        if (this.PlayLineIndex[x] >= this.Compiler.c.LinePlayTime[x].Count)
-                        {
-                            // Held at the last entry, so the read of LinePlayTime above stays in
-                            // range once the track ends.
-                            this.PlayLineIndex[x] = Math.Max(this.Compiler.c.LinePlayTime[x].Count - 1, 0);
-                        }
-                    }
+                    // Shows the last line whose time has been reached, so after a jump, a cursor
+                    // start or a seek the right line shows at once; before the first line's time
+                    // (index -1) the first line is shown.
+                    this.PlayLineIndex[x] = this.Compiler.c.LinePlayTime[x].FindLastIndex(Time => Time <= this.PlayTime + this.PlayTimeOffset);
+                    lc = this.Compiler.c.LinePlayLineNumber[x][Math.Max(this.PlayLineIndex[x], 0)];
                 }
                 // Recolors only when the line changes. The old line is drawn with color 2 and the
                 // new one with color 1.
