@@ -49,7 +49,6 @@ namespace evveto
 					try
 					{
 						BinarySave(TempFilePath, MakeKSS());
-						UpdateInformation();
 						//
 						for (int xTrack = 0; xTrack < 4; xTrack++)
 						{
@@ -112,6 +111,9 @@ namespace evveto
 							}
 							Compiler.c.PianoRollBars.AddRange(AddingPianoRollBars);
 						}
+						// The loop copies above read each track's own frames, before
+						// UpdateInformation swaps them for #TRACK-REV.
+						UpdateInformation();
 						//
 						// パラメータ情報があれば、情報ウィンドウに出力
 						//
@@ -167,7 +169,7 @@ namespace evveto
 							if (Compiler.c.ReverseTrack[0] > -1 && Compiler.c.ReverseTrack[1] > -1)
 							{
 								// When the tracks were compiled in reverse order, the @F0 and @F1
-								// values, and the plain @F values, are swapped between the two
+								// values, the plain @F values and the @F3 texts are swapped between the two
 								// tracks named by ReverseTrack. This keeps the frame report tied
 								// to the right track. It only happens when both entries are at or
 								// above 0.
@@ -186,6 +188,11 @@ namespace evveto
 								AtFEnable2 = Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[1]];
 								Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[0]] = AtFEnable2;
 								Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[1]] = AtFEnable1;
+								string AnalyzeText1, AnalyzeText2;
+								AnalyzeText1 = Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[0]];
+								AnalyzeText2 = Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[1]];
+								Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[0]] = AnalyzeText2;
+								Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[1]] = AnalyzeText1;
 							}
 							//
 							var Log1 = "";
