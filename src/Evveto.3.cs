@@ -532,7 +532,8 @@ namespace evveto
 				// The text is built from the same index as the name, for example m = 2 gives "30
 				// フレーム / 秒".
 				SubMenu_FrameRate[m].Text = new String[] { "10", "15", "30", "60" }[m] + " フレーム / 秒";
-				// No entry is checked here, so the checked rate has to be set outside this method.
+				// The entry of the current rate starts checked; SetFrameRate moves the check later.
+				SubMenu_FrameRate[m].Checked = m == FrameRate;
 				SubMenu_FrameRate[m].Click += new EventHandler(this.Click_FrameRate);
 				tsmi_FrameRate.DropDownItems.Add(SubMenu_FrameRate[m]);
 			}

@@ -130,7 +130,7 @@ namespace evveto
                 // The drawn width is never below 1 pixel, so a zero or very short gate time still
                 // shows as a sliver; the minus one leaves a gap before the next note on the same
                 // key.
-                var x2 = Math.Max((note.GateTime * Magnification) - 1, 1);
+                var x2 = Math.Max((note.GateTime * Magnification) - 1, 2);
                 if (NoteHeight > 3)
                 {
                     // When the key is taller than 3 pixels the fill is inset by one pixel on every
@@ -479,9 +479,9 @@ namespace evveto
                 EvvetoForm.MusicFastForwardRewind(1);
                 return true;
             }
-            // This test only checks that the Alt bit and every bit of D6 are set. Any key code
-            // whose bits include those of D6 will also match while Alt is held.
-            if ((keyData & Keys.Alt) == Keys.Alt && (keyData & Keys.D6) == Keys.D6)
+            // Alt+6 brings the main window forward. The key code is compared whole, so other
+            // keys whose bits include those of D6 (7, F7, F8, '.', '/') do not match.
+            if ((keyData & Keys.Alt) == Keys.Alt && (keyData & Keys.KeyCode) == Keys.D6)
             {
                 EvvetoForm.BringToFront(); EvvetoForm.Focus();
                 return true;
