@@ -485,6 +485,7 @@ namespace evveto
 
                 // 釈放
                 BassFree();
+                AudioDevice = -1;
 
                 // 複数のデバイスを列挙
 
@@ -557,9 +558,10 @@ namespace evveto
 
         private void BassFree(bool FreeMSXplug = false){
 
-            // Nothing is freed when no stream exists. In that case BASS_Free, and any plugin
-            // unload asked for by FreeMSXplug, are skipped.
-            if (BassStream == 0)
+            // Nothing is freed while BASS has never listed its devices (it was never loaded, as
+            // when bass.dll is missing). In that case BASS_Free, and any plugin unload asked for
+            // by FreeMSXplug, are skipped.
+            if (AudioDeviceList == null)
             {
                 return;
             };
