@@ -173,8 +173,8 @@ namespace evveto
 
 		private void SubMMLPlay()
 		{
-			// This guard ignores auto-repeated KeyDown events. It stays set, even after a failed
-			// compile, until F5 is released.
+			// This guard ignores auto-repeated KeyDown events. It stays set until F5 is released,
+			// or is cleared after a failed compile, whose message box takes the key release.
 			if (PlayKeyDown)
 			{
 				return;
@@ -189,6 +189,7 @@ namespace evveto
 			if (!EvvetoForm.Compiler.Compile(Editor.Document.Text, -1, false, false, null))
 			{
 				MessageBoxHelper.Show(EvvetoForm.Compiler.c.Message, "EVVETO MML Complier", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				PlayKeyDown = false;
 				return;
 			}
 
@@ -198,9 +199,10 @@ namespace evveto
 
 				EvvetoForm.BassStream = BassWinamp.BASS_WINAMP_StreamCreate(TempFilePath, BASSFlag.BASS_DEFAULT);
 
-				// The jump start plus the offset is clamped at 0. For example, 2.0 s with an
-				// offset of -3.0 s plays from the start.
-				double JumpTimePoint = Math.Max(EvvetoForm.Compiler.c.JumpStartTime[0] + EvvetoForm.Compiler.c.JumpOffset, 0);
+				// As with F5 in the main window, a song with J starts at the jump start plus the
+				// offset, clamped at 0 (2.0 s with an offset of -3.0 s plays from the start), and
+				// a song without J at its #SEEK time.
+				double JumpTimePoint = EvvetoForm.Compiler.c.UseJump ? Math.Max(EvvetoForm.Compiler.c.JumpStartTime[0] + EvvetoForm.Compiler.c.JumpOffset, 0) : EvvetoForm.Compiler.c.StartTime;
 
 				if (JumpTimePoint > 0)
 				{
