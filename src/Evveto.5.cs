@@ -49,7 +49,6 @@ namespace evveto
 					try
 					{
 						BinarySave(TempFilePath, MakeKSS());
-						UpdateInformation();
 						//
 						for (int xTrack = 0; xTrack < 4; xTrack++)
 						{
@@ -112,6 +111,9 @@ namespace evveto
 							}
 							Compiler.c.PianoRollBars.AddRange(AddingPianoRollBars);
 						}
+						// The loop copies above read each track's own frames, before
+						// UpdateInformation swaps them for #TRACK-REV.
+						UpdateInformation();
 						//
 						// パラメータ情報があれば、情報ウィンドウに出力
 						//
@@ -167,7 +169,7 @@ namespace evveto
 							if (Compiler.c.ReverseTrack[0] > -1 && Compiler.c.ReverseTrack[1] > -1)
 							{
 								// When the tracks were compiled in reverse order, the @F0 and @F1
-								// values, and the plain @F values, are swapped between the two
+								// values, the plain @F values and the @F3 texts are swapped between the two
 								// tracks named by ReverseTrack. This keeps the frame report tied
 								// to the right track. It only happens when both entries are at or
 								// above 0.
@@ -186,6 +188,11 @@ namespace evveto
 								AtFEnable2 = Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[1]];
 								Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[0]] = AtFEnable2;
 								Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[1]] = AtFEnable1;
+								string AnalyzeText1, AnalyzeText2;
+								AnalyzeText1 = Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[0]];
+								AnalyzeText2 = Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[1]];
+								Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[0]] = AnalyzeText2;
+								Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[1]] = AnalyzeText1;
 							}
 							//
 							var Log1 = "";
@@ -279,7 +286,7 @@ namespace evveto
 					MusicStop();
 				}
 				//
-				if (PauseValid || !PauseButtonEnable)
+				if (Button_Play.Text != "▷" || !PauseButtonEnable)
 				{
 					PlayTime = 0;
 					PastPlayTime = 0;
@@ -359,9 +366,9 @@ namespace evveto
 				TimerStopFlag = false;
 				PlayTimer.Enabled = true;
 				PlayTime += PlayTimeOffset + PlayTimeAdd;
-				// If the clock has drifted more than 2 s from the last seek, the step is taken
-				// from the last seek position instead, so one key press moves by exactly
-				// PlayTimeAdd.
+				// PastPlayTime is the position at the last play-timer tick or seek. A result more
+				// than 2 s away from it means no tick has run since the last seek (PlayTime still
+				// holds that target), so quick repeated presses step from the last target.
 				if (PlayTimeAdd != 0 && Math.Abs(PlayTime - PastPlayTime) > 2)
 				{
 					PlayTime = PastPlayTime + PlayTimeAdd;
