@@ -200,7 +200,10 @@ namespace evveto
                                     {
                                         c.Index = c.LineBuffer.IndexOf("\0", c.Index);
                                         if (c.Index >= 0)
+                                        {
                                             SetPlayLine();
+                                            c.Message = null;
+                                        }
                                     }
                                     break;
                             }
@@ -2707,9 +2710,9 @@ namespace evveto
                         return true;
                     }
                     Param += 129;
-                    if (c.SetAtQuantize[c.TrackIndex] && (c.AtQuantize[c.TrackIndex] - 129) == Param)
+                    if (c.SetAtQuantize[c.TrackIndex] && c.AtQuantize[c.TrackIndex] == Param)
                     {
-                        c.AddInfoText("@Q+" + Param.ToString() + " : 重複指定の可能性があります。");
+                        c.AddInfoText("@Q+" + (Param - 129).ToString() + " : 重複指定の可能性があります。");
                     }
                 }
                 else

@@ -22,7 +22,7 @@ namespace evveto {
 					if(Index > -1) {
 						// These letters are also commands; without #RHYTHM-ATOZ a voice defined on
 						// one is reported at its definition line instead of being played.
-						if("JLRTVY".IndexOf(Char) >= 0 && !c.UseRhythmAllAlphabet) {
+						if("JLRTVXY".IndexOf(Char) >= 0 && !c.UseRhythmAllAlphabet) {
 							c.Message = "「 " + Char + " 」 にリズム音色を定義する場合は #RHYTHM-ATOZ ヘッダを併用してください。\n\nヘッダを併用すると、既存のコマンドと重複する文字でもリズム音色として定義できます。\n\n定義した文字は基本的にリズム音として認識されるようになりますが、既存の " + Char + " コマンドなども 「 '" + Char + " 」 のようにアポストロフィを付けて記述すれば使用可能です。";
 							c.ErrorString = "@R:" + Char + " =";
 							c.RegisteredRhythmCodeLineNumber.TryGetValue(Char, out c.LineNumber);

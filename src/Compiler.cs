@@ -79,9 +79,9 @@ namespace evveto
 			// パートごとに分解
 			int TargetIndex = -1;
 			int TargetLineNumber = 0;
-			// The default -1 is always below Text.Length, so the caret line is located even when
-			// no caret is given.
-			if (CaretOffset < Text.Length)
+			// The caret may stand at the very end of the text; the default -1 gives TargetIndex -1,
+			// so no cursor mark is set.
+			if (CaretOffset <= Text.Length)
 			{
 				// 編集中の行の先頭の見出し文字の後ろを調べる 
 				int LineStartIndex = -1;
