@@ -29,14 +29,16 @@ namespace evveto
             TempFilePath = AppDataPath + "temp" + Handle.ToString() + ".kss";
             foreach (string tempFile in Directory.GetFiles(AppDataPath, "temp*.kss"))
             {
-                File.Delete(tempFile);
+                // 他のウィンドウが使用中の一時ファイルは削除できないので残す
+                try { File.Delete(tempFile); } catch (IOException) { }
             }
             AppSettingFile = AppDataPath + "setting.dat";
             Name = "EVVETO";
             StartPosition = FormStartPosition.Manual;
             // All pixel sizes pass through N() with this scale, where 96 DPI gives 1.0. For
             // example, at 144 DPI N(20) gives 30.
-            DpiScale = CreateGraphics().DpiX / 96f;
+            using (Graphics DpiGraphics = CreateGraphics())
+                DpiScale = DpiGraphics.DpiX / 96f;
             Location = new Point(N(20), N(20));
             ClientSize = new Size(N(800), N(600));
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -255,9 +257,9 @@ namespace evveto
                 try
                 {
                     BinaryFormatter formatter = new BinaryFormatter();
-                    FileStream stream = new FileStream(AppSettingFile, FileMode.Open);
-                    AppSetting at = (AppSetting)formatter.Deserialize(stream);
-                    stream.Close();
+                    AppSetting at;
+                    using (FileStream stream = new FileStream(AppSettingFile, FileMode.Open))
+                        at = (AppSetting)formatter.Deserialize(stream);
                     //ウインドウのサイズと位置・エディタのフォント
                     ClientSize = at.MainWindowSize;
                     Location = at.MainWindowLocation;

@@ -208,7 +208,7 @@ namespace evveto
         private void SaveMMLFile(string FilePath)
         {
             // 自動保存フォルダへの保存禁止
-            while (GetAutoSavePath().Contains(Path.GetDirectoryName(FilePath))) 
+            while (string.Equals(Path.GetDirectoryName(FilePath) + "\\", GetAutoSavePath(), StringComparison.OrdinalIgnoreCase))
             {
                 _ = MessageBoxHelper.Show("編集した MML ファイルは自動保存フォルダには保存できません。\n他のフォルダを選択してください。", AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 FilePath = SelectMMLFile();
@@ -284,6 +284,7 @@ namespace evveto
         // 指定の MML を読み込む
         private bool ReadMMLFile(string FileName)
         {
+            string LastMMLFilePath = MMLFilePath;
             MMLFilePath = FileName;
             if (File.Exists(MMLFilePath))
             {
@@ -314,6 +315,7 @@ namespace evveto
                 }
                 catch (Exception)
                 {
+                    MMLFilePath = LastMMLFilePath;
                     UpdateStatus("MML ファイル読み込みエラー", "");
                     MessageBoxHelper.Show("正しい MML ファイルではありません。", AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }

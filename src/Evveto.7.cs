@@ -379,7 +379,11 @@ namespace evveto
         private void OpenEVVETOWebSite()
         {
             // URL オープンして、ブラウザが開かなかったらエラーメッセージを出す処理
-            if (Process.Start("http://labo.example/web/").ProcessName == null)
+            try
+            {
+                Process.Start("http://labo.example/web/");
+            }
+            catch (Exception)
             {
                 MessageBoxHelper.Show("開けませんでした。", AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

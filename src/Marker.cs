@@ -16,6 +16,7 @@ namespace evveto
 		public double MarkTime;
 		public int MarkLine;
 		public bool TargetPianoRoll;
+		public ToolTip TooltipMarker;
 		public Marker(Evveto Evveto, double Time, string Text, int Line, string PopupText = null, bool UsePianoRollWindow = false)
 		{
 			this.Evveto = Evveto;
@@ -51,7 +52,7 @@ namespace evveto
 
 			if (PopupText != null)
 			{
-				var TooltipMarker = new ToolTip();
+				TooltipMarker = new ToolTip();
 				TooltipMarker.AutomaticDelay = 200;
 				TooltipMarker.ShowAlways = true;
 				TooltipMarker.UseAnimation = true;
@@ -113,6 +114,7 @@ namespace evveto
 
 		public void Clear()
 		{
+			TooltipMarker?.Dispose();
 			MarkerLabel.Dispose();
 		}
 	}

@@ -485,7 +485,7 @@ namespace evveto
             {
 
                 // 釈放
-                BassFree();
+                BassFree(true);
                 AudioDevice = -1;
 
                 // 複数のデバイスを列挙
@@ -567,8 +567,8 @@ namespace evveto
                 return;
             };
 
-            // The plugin is unloaded only when the caller asks, as on Dispose. A device change
-            // through BASSInitialize keeps the plugin handle.
+            // The plugin is unloaded only when the caller asks, as on Dispose and before
+            // BASSInitialize loads it again for a new device.
             if (FreeMSXplug == true && MSXplugHwnd != 0)
             {
                 BassWinamp.BASS_WINAMP_UnloadPlugin(MSXplugHwnd);
