@@ -248,7 +248,8 @@ namespace evveto
         {
             MusicStop();
             if (MessageBoxHelper.Show("[OK] ボタンを押下すると、ファイル選択ダイアログが 3 回表示されます。\nMML、音色ファイル、リズム音色ファイルの順で選択してください。", AppTitle, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return;
-            // Stops at the first dialog the user cancels, leaving files opened so far loaded.
+            // Stops at the first dialog the user cancels or the first voice file that cannot be read,
+            // leaving files opened so far loaded.
             if (!OpenMMLFile(false, true)) return;
             if (!VoiceEditWindow.OpenFile()) return;
             UpdateStatus("ボイスファイル読み込み完了", "");

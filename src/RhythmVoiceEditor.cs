@@ -33,7 +33,8 @@ namespace evveto
             DoubleBuffered = true;
 
             this.EvvetoForm = EvvetoForm;
-            DpiScale = CreateGraphics().DpiX / 96f;
+            using (Graphics DpiGraphics = CreateGraphics())
+                DpiScale = DpiGraphics.DpiX / 96f;
             // The window handle is part of the name, so every editor instance writes its own
             // temporary KSS file. Reading Handle here also forces the window handle to be created.
             TempFilePath = EvvetoForm.AppDataPath + "temp" + Handle.ToString() + ".kss";
@@ -197,6 +198,8 @@ namespace evveto
                 {
                     SetParameter(buf[1]);
                     GenerateMML();
+                    Edited = true;
+                    SetTitle(RhythmVoiceFilePath);
                     VoicePlay();
                     return;
                 }
@@ -258,6 +261,7 @@ namespace evveto
 
             RhythmDataGrid.Size = new Size(GridWidth + 1, InfoHeight);
             RhythmDataGrid.UserDeletingRow += RhythmGrid_UserDeletingRow;
+            RhythmDataGrid.UserDeletedRow += RhythmGrid_UserDeletedRow;
             RhythmDataGrid.CellValueChanged += RhythmGrid_CellValueChanged;
             RhythmDataGrid.EditingControlShowing += RhythmGrid_EditingControlShowing;
             RhythmDataGrid.CellEnter += RhythmGrid_CellEnter;
@@ -389,6 +393,13 @@ namespace evveto
             }
         }
 
+        private void RhythmGrid_UserDeletedRow(object sender, DataGridViewRowEventArgs e)
+        {
+            GenerateMML();
+            Edited = true;
+            SetTitle(RhythmVoiceFilePath);
+        }
+
         private void RhythmVoiceEditor_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Control)
@@ -465,7 +476,7 @@ namespace evveto
                     break;
 
                 case Keys.F5:
-                    VoicePlay();
+                    VoicePlay(true);
                     break;
             }
         }
@@ -527,13 +538,13 @@ namespace evveto
             MMLBox.SelectAll();
         }
 
-        public void VoicePlay()
+        public void VoicePlay(bool F5Key = false)
         {
             // キー押しっぱなし対策
             if (PlayKeyDown) return;
 
             // 停止
-            PlayKeyDown = false;
+            PlayKeyDown = F5Key;
             VoiceStop();
 
             // テストトーンを一時バイナリファイルにして再生
@@ -545,6 +556,7 @@ namespace evveto
             {
                 MessageBoxHelper.Show(EvvetoForm.Compiler.c.Message, "EVVETO MML Complier",
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                PlayKeyDown = false;
                 return;
             }
             try
@@ -814,9 +826,11 @@ namespace evveto
                 RestoreDirectory = true
             };
             if (OpenFileDialog1.ShowDialog(this) != DialogResult.OK) return false;
+            string LastRhythmVoiceFilePath = RhythmVoiceFilePath;
             RhythmVoiceFilePath = OpenFileDialog1.FileName;
-            ReadFile();
-            return true;
+            if (ReadFile()) return true;
+            RhythmVoiceFilePath = LastRhythmVoiceFilePath;
+            return false;
         }
 
         /// <summary>
@@ -829,24 +843,30 @@ namespace evveto
             {
                 try
                 {
-                    ReadVoiceDataFromText(File.ReadAllText(RhythmVoiceFilePath));
+                    if (!ReadVoiceDataFromText(File.ReadAllText(RhythmVoiceFilePath))) return false;
                     Edited = false;
                     SetVoiceCodeList();
                     ReadVoiceData();
                     SetTitle(Path.GetFileName(RhythmVoiceFilePath));
                     return true;
                 }
-                catch (Exception)
+                catch (Exception Ex)
                 {
+                    MessageBoxHelper.Show(
+                        "リズム音色ファイルを読み込めませんでした。\n\n" + Ex.Message,
+                        EditorTitle,
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Exclamation);
                     return false;
                 }
             }
             return false;
         }
 
-        private void ReadVoiceDataFromText(string TextData)
+        private bool ReadVoiceDataFromText(string TextData)
         {
             var CreateLines = TextData.Split(new char[] { '\n' });
+            var LastRhythmDataList = new Dictionary<char, string>(RhythmDataList);
             RhythmDataList.Clear();
 
             try
@@ -854,7 +874,7 @@ namespace evveto
                 for (int i = 0; i < CreateLines.Length; i++)
                 {
                     string[] CreateBuf = CreateLines[i].Split(new char[] { '=' });
-                    if (CreateBuf[0].Length > 2 && CreateBuf.Length > 1)
+                    if (CreateBuf[0].Length > 3 && CreateBuf.Length > 1)
                     {
                         RhythmDataList.Add(CreateBuf[0][3], CreateBuf[1]);
                     }
@@ -862,12 +882,15 @@ namespace evveto
             }
             catch (Exception Ex)
             {
+                RhythmDataList = LastRhythmDataList;
                 MessageBoxHelper.Show(
                     "音色ファイルが壊れています。\n\n" + Ex.Message,
                     EditorTitle,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Exclamation);
+                return false;
             }
+            return true;
         }
 
         private void SetTitle(string FilePath = null)

@@ -59,7 +59,8 @@ namespace evveto
 
             //フォームの生成
             this.EvvetoForm = EvvetoForm;
-            DpiScale = CreateGraphics().DpiX / 96;
+            using (Graphics DpiGraphics = CreateGraphics())
+                DpiScale = DpiGraphics.DpiX / 96;
             KeyboardMode = false;
 
             // The window handle makes the temp name unique per editor instance.
@@ -383,8 +384,12 @@ namespace evveto
                     {
                         int r = NumberRead();
                         // "=r" ramps over r frames from the value two frames back toward Prev,
-                        // clamped at 0. A missing or zero r divides by zero here and the exception
-                        // is not caught in this handler.
+                        // clamped at 0. A missing or zero r is a grammar error.
+                        if (r == 0)
+                        {
+                            MessageBoxHelper.Show("「 = 」 のあとにフレーム数を指定してください。\n音色定義の文法エラーです。", EditorTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            return;
+                        }
                         Decimal a = Index < 2 ? 0 : VoiceDataList[VoiceNo][Index - 2];
                         int b = Prev;
                         Decimal d = (a - b) / r;
@@ -412,6 +417,8 @@ namespace evveto
                 LoopList[VoiceNo][0] = Loop0 > -1 ? Loop0 : Loop1;
                 LoopList[VoiceNo][1] = Loop1;
                 SetGraph();
+                Edited = true;
+                SetTitle(VoiceFilePath);
             }
         }
 
@@ -465,7 +472,7 @@ namespace evveto
                     VoiceStop();
                     break;
                 case Keys.F5:
-                    VoicePlay();
+                    VoicePlay(true);
                     break;
             }
             if (e.Control)
@@ -537,9 +544,9 @@ namespace evveto
                             int[] i = LoopList[VoiceNumber.SelectedIndex];
                             // On the first L press both loop points start at the cursor frame;
                             // held L then drags the end as right-drag does. The frame is taken
-                            // from the client X without the scroll offset.
-                            i[0] = LoopList[VoiceNumber.SelectedIndex][1] = this.PointToClient(
-                              System.Windows.Forms.Cursor.Position).X / 8;
+                            // from the client X and the scroll offset, as a right-click does.
+                            i[0] = LoopList[VoiceNumber.SelectedIndex][1] = Math.Max(0, Math.Min(Frame - 1, (-VolumePanel.Location.X + this.PointToClient(
+                              System.Windows.Forms.Cursor.Position).X) / 8));
                         }
                         RightDrag = true;
                         EditGraph();
@@ -551,7 +558,7 @@ namespace evveto
         private void VoiceEditor_KeyUp(object sender, KeyEventArgs e)
         {
             // Enter and L in the test-tone box are plain typing, so they must not end a drag.
-            if (TestToneBox.Focused) return;
+            if (TestToneBox.Focused && e.KeyCode != Keys.F5) return;
             switch (e.KeyCode)
             {
                 case Keys.Return:
@@ -864,12 +871,12 @@ namespace evveto
             }
         }
 
-        private void VoicePlay()
+        private void VoicePlay(bool F5Key = false)
         {
-            // Holding F5 repeats KeyDown; the flag is cleared on KeyUp. Nothing here sets it to
-            // true.
+            // Holding F5 repeats KeyDown; the flag is set by F5 and cleared on KeyUp, or after a
+            // failed compile, whose message box takes the key release.
             if (PlayKeyDown) return;
-            PlayKeyDown = false;
+            PlayKeyDown = F5Key;
             VoiceStop();
             // The voice definition, a line selecting the voice, and the test-tone MML are compiled
             // together so the tone plays with the edited voice.
@@ -879,6 +886,7 @@ namespace evveto
 
                 MessageBoxHelper.Show(EvvetoForm.Compiler.c.Message, "EVVETO MML Complier",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                PlayKeyDown = false;
                 return;
             }
             try
@@ -986,9 +994,11 @@ namespace evveto
             dialog.Title = "ボイスエディタ用の音色ファイルを開く";
             dialog.RestoreDirectory = true;
             if (dialog.ShowDialog(this) != DialogResult.OK) return false;
+            string LastVoiceFilePath = VoiceFilePath;
             VoiceFilePath = dialog.FileName;
-            ReadFile();
-            return true;
+            if (ReadFile()) return true;
+            VoiceFilePath = LastVoiceFilePath;
+            return false;
         }
 
         private bool ReadFile()
@@ -1002,7 +1012,11 @@ namespace evveto
                     SetTitle(Path.GetFileName(VoiceFilePath));
                     return true;
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    MessageBoxHelper.Show("音色ファイルを読み込めませんでした。\n\n" + e.Message, EditorTitle,
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
             }
             return false;
         }
