@@ -16,7 +16,8 @@ public class CustomMessageBox : Form
     private float DpiScale;
     public CustomMessageBox(string message, string title, string button1 = "はい", string button2 = "いいえ", string button3 = "キャンセル")
     {
-        DpiScale = CreateGraphics().DpiX / 96f;
+        using (Graphics DpiGraphics = CreateGraphics())
+            DpiScale = DpiGraphics.DpiX / 96f;
 
         // 最大化と最小化を無効にする設定
         MaximizeBox = false;

@@ -139,7 +139,7 @@ namespace evveto
                     g.FillRectangle(NoteBrushes[note.Track], (float)x + 1, y + 1, (float)x2 - 1, NoteHeight - 1);
                     if (x2 > 5)
                     {
-                        g.DrawRectangle(new Pen(Brushes.Black, 1), (float)x, y, (float)x2, NoteHeight);
+                        g.DrawRectangle(Pens.Black, (float)x, y, (float)x2, NoteHeight);
                     }
                 }
                 else
@@ -506,7 +506,8 @@ namespace evveto
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
             // The scale is the horizontal DPI relative to 96, so N(40) gives 40 pixels at 96 DPI
             // and 60 pixels at 144 DPI.
-            DpiScale = CreateGraphics().DpiX / 96.0f;
+            using (Graphics DpiGraphics = CreateGraphics())
+                DpiScale = DpiGraphics.DpiX / 96.0f;
             ClientSize = new System.Drawing.Size(N(528), N(340));
             FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             MaximizeBox = false;

@@ -28,7 +28,8 @@ namespace evveto
 			BackColor = Color.FromArgb(48, 32, 112);
 
 			// 拡大率
-			DpiScale = CreateGraphics().DpiX / 96.0f;
+			using (Graphics DpiGraphics = CreateGraphics())
+				DpiScale = DpiGraphics.DpiX / 96.0f;
 
 			ClientSize = new Size(N(900), N(600));
 			MinimumSize = new Size(320, 320);

@@ -48,7 +48,8 @@ namespace evveto
 			MinimumSize = new Size(320, 320);
 			AutoScaleMode = AutoScaleMode.Dpi;
 			// This is the ratio to 96 dpi. For example, 144 dpi gives 1.5.
-			DpiScale = CreateGraphics().DpiX / 96.0f;
+			using (Graphics DpiGraphics = CreateGraphics())
+				DpiScale = DpiGraphics.DpiX / 96.0f;
 
 			Resize += MMLViewer_Resize;
 

@@ -33,7 +33,8 @@ public class PlaylistMessageBox : Form
     public PlaylistMessageBox(string title)
     {
         // Scale factor against 96 DPI; at 144 DPI it is 1.5, so N(420) gives 630 pixels.
-        DpiScale = CreateGraphics().DpiX / 96f;
+        using (Graphics DpiGraphics = CreateGraphics())
+            DpiScale = DpiGraphics.DpiX / 96f;
 
         // 最大化と最小化を無効にする設定
         MaximizeBox = false;
