@@ -982,8 +982,8 @@ namespace evveto
                     c.AtQuantizeCount[c.TrackIndex]--;
                     if (c.AtQuantizeCount[c.TrackIndex] == 0)
                     {
-                        c.DataWrite(0xa2);
-                        c.DataWrite(c.AtQuantize[c.TrackIndex]);
+                        c.DataWrite(c.AtQuantize[c.TrackIndex] > 256 ? 0xaa : 0xa2);
+                        c.DataWrite(c.AtQuantize[c.TrackIndex] > 256 ? c.AtQuantize[c.TrackIndex] - 257 : c.AtQuantize[c.TrackIndex]);
                     }
                 }
             }

@@ -27,9 +27,11 @@ namespace evveto
             }
             //一時ファイルのパスを設定し、古い一時ファイルを削除
             TempFilePath = AppDataPath + "temp" + Handle.ToString() + ".kss";
+            // 他のインスタンスが起動中なら、その一時ファイルは残す
+            if (Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length == 1)
             foreach (string tempFile in Directory.GetFiles(AppDataPath, "temp*.kss"))
             {
-                // 他のウィンドウが使用中の一時ファイルは削除できないので残す
+                // 使用中の一時ファイルは削除できないので残す
                 try { File.Delete(tempFile); } catch (IOException) { }
             }
             AppSettingFile = AppDataPath + "setting.dat";

@@ -184,6 +184,15 @@ namespace Evveto.Tests
         }
 
         [Fact]
+        public void GateTimeForANoteCountGoesBackToTheFixedGate()
+        {
+            Track(1, "@Q%5 C @Q3,1 C C");
+
+            // A2 n subtracts frames from each note, AA n fixes its gate time
+            Assert.Equal(new byte[] { 0xa2, 3, 37, 30, 0xaa, 5 }, TrackData(1, 11).Skip(5));
+        }
+
+        [Fact]
         public void UnknownAtCommandIsNamed()
         {
             Track(1, "C @X");
