@@ -24,7 +24,10 @@ namespace evveto
 			}
 			else
 			{
-				Application.Run(new Evveto(args));
+				// 一括コンパイルでは、フォームはコンストラクタ内で閉じられている
+				Evveto MainForm = new Evveto(args);
+				if (!MainForm.IsDisposed)
+					Application.Run(MainForm);
 			}
 		}
 
