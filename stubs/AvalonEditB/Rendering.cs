@@ -47,13 +47,13 @@ namespace AvalonEditB.Rendering
         {
         }
 
-        public TextRunStyle TextRunProperties { get; }
+        public VisualLineElementTextRunProperties TextRunProperties { get; }
     }
 
     // Never created, since nothing is drawn.
-    public sealed class TextRunStyle
+    public sealed class VisualLineElementTextRunProperties
     {
-        private TextRunStyle()
+        private VisualLineElementTextRunProperties()
         {
         }
 
