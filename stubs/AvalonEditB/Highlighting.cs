@@ -45,6 +45,6 @@ namespace AvalonEditB.Highlighting
         }
 
         // The brush is the same for every context.
-        public Brush GetBrush(ITextRunContext context) => Brush;
+        public Brush GetBrush(ITextRunConstructionContext context) => Brush;
     }
 }

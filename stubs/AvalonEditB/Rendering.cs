@@ -22,7 +22,7 @@ namespace AvalonEditB.Rendering
     }
 
     // What a colorizer sees of the line being drawn.
-    public interface ITextRunContext
+    public interface ITextRunConstructionContext
     {
         TextDocument Document { get; }
     }
@@ -30,7 +30,7 @@ namespace AvalonEditB.Rendering
     public abstract class DocumentColorizingTransformer
     {
         // No line is ever being drawn, so there is no context.
-        protected ITextRunContext CurrentContext => null;
+        protected ITextRunConstructionContext CurrentContext => null;
 
         protected abstract void ColorizeLine(DocumentLine line);
 
