@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Un4seen.Bass;
 using Clipboard = System.Windows.Clipboard;
-using DataBox = System.Windows.MessageBox;
 using DataFormats = System.Windows.DataFormats;
 using File = System.IO.File;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
