@@ -204,16 +204,16 @@ namespace evveto
             // ボタンのロケーションの x 座標
             int xPos = 8;
 
-            System.Windows.Forms.Button PlayStrButton1 = new System.Windows.Forms.Button();
+            System.Windows.Forms.Button OpenButton = new System.Windows.Forms.Button();
 
-            PlayStrButton1.Location = new System.Drawing.Point(N(xPos), N(23));
-            PlayStrButton1.Size = new System.Drawing.Size(N(24), N(27));
-            PlayStrButton1.Font = new System.Drawing.Font("Segoe UI Symbol", 10f);
-            PlayStrButton1.Text = "📂";
-            PlayStrButton1.FlatStyle = FlatStyle.Flat;
-            PlayStrButton1.FlatAppearance.BorderSize = 0;
-            PlayStrButton1.Click += new System.EventHandler(Click_OpenMMLFile);
-            this.Controls.Add(PlayStrButton1);
+            OpenButton.Location = new System.Drawing.Point(N(xPos), N(23));
+            OpenButton.Size = new System.Drawing.Size(N(24), N(27));
+            OpenButton.Font = new System.Drawing.Font("Segoe UI Symbol", 10f);
+            OpenButton.Text = "📂";
+            OpenButton.FlatStyle = FlatStyle.Flat;
+            OpenButton.FlatAppearance.BorderSize = 0;
+            OpenButton.Click += new System.EventHandler(Click_OpenMMLFile);
+            this.Controls.Add(OpenButton);
 
             xPos += 24;
 
@@ -284,40 +284,40 @@ namespace evveto
 
             xPos += 24;
 
-            System.Windows.Forms.Button PlayStrButton3 = new System.Windows.Forms.Button();
+            System.Windows.Forms.Button FontSizeDownButton = new System.Windows.Forms.Button();
 
-            PlayStrButton3.Location = new System.Drawing.Point(N(xPos), N(25));
-            PlayStrButton3.Size = new System.Drawing.Size(N(24), N(24));
-            PlayStrButton3.Font = new System.Drawing.Font("Segoe UI Symbol", 9f);
-            PlayStrButton3.Text = "➖";
-            PlayStrButton3.FlatStyle = FlatStyle.Flat;
-            PlayStrButton3.FlatAppearance.BorderSize = 0;
-            PlayStrButton3.Click += new System.EventHandler(Click_FontSizeDown);
-            this.Controls.Add(PlayStrButton3);
+            FontSizeDownButton.Location = new System.Drawing.Point(N(xPos), N(25));
+            FontSizeDownButton.Size = new System.Drawing.Size(N(24), N(24));
+            FontSizeDownButton.Font = new System.Drawing.Font("Segoe UI Symbol", 9f);
+            FontSizeDownButton.Text = "➖";
+            FontSizeDownButton.FlatStyle = FlatStyle.Flat;
+            FontSizeDownButton.FlatAppearance.BorderSize = 0;
+            FontSizeDownButton.Click += new System.EventHandler(Click_FontSizeDown);
+            this.Controls.Add(FontSizeDownButton);
 
             xPos += 24;
 
-            System.Windows.Forms.Button PlayStrButton4 = new System.Windows.Forms.Button();
+            System.Windows.Forms.Button FontSizeUpButton = new System.Windows.Forms.Button();
 
-            PlayStrButton4.Location = new System.Drawing.Point(N(xPos), N(25));
-            PlayStrButton4.Size = new System.Drawing.Size(N(24), N(24));
-            PlayStrButton4.Font = new System.Drawing.Font("Segoe UI Symbol", 9f);
-            PlayStrButton4.Text = "➕";
-            PlayStrButton4.FlatStyle = FlatStyle.Flat;
-            PlayStrButton4.FlatAppearance.BorderSize = 0;
-            PlayStrButton4.Click += new System.EventHandler(Click_FontSizeUp);
-            this.Controls.Add(PlayStrButton4);
+            FontSizeUpButton.Location = new System.Drawing.Point(N(xPos), N(25));
+            FontSizeUpButton.Size = new System.Drawing.Size(N(24), N(24));
+            FontSizeUpButton.Font = new System.Drawing.Font("Segoe UI Symbol", 9f);
+            FontSizeUpButton.Text = "➕";
+            FontSizeUpButton.FlatStyle = FlatStyle.Flat;
+            FontSizeUpButton.FlatAppearance.BorderSize = 0;
+            FontSizeUpButton.Click += new System.EventHandler(Click_FontSizeUp);
+            this.Controls.Add(FontSizeUpButton);
 
             // Tooltips list the keyboard shortcuts; they are text only and do not bind any keys.
             ToolTip toolTip = new ToolTip() { AutomaticDelay = 500, ShowAlways = true, UseAnimation = true, UseFading = true };
             toolTip.SetToolTip(Button_Save, "保存 (Ctrl+S)");
-            toolTip.SetToolTip(PlayStrButton1, "開く (Ctrl+O)");
+            toolTip.SetToolTip(OpenButton, "開く (Ctrl+O)");
             toolTip.SetToolTip(Button_Play, "コンパイル・再生 (F5)");
             toolTip.SetToolTip(Button_Stop, "停止 (Esc/F3)");
             toolTip.SetToolTip(Button_FastForward, "1 秒送り (F4)");
             toolTip.SetToolTip(Button_Rewind, "1 秒戻し (F2)");
-            toolTip.SetToolTip(PlayStrButton3, "フォントサイズを小さくする");
-            toolTip.SetToolTip(PlayStrButton4, "フォントサイズを大きくする");
+            toolTip.SetToolTip(FontSizeDownButton, "フォントサイズを小さくする");
+            toolTip.SetToolTip(FontSizeUpButton, "フォントサイズを大きくする");
 
         }
 
