@@ -542,8 +542,8 @@ namespace evveto
 
                 try
                 {
-                    MSXplugHwnd = BassWinamp.BASS_WINAMP_LoadPlugin(AppPath + "msxplug\\in_msx.dll");
-                    if (MSXplugHwnd == 0)
+                    MSXplugHandle = BassWinamp.BASS_WINAMP_LoadPlugin(AppPath + "msxplug\\in_msx.dll");
+                    if (MSXplugHandle == 0)
                     {
                         MessageBoxHelper.Show("MSXplug が見つかりません。\n(コンパイルだけ行いたい場合もあるため、アプリケーションは起動します)\n\nMSXplug のリリースページから in_msx-1.9.1.zip をダウンロードおよび展開し、in_msx.dll を EVVETO 直下の msxplug フォルダに置いてください。", AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     };
@@ -569,10 +569,10 @@ namespace evveto
 
             // The plugin is unloaded only when the caller asks, as on Dispose and before
             // BASSInitialize loads it again for a new device.
-            if (FreeMSXplug == true && MSXplugHwnd != 0)
+            if (FreeMSXplug == true && MSXplugHandle != 0)
             {
-                BassWinamp.BASS_WINAMP_UnloadPlugin(MSXplugHwnd);
-                MSXplugHwnd = 0;
+                BassWinamp.BASS_WINAMP_UnloadPlugin(MSXplugHandle);
+                MSXplugHandle = 0;
                 Bass.BASS_PluginFree(0);
             }
 

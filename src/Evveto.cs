@@ -147,7 +147,7 @@ namespace evveto
         public string TempFilePath;
         public string AppSettingFile;
 
-        public int MSXplugHwnd;
+        public int MSXplugHandle;
 
         /// <summary>
         /// Declared with a bool wParam so the redraw flag can be passed directly to WM_SETREDRAW.
