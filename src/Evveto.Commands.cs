@@ -515,11 +515,11 @@ namespace evveto
                 // the device that is now selected.
                 SubMenu_AudioDevice.DropDownItems.Clear();
 
-                for (int DeviceCount = 0; DeviceCount < AudioDeviceList.Length; DeviceCount++)
+                for (int DeviceIndex = 0; DeviceIndex < AudioDeviceList.Length; DeviceIndex++)
                 {
                     ToolStripMenuItem NewDeviceSubMenu = new ToolStripMenuItem();
-                    NewDeviceSubMenu.Text = DeviceCount.ToString() + " : " + AudioDeviceList[DeviceCount].name;
-                    NewDeviceSubMenu.Checked = DeviceCount == AudioDevice;
+                    NewDeviceSubMenu.Text = DeviceIndex.ToString() + " : " + AudioDeviceList[DeviceIndex].name;
+                    NewDeviceSubMenu.Checked = DeviceIndex == AudioDevice;
                     NewDeviceSubMenu.Click += new System.EventHandler(Click_AudioDevice);
                     SubMenu_AudioDevice.DropDownItems.Add(NewDeviceSubMenu);
                 };
