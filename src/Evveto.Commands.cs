@@ -782,9 +782,9 @@ namespace evveto
             {
                 System.Diagnostics.Process.Start(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\docs\\1_基本説明.txt");
             }
-            catch (System.Exception e2)
+            catch (System.Exception ex)
             {
-                MessageBoxHelper.Show("基本説明のテキストファイルを開けませんでした。\n" + e2.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBoxHelper.Show("基本説明のテキストファイルを開けませんでした。\n" + ex.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
 
         }
@@ -796,9 +796,9 @@ namespace evveto
             {
                 System.Diagnostics.Process.Start(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\docs\\2_MML書式.txt");
             }
-            catch (System.Exception e2)
+            catch (System.Exception ex)
             {
-                MessageBoxHelper.Show("MML 書式のテキストファイルを開けませんでした。\n" + e2.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBoxHelper.Show("MML 書式のテキストファイルを開けませんでした。\n" + ex.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
 
         }
