@@ -694,12 +694,12 @@ namespace evveto
             ToolStripMenuItem menuItem = sender as ToolStripMenuItem;
             if (menuItem!= null)
             {
-                string MenuName;
+                string MenuSuffix;
                 // The last three characters of the menu item name decide the help mode. Only a
                 // name ending in "Top" skips the caret lookup and opens the help with a null link.
-                MenuName = menuItem.Name.Substring(menuItem.Name.Length - 3, 3);
+                MenuSuffix = menuItem.Name.Substring(menuItem.Name.Length - 3, 3);
 
-                if(MenuName != "Top")
+                if(MenuSuffix != "Top")
                 {
                     // Lengths are tried from 10 down to 0, so the longest keyword at the caret
                     // wins. For example, "@F3" is matched before "@" alone when both are in
@@ -892,8 +892,8 @@ namespace evveto
                     // is the track number passed to CompilePlay. For example, a name ending in
                     // "Solo_3" gives mode "Solo" and track 3. A name shorter than seven characters
                     // throws here, and a last character that is not a digit makes int.Parse throw.
-                    string MenuName = menuItem.Name.Substring(menuItem.Name.Length - 7, 4);
-                    CompilePlay(int.Parse(menuItem.Name.Substring(menuItem.Name.Length - 1)), MenuName == "Solo", MenuName == "Mute", false);
+                    string PlayMode = menuItem.Name.Substring(menuItem.Name.Length - 7, 4);
+                    CompilePlay(int.Parse(menuItem.Name.Substring(menuItem.Name.Length - 1)), PlayMode == "Solo", PlayMode == "Mute", false);
                 };
             };
         }
