@@ -365,7 +365,7 @@ namespace evveto
 
             if (DropFileName.Length > 1)
             {
-                bool CheckMultiExecute = false;
+                bool PlayFirstFileOnly = false;
                 foreach (string FilePath in DropFileName)
                 {
                     // Each pass checks DropFileName[0], not FilePath, so only the extension of the
@@ -374,7 +374,7 @@ namespace evveto
                     string CheckExt = Path.GetExtension(DropFileName[0]).ToUpper();
                     if (CheckExt == ".KSS" || CheckExt == ".EVVETO")
                     {
-                        CheckMultiExecute = true;
+                        PlayFirstFileOnly = true;
                         MultiMessage = "複数の" + CheckExt.Substring(1) + "ファイルがドロップされました。1曲のみ再生します。\n";
                         break;
                     };
@@ -382,7 +382,7 @@ namespace evveto
 
                 // When there is no KSS or EVVETO file first, every dropped file is compiled in a
                 // batch and nothing is opened in the editor.
-                if (CheckMultiExecute == false)
+                if (PlayFirstFileOnly == false)
                 {
                     CompileMultiFiles(DropFileName, 0);
                     return;
