@@ -659,16 +659,16 @@ namespace evveto
                 EditorDragBorderMoveDisplay.Location = new Point(0, EditorDragBorder.Location.Y + e.Y);
                 EditorDragBorderMoveDisplay.Visible = true;
                 EditorDragBorderMoveDisplay.Enabled = true;
-                double sa = EditorDragBorderPreviousY - e.Y;
+                double upwardMove = EditorDragBorderPreviousY - e.Y;
                 // Ending the drag early needs a move of more than 5 pixels against the current
                 // split: downward while the magnification is 0, upward while it is 2. A downward
                 // pull at 0 also switches dual-editor mode off, so the lower pane closes instead
                 // of shrinking below its minimum.
-                if (SubEditorMagnification < 1 && sa < -5 || SubEditorMagnification > 1 && sa > 5)
+                if (SubEditorMagnification < 1 && upwardMove < -5 || SubEditorMagnification > 1 && upwardMove > 5)
                 {
                     EditorDragBorderExec = false;
                     EditorDragBorder.Cursor = Cursors.No;
-                    if (sa < -5)
+                    if (upwardMove < -5)
                     {
                         SubMenu_DualEditor.Checked = false;
                     }
