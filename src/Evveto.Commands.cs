@@ -412,15 +412,13 @@ namespace evveto
         }
 
         private void Evveto_DragDrop(object sender, System.Windows.Forms.DragEventArgs e) {
-            string[] DropFiles = (string[])e.Data.GetData(DataFormats.FileDrop, false);
-            OpenDropFile(DropFiles);
+            OpenDropFile((string[])e.Data.GetData(DataFormats.FileDrop, false));
         }
 
         private void TextArea_Drop(object sender, System.Windows.DragEventArgs e)
         {
             // エディタ内ドロップの場合は上のフォームと同じ処理
-            string[] DropFiles = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop, false);
-            OpenDropFile(DropFiles);
+            OpenDropFile((string[])e.Data.GetData(System.Windows.DataFormats.FileDrop, false));
         }
 
         private void Evveto_DragEnter(object sender, System.Windows.Forms.DragEventArgs e) 
@@ -590,8 +588,7 @@ namespace evveto
 
                 // Menu text is built as "index : name", so the part before the first ':' is the
                 // device index. int.Parse accepts the trailing space.
-                string[] SelectedDeviceInfo = menuItem.Text.Split(':');
-                BASSInitialize(int.Parse(SelectedDeviceInfo[0]));
+                BASSInitialize(int.Parse(menuItem.Text.Split(':')[0]));
 
             };
 
