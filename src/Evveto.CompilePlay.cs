@@ -428,14 +428,14 @@ namespace evveto
 				sfd.RestoreDirectory = true;
 				// TopMost is forced on while the dialog is shown and restored afterwards, whatever
 				// the result.
-				var fROnTop = TopMost;
+				var TopMostBackup = TopMost;
 				TopMost = true;
 				if (sfd.ShowDialog(this) == DialogResult.OK)
 				{
 					BinarySave(sfd.FileName, MakeBsaveFile());
 					UpdateStatus("バイナリ保存完了", Path.GetFileName(sfd.FileName));
 				}
-				TopMost = fROnTop;
+				TopMost = TopMostBackup;
 			}
 		}
 
@@ -466,14 +466,14 @@ namespace evveto
 					sfd.FileName = FName;
 				}
 				sfd.RestoreDirectory = true;
-				var fROnTop = TopMost;
+				var TopMostBackup = TopMost;
 				TopMost = true;
 				if (sfd.ShowDialog(this) == DialogResult.OK)
 				{
 					BinarySave(sfd.FileName, MakeBsaveDefineFile());
 					UpdateStatus("バイナリ保存完了", Path.GetFileName(sfd.FileName));
 				}
-				TopMost = fROnTop;
+				TopMost = TopMostBackup;
 			}
 		}
 
@@ -507,13 +507,13 @@ namespace evveto
 					sfd.FileName = FName;
 				}
 				sfd.RestoreDirectory = true;
-				var fROnTop = TopMost;
+				var TopMostBackup = TopMost;
 				TopMost = true;
 				if (sfd.ShowDialog(this) == DialogResult.OK)
 				{
 					// TopMost is restored before the binary is saved so the confirmation boxes
 					// below are not forced on top.
-					TopMost = fROnTop;
+					TopMost = TopMostBackup;
 					BinarySave(sfd.FileName, MakeBsaveSEFile());
 					UpdateStatus("バイナリ保存完了", Path.GetFileName(sfd.FileName));
 					//
@@ -608,7 +608,7 @@ namespace evveto
 					}
 					UpdateStatus("効果音アドレス", LogText);
 				}
-				TopMost = fROnTop;
+				TopMost = TopMostBackup;
 			}
 		}
 
@@ -631,14 +631,14 @@ namespace evveto
 				sfd.Title = "名前を付けて KSS 形式で保存";
 				if (MMLFilePath != null) sfd.FileName = Path.GetFileNameWithoutExtension(MMLFilePath) + ".kss";
 				sfd.RestoreDirectory = true;
-				var fROnTop = TopMost;
+				var TopMostBackup = TopMost;
 				TopMost = true;
 				if (sfd.ShowDialog(this) == DialogResult.OK)
 				{
 					BinarySave(sfd.FileName, MakeKSS());
 					UpdateStatus("KSS バイナリ保存完了", Path.GetFileName(sfd.FileName));
 				}
-				TopMost = fROnTop;
+				TopMost = TopMostBackup;
 			}
 		}
 
