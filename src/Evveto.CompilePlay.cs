@@ -358,9 +358,9 @@ namespace evveto
 			{
 				// The song length in seconds at 59.94 frames per second, minus 0.1. For example,
 				// 600 frames gives 10.01 − 0.1 = 9.91 s.
-				var MusicON = (Compiler.c.TotalFrame / 59.94 - 0.1);
+				var SeekLimit = (Compiler.c.TotalFrame / 59.94 - 0.1);
 				// Songs shorter than 1.5 s are not seeked.
-				if (MusicON < 1.5) return;
+				if (SeekLimit < 1.5) return;
 				//
 				PlayTimeStopWatch.Stop();
 				TimerStopFlag = false;
@@ -379,7 +379,7 @@ namespace evveto
 				if (PlayTime < 0.6) PlayTime = 0.6;
 				// Seeking past the end wraps to 0, and PlayTimeOffset carries one full song
 				// length.
-				if (PlayTime > MusicON)
+				if (PlayTime > SeekLimit)
 				{
 					PlayTimeOffset = Compiler.c.TotalFrame / 59.94;
 					PlayTime = 0;
