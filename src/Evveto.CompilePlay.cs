@@ -70,7 +70,7 @@ namespace evveto
 										// notation. Copy x starts x loop lengths later. With
 										// TrackFrame 480 and a note at frame 600, the copies start
 										// at 1080, 1560 and so on.
-										PianoRollNote PRNote = new PianoRollNote
+										PianoRollNote RepeatNote = new PianoRollNote
 										{
 											Track = pRNote.Track + 4,
 											NoteNumber = pRNote.NoteNumber,
@@ -78,11 +78,11 @@ namespace evveto
 											StartPoint = pRNote.StartPoint + Compiler.c.TrackFrame[xTrack, 0] * x,
 											GateTime = pRNote.GateTime,
 										};
-										AddingPianoRollNotes.Add(PRNote);
+										AddingPianoRollNotes.Add(RepeatNote);
 										// Copies stop once they pass TotalFrame plus 120 frames.
 										// The loop bound of 100 caps it at 99 copies for very
 										// short loops.
-										if (PRNote.StartPoint > Compiler.c.TotalFrame + 120) break;
+										if (RepeatNote.StartPoint > Compiler.c.TotalFrame + 120) break;
 									}
 								}
 							}
@@ -98,14 +98,14 @@ namespace evveto
 									// ループ区間
 									for (int x = 1; x < 100; x++)
 									{
-										PianoRollNote PRBar = new PianoRollNote
+										PianoRollNote RepeatBar = new PianoRollNote
 										{
 											Track = pRBar.Track + 4,
 											NoteNumber = pRBar.NoteNumber,
 											StartPoint = pRBar.StartPoint + Compiler.c.TrackFrame[xTrack, 0] * x,
 										};
-										AddingPianoRollBars.Add(PRBar);
-										if (PRBar.StartPoint > Compiler.c.TotalFrame + 120) break;
+										AddingPianoRollBars.Add(RepeatBar);
+										if (RepeatBar.StartPoint > Compiler.c.TotalFrame + 120) break;
 									}
 								}
 							}
