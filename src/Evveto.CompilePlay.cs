@@ -173,21 +173,21 @@ namespace evveto
 								// tracks named by ReverseTrack. This keeps the frame report tied
 								// to the right track. It only happens when both entries are at or
 								// above 0.
-								int RecordStart, RecordEnd;
-								RecordStart = Compiler.c.AtF_Frame[0][Compiler.c.ReverseTrack[0]];
-								RecordEnd = Compiler.c.AtF_Frame[0][Compiler.c.ReverseTrack[1]];
-								Compiler.c.AtF_Frame[0][Compiler.c.ReverseTrack[0]] = RecordEnd;
-								Compiler.c.AtF_Frame[0][Compiler.c.ReverseTrack[1]] = RecordStart;
-								int RecordStep1, RecordStep2;
-								RecordStep1 = Compiler.c.AtF_Frame[1][Compiler.c.ReverseTrack[0]];
-								RecordStep2 = Compiler.c.AtF_Frame[1][Compiler.c.ReverseTrack[1]];
-								Compiler.c.AtF_Frame[1][Compiler.c.ReverseTrack[0]] = RecordStep2;
-								Compiler.c.AtF_Frame[1][Compiler.c.ReverseTrack[1]] = RecordStep1;
-								int AtFEnable1, AtFEnable2;
-								AtFEnable1 = Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[0]];
-								AtFEnable2 = Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[1]];
-								Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[0]] = AtFEnable2;
-								Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[1]] = AtFEnable1;
+								int RecordStart1, RecordStart2;
+								RecordStart1 = Compiler.c.AtF_Frame[0][Compiler.c.ReverseTrack[0]];
+								RecordStart2 = Compiler.c.AtF_Frame[0][Compiler.c.ReverseTrack[1]];
+								Compiler.c.AtF_Frame[0][Compiler.c.ReverseTrack[0]] = RecordStart2;
+								Compiler.c.AtF_Frame[0][Compiler.c.ReverseTrack[1]] = RecordStart1;
+								int RecordEnd1, RecordEnd2;
+								RecordEnd1 = Compiler.c.AtF_Frame[1][Compiler.c.ReverseTrack[0]];
+								RecordEnd2 = Compiler.c.AtF_Frame[1][Compiler.c.ReverseTrack[1]];
+								Compiler.c.AtF_Frame[1][Compiler.c.ReverseTrack[0]] = RecordEnd2;
+								Compiler.c.AtF_Frame[1][Compiler.c.ReverseTrack[1]] = RecordEnd1;
+								int AtFFrame1, AtFFrame2;
+								AtFFrame1 = Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[0]];
+								AtFFrame2 = Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[1]];
+								Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[0]] = AtFFrame2;
+								Compiler.c.AtF_Frame[2][Compiler.c.ReverseTrack[1]] = AtFFrame1;
 								string AnalyzeText1, AnalyzeText2;
 								AnalyzeText1 = Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[0]];
 								AnalyzeText2 = Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[1]];
