@@ -195,9 +195,9 @@ namespace evveto
 								Compiler.c.FrameAnalyzeText[Compiler.c.ReverseTrack[1]] = AnalyzeText1;
 							}
 							//
-							var Log1 = "";
+							var AtFLog = "";
 							{
-								var Log33 = "";
+								var RecordFrameLog = "";
 								//
 								// 録音開始から録音終了点までのフレーム数
 								//
@@ -210,12 +210,12 @@ namespace evveto
 										// Math.Abs keeps the count positive whichever of @F0 and
 										// @F1 comes first. D7 pads it, so 1234 prints as 0001234.
 										var xFrame = Math.Abs(Compiler.c.AtF_Frame[1][n] - Compiler.c.AtF_Frame[0][n]);
-										Log33 += "\tトラック " + Compiler.c.TrackCode[n] + "\t" + xFrame.ToString("D7") + "\r\n";
+										RecordFrameLog += "\tトラック " + Compiler.c.TrackCode[n] + "\t" + xFrame.ToString("D7") + "\r\n";
 									}
 								}
-								if (Log33 != "") Log33 = "指定トラックの @F0 ～ @F1 のフレーム数は次の通りです。\r\n\r\n" + Log33 + "";
+								if (RecordFrameLog != "") RecordFrameLog = "指定トラックの @F0 ～ @F1 のフレーム数は次の通りです。\r\n\r\n" + RecordFrameLog + "";
 
-								var Log32 = "";
+								var AtFFrameLog = "";
 								//
 								// 先頭から @F コマンドまでのフレーム数
 								//
@@ -223,24 +223,24 @@ namespace evveto
 								{
 									if (Compiler.c.AtF_Frame[2][n] >= 0)
 									{
-										Log32 += "\tトラック " + Compiler.c.TrackCode[n] + "\t" + Compiler.c.AtF_Frame[2][n].ToString("D7") + "\r\n";
+										AtFFrameLog += "\tトラック " + Compiler.c.TrackCode[n] + "\t" + Compiler.c.AtF_Frame[2][n].ToString("D7") + "\r\n";
 									}
 								}
-								if (Log32 != "")
+								if (AtFFrameLog != "")
 								{
-									if (Log33 != "") Log33 += "\n\n";
-									Log32 = "指定トラックの先頭から @F コマンドまでのフレーム数は次の通りです。\r\n\r\n" + Log32 + "";
+									if (RecordFrameLog != "") RecordFrameLog += "\n\n";
+									AtFFrameLog = "指定トラックの先頭から @F コマンドまでのフレーム数は次の通りです。\r\n\r\n" + AtFFrameLog + "";
 								}
-								if (Log33 != "" || Log32 != "")
+								if (RecordFrameLog != "" || AtFFrameLog != "")
 								{
-									MessageBoxHelper.Show(Log33 + Log32, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
-									Log1 = Log1 + Log33 + Log32;
+									MessageBoxHelper.Show(RecordFrameLog + AtFFrameLog, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+									AtFLog = AtFLog + RecordFrameLog + AtFFrameLog;
 									// Any @F report also clears Success, so the song is not played
 									// after the frame counts are shown.
 									Success = false;
 								}
 
-								var Log31 = "";
+								var AnalyzeFrameLog = "";
 								//
 								// @F3 から 8 個分の音符のフレーム数
 								//
@@ -248,19 +248,19 @@ namespace evveto
 								{
 									if (Compiler.c.FrameAnalyzeText[n] != "")
 									{
-										Log31 += "\tトラック " + Compiler.c.TrackCode[n] + "\r\n" + Compiler.c.FrameAnalyzeText[n] + "\r\n";
+										AnalyzeFrameLog += "\tトラック " + Compiler.c.TrackCode[n] + "\r\n" + Compiler.c.FrameAnalyzeText[n] + "\r\n";
 									}
 								}
-								if (Log31 != "")
+								if (AnalyzeFrameLog != "")
 								{
-									Log31 = "指定トラックの @F3 から 8 個分の音符のフレーム数は次の通りです。\r\n\r\n" + Log31 + "";
-									MessageBoxHelper.Show(Log31, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
-									if (Log1 != "") Log1 += "\r\n\r\n";
-									Log1 += Log31;
+									AnalyzeFrameLog = "指定トラックの @F3 から 8 個分の音符のフレーム数は次の通りです。\r\n\r\n" + AnalyzeFrameLog + "";
+									MessageBoxHelper.Show(AnalyzeFrameLog, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+									if (AtFLog != "") AtFLog += "\r\n\r\n";
+									AtFLog += AnalyzeFrameLog;
 									Success = false;
 								}
 
-								if (Log1 != "") UpdateStatus("演奏停止 / @F ログ出力", Log1);
+								if (AtFLog != "") UpdateStatus("演奏停止 / @F ログ出力", AtFLog);
 							}
 						}
 						else
