@@ -572,12 +572,12 @@ namespace evveto
 						bool CommaEnable = false;
 						// XIndex counts every slot, including unused ones, so the SE labels keep
 						// the slot number rather than a packed index.
-						foreach (int tyuituka in Compiler.c.SEAddress)
+						foreach (int SEOffset in Compiler.c.SEAddress)
 						{
 							// An effect label starts where the current byte offset matches an
 							// effect's start address. The other bytes are added to the current DB
 							// line with commas.
-							if (tyuituka == xAdrs - Compiler.c.SEAddressAbsolute)
+							if (SEOffset == xAdrs - Compiler.c.SEAddressAbsolute)
 							{
 								s = s + "\n\nSE" + XIndex.ToString() + ":\t; ";
 								LogText += "!S" + XIndex.ToString() + " : ";
