@@ -520,8 +520,7 @@ namespace evveto
 					// アセンブリ M80 互換ソースファイル作成
 					//
 					string FilePath;
-					var SoundPath = Path.Combine(Path.GetDirectoryName(sfd.FileName), Path.GetFileNameWithoutExtension(sfd.FileName));
-					FilePath = SoundPath + "_SE.ASM";
+					FilePath = Path.Combine(Path.GetDirectoryName(sfd.FileName), Path.GetFileNameWithoutExtension(sfd.FileName)) + "_SE.ASM";
 					bool AsmSave = true;
 					// The binary is already written at this point. Declining to overwrite skips
 					// only the assembler file, and the address log is still shown.
