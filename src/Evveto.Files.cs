@@ -470,24 +470,24 @@ namespace evveto
                 // 含まれるマクロ内にカーソル位置がある場合、マクロ内であることと、そのマクロが定義された行番号も表示する
                 if (Compiler.c.ErrorLine > 0)
                 {
-                    foreach (MacroPointData i in Compiler.c.MacroPoint)
+                    foreach (MacroPointData Macro in Compiler.c.MacroPoint)
                     {
-                        if ((Compiler.c.TrackIndex == i.TrackNumber) && (Compiler.c.Index >= i.StartIndex) && (Compiler.c.Index <= i.EndIndex))
+                        if ((Compiler.c.TrackIndex == Macro.TrackNumber) && (Compiler.c.Index >= Macro.StartIndex) && (Compiler.c.Index <= Macro.EndIndex))
                         {
-                            String_MacroArea = "  (マクロ $" + i.Name + " 内 / 定義 " + i.MacroLine + " 行目)";
+                            String_MacroArea = "  (マクロ $" + Macro.Name + " 内 / 定義 " + Macro.MacroLine + " 行目)";
                             break;
                         }
                     }
                     // When the error line belongs to a statement spread over several lines,
-                    // StartIndex is that statement's first line; otherwise TryGetValue leaves it
+                    // StartLine is that statement's first line; otherwise TryGetValue leaves it
                     // at 0 and only the error line itself is used.
-                    Compiler.c.MultiLineStartLine.TryGetValue(Compiler.c.ErrorLine, out int StartIndex);
+                    Compiler.c.MultiLineStartLine.TryGetValue(Compiler.c.ErrorLine, out int StartLine);
                     int e = Compiler.c.ErrorLine;
                     int PE;
-                    if (StartIndex > 0)
+                    if (StartLine > 0)
                     {
-                        msg += StartIndex + " ～ ";
-                        PE = StartIndex - 1;
+                        msg += StartLine + " ～ ";
+                        PE = StartLine - 1;
                     }
                     else PE = e - 1;
                     msg += Compiler.c.ErrorLine + " 行目";
@@ -501,18 +501,18 @@ namespace evveto
                     // Length of the lines from the first statement line up to the error line, line
                     // breaks included; the index check keeps an error line past the list from
                     // throwing.
-                    int CaretLine = 0;
+                    int SelectLength = 0;
                     if (Compiler.c.LinesIndex != null)
                         for (int i = PE; i < e; ++i)
                         {
                             if (i < Compiler.c.LinesIndex.Count)
-                                CaretLine += Compiler.c.LinesIndex[i] + 2;
+                                SelectLength += Compiler.c.LinesIndex[i] + 2;
                         }
                     if (EditMode)
                     {
                         // Subtracting 2 leaves the final CR/LF out of the selection, and Math.Max
                         // keeps the length from going negative.
-                        Editor.Select(CaretPosition, Math.Max(CaretLine - 2, 0));
+                        Editor.Select(CaretPosition, Math.Max(SelectLength - 2, 0));
                         Editor.ScrollTo(PE, 1);
                     }
                 }
