@@ -691,10 +691,10 @@ namespace evveto
                     w.Write(Encoding.ASCII.GetBytes("RIFF"));
                     // Placeholder RIFF size; it is patched after all data is written, since the
                     // length is unknown until decoding ends.
-                    w.Write((int)0);
+                    w.Write(0);
                     w.Write(Encoding.ASCII.GetBytes("WAVE"));
                     w.Write(Encoding.ASCII.GetBytes("fmt "));   // fmt チャンク
-                    w.Write((int)16);                          // chunkSize
+                    w.Write(16);                               // chunkSize
                     w.Write((short)1);                         // format
                     w.Write((short)2);                         // channelCount
                     w.Write(44100);                            // sample rate
@@ -704,7 +704,7 @@ namespace evveto
                     w.Write((short)16);                        // bit per sample
                     w.Write(Encoding.ASCII.GetBytes("data"));
                     // Placeholder data chunk size, patched at offset 40 later.
-                    w.Write((int)0);
+                    w.Write(0);
 
                     // data を全部バイトストリームで格納する
                     int NowReadPosition = 0;
