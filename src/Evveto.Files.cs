@@ -750,15 +750,13 @@ namespace evveto
                     Seekbar.Width = 0;
 
                     // さっきサイズを触ってなかったので、書く
-                    long Header1 = NowWritePosition + 36;
-                    long Header2 = NowWritePosition;
                     // Offset 4 is the RIFF size field written as 0 above, right after "RIFF".
                     FileStream.Seek(4, SeekOrigin.Begin);
-                    w.Write((int)Header1);
+                    w.Write(NowWritePosition + 36);
                     // Offset 40 is the data size field, the last 4 bytes of the 44-byte header,
                     // right after "data".
                     FileStream.Seek(40, SeekOrigin.Begin);
-                    w.Write((int)Header2);
+                    w.Write(NowWritePosition);
                 }
                 WavSaved = true;
             }
