@@ -707,7 +707,7 @@ namespace evveto
                     w.Write(0);
 
                     // data を全部バイトストリームで格納する
-                    int NowReadPosition = 0;
+                    int ReadLength = 0;
                     byte[] ByteData = new byte[4096], WriteData = new byte[ByteData.Length * 2];
                     int NowWritePosition = 0, NowFrame = 0;
                     // TotalFrame counts frames at 59.94 per second; times 44100 this gives a
@@ -720,22 +720,22 @@ namespace evveto
                     double SeekRate = SeekbarBack.Width / TotalTime;
                     while (NowWritePosition / 4 < TotalTime)
                     {
-                        NowReadPosition = Bass.BASS_ChannelGetData(DecodeStream, ByteData, ByteData.Length);
-                        if (NowReadPosition <= 0) break;
+                        ReadLength = Bass.BASS_ChannelGetData(DecodeStream, ByteData, ByteData.Length);
+                        if (ReadLength <= 0) break;
                         int ByteCount = 0;
                         // Each 2-byte sample from the decode stream is written twice, so one input
                         // sample becomes a left and a right sample. This doubles the output, which
-                        // is why WriteData is twice as long as ByteData and twice NowReadPosition
+                        // is why WriteData is twice as long as ByteData and twice ReadLength
                         // bytes are written.
-                        for (int i = 0; i < NowReadPosition; i += 2)
+                        for (int i = 0; i < ReadLength; i += 2)
                         {
                             WriteData[ByteCount++] = ByteData[i];
                             WriteData[ByteCount++] = ByteData[i + 1];
                             WriteData[ByteCount++] = ByteData[i];
                             WriteData[ByteCount++] = ByteData[i + 1];
                         }
-                        w.Write(WriteData, 0, NowReadPosition * 2);
-                        NowWritePosition += NowReadPosition * 2;
+                        w.Write(WriteData, 0, ReadLength * 2);
+                        NowWritePosition += ReadLength * 2;
                         // The seek bar is redrawn only every 200000 passes so that progress
                         // drawing does not slow the export much.
                         if (NowFrame % 200000 == 0) // バーの更新間隔
