@@ -145,20 +145,20 @@ namespace evveto
             // defined effect.
             if (this.Compiler.c.SEAddressAbsolute == 0)
             {
-                int mot = 0;
+                int SECount = 0;
                 foreach (int se in this.Compiler.c.SEAddress)
                 {
                     // Negative entries mark unused effect slots. They are left out of both the
                     // count and the table.
                     if (se >= 0)
                     {
-                        mot++;
+                        SECount++;
                     }
                 }
                 // For example, three defined effects give a table of 1 + 3 * 2 = 7 bytes.
-                int table_length = mot * 2 + 1;
+                int table_length = SECount * 2 + 1;
                 byte[] table = new byte[table_length];
-                table[0] = (byte)mot;
+                table[0] = (byte)SECount;
                 int tl = 1;
                 foreach (int se in this.Compiler.c.SEAddress)
                 {
