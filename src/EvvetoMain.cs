@@ -517,7 +517,7 @@ namespace evveto
 
         private string GetAutoSavePath()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString() + "\\evveto\\autosave\\";
+            return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\evveto\\autosave\\";
         }
 
         private void EditorTextPreConvert()
