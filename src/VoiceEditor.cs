@@ -1064,17 +1064,17 @@ namespace evveto
         /// </summary>
         public int NumberRead()
         {
-            string Temp = "";
+            string Num = "";
             while (LineIndex < LineBuffer.Length)
             {
-                char CharTemp = LineBuffer[LineIndex];
-                if (CharTemp < '0' || CharTemp > '9') break;
-                Temp += CharTemp;
+                char C = LineBuffer[LineIndex];
+                if (C < '0' || C > '9') break;
+                Num += C;
                 LineIndex++;
             }
             // No digits read as 0, so callers must handle a zero count.
-            if (Temp == "") Temp = "0";
-            return int.Parse(Temp);
+            if (Num == "") Num = "0";
+            return int.Parse(Num);
         }
     }
 }
