@@ -391,8 +391,7 @@ namespace evveto
                             return;
                         }
                         Decimal a = Index < 2 ? 0 : VoiceDataList[VoiceNo][Index - 2];
-                        int b = Prev;
-                        Decimal d = (a - b) / r;
+                        Decimal d = (a - Prev) / r;
                         Index -= 1;
                         for (int c = 0; c < r; c++)
                         {
@@ -541,11 +540,10 @@ namespace evveto
                     case Keys.L:
                         if (RightDrag == false)
                         {
-                            int[] i = LoopList[VoiceNumber.SelectedIndex];
                             // On the first L press both loop points start at the cursor frame;
                             // held L then drags the end as right-drag does. The frame is taken
                             // from the client X and the scroll offset, as a right-click does.
-                            i[0] = LoopList[VoiceNumber.SelectedIndex][1] = Math.Max(0, Math.Min(Frame - 1, (-VolumePanel.Location.X + this.PointToClient(
+                            LoopList[VoiceNumber.SelectedIndex][0] = LoopList[VoiceNumber.SelectedIndex][1] = Math.Max(0, Math.Min(Frame - 1, (-VolumePanel.Location.X + this.PointToClient(
                               System.Windows.Forms.Cursor.Position).X) / 8));
                         }
                         RightDrag = true;
