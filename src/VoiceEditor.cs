@@ -241,7 +241,7 @@ namespace evveto
         private void VoiceEditor_KeyPress(object sender, KeyPressEventArgs e)
         {
             // Escape is swallowed here so it only stops playback in KeyDown.
-            if (e.KeyChar == (char)27) e.Handled = true;
+            if (e.KeyChar == (char)Keys.Escape) e.Handled = true;
         }
 
         private void VoiceEditor_Resize(object sender, EventArgs e)
