@@ -660,14 +660,13 @@ namespace evveto
             {
                 LineIndex = 0;
                 LineBuffer = MML;
-                int? V = null, S = null, N = null, M = null, E = null;
-                bool T = false, N2 = false;
+                int? V = null, S = null, Note = null, NoiseFrequency = null, E = null;
+                bool T = false, Noise = false;
                 for (; LineIndex < LineBuffer.Length; LineIndex++)
                 {
                     // Letters other than these are skipped. ':' fills the pitch column, 'N' the
-                    // noise frequency column and 'M' the envelope period column, whatever the
-                    // local variable names suggest. A letter repeated within one step keeps its
-                    // last value.
+                    // noise frequency column and 'M' the envelope period column. A letter repeated
+                    // within one step keeps its last value.
                     switch (LineBuffer[LineIndex])
                     {
                         case '\t':
@@ -685,20 +684,20 @@ namespace evveto
                         case '*':
                             int n = NumberRead();
                             T = (n & 0x01) == 0x01;
-                            N2 = (n & 0x02) == 0x02;
+                            Noise = (n & 0x02) == 0x02;
                             break;
                         case ':':
-                            N = NumberRead();
+                            Note = NumberRead();
                             break;
                         case 'N':
-                            M = NumberRead();
+                            NoiseFrequency = NumberRead();
                             break;
                         case 'M':
                             E = NumberRead();
                             break;
                     }
                 }
-                RhythmDataGrid.Rows.Add(new object[] { V, S, T, N2, N, M, E });
+                RhythmDataGrid.Rows.Add(new object[] { V, S, T, Noise, Note, NoiseFrequency, E });
             }
         }
 
