@@ -516,10 +516,10 @@ namespace evveto
                 // Tone adds bit 1 and noise adds bit 2, so tone only gives "*1", noise only gives
                 // "*2" and both give "*3". When neither is checked, no "*" command is written.
                 // SetParameter decodes the same bits.
-                int NoiseData = 0;
-                if (Command[2] != null && (bool)Command[2]) NoiseData++;
-                if (Command[3] != null && (bool)Command[3]) NoiseData += 2;
-                if (NoiseData > 0) MML += " *" + NoiseData.ToString();
+                int Mixer = 0;
+                if (Command[2] != null && (bool)Command[2]) Mixer++;
+                if (Command[3] != null && (bool)Command[3]) Mixer += 2;
+                if (Mixer > 0) MML += " *" + Mixer.ToString();
                 if (Command[4] != null && Command[4].ToString() != "") MML += " :" + Command[4].ToString();
                 if (Command[5] != null && Command[5].ToString() != "") MML += " N" + Command[5].ToString();
                 if (Command[6] != null && Command[6].ToString() != "") MML += " M" + Command[6].ToString();
