@@ -772,7 +772,7 @@ namespace evveto
 
         private void SaveNewFile()
         {
-            SaveFileDialog SaveFileDialog1 = new SaveFileDialog
+            SaveFileDialog dialog = new SaveFileDialog
             {
                 Filter = "リズム音色ファイル (*.ndr)|*.ndr|すべてのファイル(*.*)|*.*",
                 FilterIndex = 1,
@@ -782,13 +782,13 @@ namespace evveto
 
             // The dialog is opened while the editor is forced topmost so it appears in front, and
             // the previous TopMost setting is restored afterwards.
-            bool T = this.TopMost;
+            bool TopMostFlag = this.TopMost;
             this.TopMost = true;
-            if (SaveFileDialog1.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == DialogResult.OK)
             {
-                SaveFile(SaveFileDialog1.FileName);
+                SaveFile(dialog.FileName);
             }
-            this.TopMost = T;
+            this.TopMost = TopMostFlag;
         }
 
         private void SaveFile(string FilePath)
@@ -817,16 +817,16 @@ namespace evveto
         public bool OpenFile()
         {
             ConfirmEditedSave();
-            var OpenFileDialog1 = new OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Filter = "リズム音色ファイル (*.ndr)|*.ndr|すべてのファイル(*.*)|*.*",
                 FilterIndex = 1,
                 Title = "リズムボイスエディタ用のリズム音色ファイルを開く",
                 RestoreDirectory = true
             };
-            if (OpenFileDialog1.ShowDialog(this) != DialogResult.OK) return false;
+            if (dialog.ShowDialog(this) != DialogResult.OK) return false;
             string LastRhythmVoiceFilePath = RhythmVoiceFilePath;
-            RhythmVoiceFilePath = OpenFileDialog1.FileName;
+            RhythmVoiceFilePath = dialog.FileName;
             if (ReadFile()) return true;
             RhythmVoiceFilePath = LastRhythmVoiceFilePath;
             return false;
