@@ -864,18 +864,18 @@ namespace evveto
 
         private bool ReadVoiceDataFromText(string TextData)
         {
-            var CreateLines = TextData.Split(new char[] { '\n' });
+            var lines = TextData.Split(new char[] { '\n' });
             var LastRhythmDataList = new Dictionary<char, string>(RhythmDataList);
             RhythmDataList.Clear();
 
             try
             {
-                for (int i = 0; i < CreateLines.Length; i++)
+                for (int i = 0; i < lines.Length; i++)
                 {
-                    string[] CreateBuf = CreateLines[i].Split(new char[] { '=' });
-                    if (CreateBuf[0].Length > 3 && CreateBuf.Length > 1)
+                    string[] items = lines[i].Split(new char[] { '=' });
+                    if (items[0].Length > 3 && items.Length > 1)
                     {
-                        RhythmDataList.Add(CreateBuf[0][3], CreateBuf[1]);
+                        RhythmDataList.Add(items[0][3], items[1]);
                     }
                 }
             }
