@@ -101,40 +101,40 @@ namespace evveto
 					{
 						// The fragment is unescaped and appended back onto the path.
 						string[] DocumentLine = File.ReadAllText(DocumentURL.LocalPath + Uri.UnescapeDataString(DocumentURL.Fragment)).Split('\n');
-						foreach (string Text in DocumentLine)
+						foreach (string Line in DocumentLine)
 						{
-							if (Text.StartsWith("EVVETO"))
+							if (Line.StartsWith("EVVETO"))
 							{
-								TextData += "</pre><h2>" + Text.Replace("  ", "").Replace("Prog", "</h2><h3 style='text-align:right;'>Prog") +
+								TextData += "</pre><h2>" + Line.Replace("  ", "").Replace("Prog", "</h2><h3 style='text-align:right;'>Prog") +
 									"</h3><pre>";
 							}
-							else if (Text.StartsWith("------"))
+							else if (Line.StartsWith("------"))
 							{
 								TextData += "</pre><hr/><pre>";
 							}
-							else if (Text.StartsWith("基本説明"))
+							else if (Line.StartsWith("基本説明"))
 							{
 								TextData += "</pre><h3>基本説明</h3><pre>";
 							}
-							else if (Text.StartsWith("▼"))
+							else if (Line.StartsWith("▼"))
 							{
-								TextData += "</pre><h3>" + Text + "</h3><br/><br/><pre>";
+								TextData += "</pre><h3>" + Line + "</h3><br/><br/><pre>";
 							}
-							else if (Text.StartsWith("・"))
+							else if (Line.StartsWith("・"))
 							{
-								TextData += "</pre><h4>" + Text + "</h4><br/><br/><pre>";
+								TextData += "</pre><h4>" + Line + "</h4><br/><br/><pre>";
 							}
-							else if (Text.StartsWith("【"))
+							else if (Line.StartsWith("【"))
 							{
-								TextData += "</pre><h5>" + Text + "</h5><pre>";
+								TextData += "</pre><h5>" + Line + "</h5><pre>";
 							}
-							else if (Text.StartsWith("\u3000["))
+							else if (Line.StartsWith("\u3000["))
 							{
-								TextData += "</pre><h5>" + Text + "</h5><pre>";
+								TextData += "</pre><h5>" + Line + "</h5><pre>";
 							}
 							else
 							{
-								TextData += Text;
+								TextData += Line;
 							}
 						}
 					}
