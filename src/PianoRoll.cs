@@ -93,7 +93,7 @@ namespace evveto
             base.OnPaint(e);
             var g = e.Graphics;
             //枠
-            int ON = ScrollBar.Value;
+            int ScrollValue = ScrollBar.Value;
             for (int i = 0; i < MaxNoteNumber; i++)
             {
                 // The first 13 rows (0 to 12) use plain alternating stripes instead of the
@@ -126,25 +126,25 @@ namespace evveto
                 // StartPoint * Magnification - ScrollBar.Value + half the client width. With
                 // StartPoint 100, Magnification 3, scroll 300 and width 854, the note starts at
                 // 427, the centre line.
-                var x = (note.StartPoint * Magnification) - ON + (ClientSize.Width / 2);
+                var x = (note.StartPoint * Magnification) - ScrollValue + (ClientSize.Width / 2);
                 // The drawn width is never below 1 pixel, so a zero or very short gate time still
                 // shows as a sliver; the minus one leaves a gap before the next note on the same
                 // key.
-                var x2 = Math.Max((note.GateTime * Magnification) - 1, 2);
+                var NoteWidth = Math.Max((note.GateTime * Magnification) - 1, 2);
                 if (NoteHeight > 3)
                 {
                     // When the key is taller than 3 pixels the fill is inset by one pixel on every
                     // side so a black outline can frame it, and the outline is only drawn once the
                     // note is wider than 5 pixels so short notes do not turn solid black.
-                    g.FillRectangle(NoteBrushes[note.Track], (float)x + 1, y + 1, (float)x2 - 1, NoteHeight - 1);
-                    if (x2 > 5)
+                    g.FillRectangle(NoteBrushes[note.Track], (float)x + 1, y + 1, (float)NoteWidth - 1, NoteHeight - 1);
+                    if (NoteWidth > 5)
                     {
-                        g.DrawRectangle(Pens.Black, (float)x, y, (float)x2, NoteHeight);
+                        g.DrawRectangle(Pens.Black, (float)x, y, (float)NoteWidth, NoteHeight);
                     }
                 }
                 else
                 {
-                    g.FillRectangle(NoteBrushes[note.Track], (float)x + 1, y, (float)x2 - 1, NoteHeight);
+                    g.FillRectangle(NoteBrushes[note.Track], (float)x + 1, y, (float)NoteWidth - 1, NoteHeight);
                 }
                 // A positive StartNote draws a line from the previous pitch to the centre of this
                 // note's row; zero or less draws nothing.
@@ -153,13 +153,13 @@ namespace evveto
                     // The connecting line starts at the centre of the StartNote row. It is clamped
                     // at 0 so a StartNote above MaxNoteNumber cannot start above the control.
                     var startY = Math.Max((MaxNoteNumber - note.StartNote) * NoteHeight + (NoteHeight / 2), 0);
-                    g.DrawLine(NotePens[note.Track], new Point((int)x, (int)startY), new Point((int)(x + x2), (int)(y + (NoteHeight / 2))));
+                    g.DrawLine(NotePens[note.Track], new Point((int)x, (int)startY), new Point((int)(x + NoteWidth), (int)(y + (NoteHeight / 2))));
                 }
             }
-            foreach (var note in Bars)
+            foreach (var bar in Bars)
             {
-                var x = (note.StartPoint * Magnification) - ON + (ClientSize.Width / 2);
-                g.DrawLine(NotePens[note.Track], (int)x, 0, (int)x, Height);
+                var x = (bar.StartPoint * Magnification) - ScrollValue + (ClientSize.Width / 2);
+                g.DrawLine(NotePens[bar.Track], (int)x, 0, (int)x, Height);
             }
         }
     }
