@@ -72,11 +72,11 @@ namespace evveto
                 ScrollBar.SmallChange = ClientSize.Width / 10;
                 // When no compiler exists yet the length is taken as 0 frames, so the scroll range
                 // is only one LargeChange.
-                var c = Window.EvvetoForm.Compiler != null ? Window.EvvetoForm.Compiler.c.TotalFrame : 0;
+                var TotalFrame = Window.EvvetoForm.Compiler != null ? Window.EvvetoForm.Compiler.c.TotalFrame : 0;
                 // The maximum adds one LargeChange past the last frame so the last frame can still
                 // be scrolled to the centre line. The value is clamped at 0 so it never goes
                 // negative.
-                ScrollBar.Maximum = Math.Max(0, (int)(c * Magnification + ScrollBar.LargeChange));
+                ScrollBar.Maximum = Math.Max(0, (int)(TotalFrame * Magnification + ScrollBar.LargeChange));
             }
             else
             {
