@@ -190,9 +190,9 @@ namespace evveto
             FormClosing += new FormClosingEventHandler(PianoRollWindow_FormClosing);
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             SetTitle();
-            int Left = 8;
+            int ButtonLeft = 8;
             Button_TopMost = new Button();
-            Button_TopMost.Location = new Point(Evveto.N(Left), Evveto.N(1));
+            Button_TopMost.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(1));
             Button_TopMost.Size = new Size(Evveto.N(24), Evveto.N(24));
             Button_TopMost.Font = new Font("Segoe UI Symbol", 9);
             Button_TopMost.Text = "📌";
@@ -200,9 +200,9 @@ namespace evveto
             Button_TopMost.FlatAppearance.BorderSize = 0;
             Button_TopMost.Click += new EventHandler(Button_TopMost_Click);
             Controls.Add(Button_TopMost);
-            Left += 24;
+            ButtonLeft += 24;
             Button_AutoScroll = new Button();
-            Button_AutoScroll.Location = new Point(Evveto.N(Left), Evveto.N(1));
+            Button_AutoScroll.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(1));
             Button_AutoScroll.Size = new Size(Evveto.N(24), Evveto.N(24));
             Button_AutoScroll.Font = new Font("Segoe UI Symbol", 9);
             Button_AutoScroll.Text = "⏭";
@@ -210,18 +210,18 @@ namespace evveto
             Button_AutoScroll.FlatAppearance.BorderSize = 0;
             Button_AutoScroll.Click += new EventHandler(Button_AutoScroll_Click);
             Controls.Add(Button_AutoScroll);
-            Left += 24;
+            ButtonLeft += 24;
             Button_Stop = new Button();
-            Button_Stop.Location = new Point(Evveto.N(Left), Evveto.N(1));
+            Button_Stop.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(1));
             Button_Stop.Size = new Size(Evveto.N(24), Evveto.N(24));
             Button_Stop.Font = new Font("Segoe UI Symbol", 9);
             Button_Stop.FlatStyle = FlatStyle.Flat;
             Button_Stop.FlatAppearance.BorderSize = 0;
             Button_Stop.Click += new EventHandler(Button_Stop_Click);
             Controls.Add(Button_Stop);
-            Left += 24;
+            ButtonLeft += 24;
             Button_Rewind = new Button();
-            Button_Rewind.Location = new Point(Evveto.N(Left), Evveto.N(1));
+            Button_Rewind.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(1));
             Button_Rewind.Size = new Size(Evveto.N(24), Evveto.N(24));
             Button_Rewind.Font = new Font("Segoe UI Symbol", 9);
             Button_Rewind.Text = "⏪";
@@ -230,9 +230,9 @@ namespace evveto
             Button_Rewind.Click += new EventHandler(EvvetoForm.Click_MusicRewind);
             Button_Rewind.Enabled = false;
             Controls.Add(Button_Rewind);
-            Left += 24;
+            ButtonLeft += 24;
             Button_Play = new Button();
-            Button_Play.Location = new Point(Evveto.N(Left), Evveto.N(1));
+            Button_Play.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(1));
             Button_Play.Size = new Size(Evveto.N(24), Evveto.N(24));
             Button_Play.Font = new Font("Segoe UI Symbol", 9);
             Button_Play.Text = "▶";
@@ -240,9 +240,9 @@ namespace evveto
             Button_Play.FlatAppearance.BorderSize = 0;
             Button_Play.Click += new EventHandler(Button_Play_Click);
             Controls.Add(Button_Play);
-            Left += 24;
+            ButtonLeft += 24;
             Button_FastForward = new Button();
-            Button_FastForward.Location = new Point(Evveto.N(Left), Evveto.N(1));
+            Button_FastForward.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(1));
             Button_FastForward.Size = new Size(Evveto.N(24), Evveto.N(24));
             Button_FastForward.Font = new Font("Segoe UI Symbol", 9);
             Button_FastForward.Text = "⏩";
@@ -251,9 +251,9 @@ namespace evveto
             Button_FastForward.Click += new EventHandler(EvvetoForm.Click_MusicFastForward);
             Button_FastForward.Enabled = false;
             Controls.Add(Button_FastForward);
-            Left += 24;
+            ButtonLeft += 24;
             Button Button_SizeDown = new Button();
-            Button_SizeDown.Location = new Point(Evveto.N(Left), Evveto.N(1));
+            Button_SizeDown.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(1));
             Button_SizeDown.Size = new Size(Evveto.N(24), Evveto.N(24));
             Button_SizeDown.Font = new Font("Segoe UI Symbol", 9);
             Button_SizeDown.Text = "➖";
@@ -261,9 +261,9 @@ namespace evveto
             Button_SizeDown.FlatAppearance.BorderSize = 0;
             Button_SizeDown.Click += new EventHandler(Button_SizeDown_Click);
             Controls.Add(Button_SizeDown);
-            Left += 24;
+            ButtonLeft += 24;
             Button Button_SizeUp = new Button();
-            Button_SizeUp.Location = new Point(Evveto.N(Left), Evveto.N(1));
+            Button_SizeUp.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(1));
             Button_SizeUp.Size = new Size(Evveto.N(24), Evveto.N(24));
             Button_SizeUp.Font = new Font("Segoe UI Symbol", 9);
             Button_SizeUp.Text = "➕";
@@ -272,9 +272,9 @@ namespace evveto
             Button_SizeUp.Click += new EventHandler(Button_SizeUp_Click);
             Controls.Add(Button_SizeUp);
             // The step of 48 leaves an extra gap of 24 before the frame-rate drop-down.
-            Left += 48;
+            ButtonLeft += 48;
             DropDown_Frame = new ComboBox();
-            DropDown_Frame.Location = new Point(Evveto.N(Left), Evveto.N(4));
+            DropDown_Frame.Location = new Point(Evveto.N(ButtonLeft), Evveto.N(4));
             DropDown_Frame.Size = new Size(Evveto.N(108), Evveto.N(24));
             DropDown_Frame.Font = new Font("MS UI Gothic", 9);
             DropDown_Frame.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -284,21 +284,21 @@ namespace evveto
             DropDown_Frame.SelectedIndex = Evveto.FrameRate;
             DropDown_Frame.SelectedIndexChanged += new EventHandler(DropDown_Frame_SelectedIndexChanged);
             Controls.Add(DropDown_Frame);
-            ToolTip B = new ToolTip()
+            ToolTip Tip = new ToolTip()
             {
                 AutomaticDelay = 500,
                 ShowAlways = true,
                 UseAnimation = true,
                 UseFading = true
             };
-            B.SetToolTip(Button_TopMost, "常に最前面に表示");
-            B.SetToolTip(Button_AutoScroll, "自動スクロール");
-            B.SetToolTip(Button_Play, "コンパイル・再生 (F5)");
-            B.SetToolTip(Button_Stop, "停止 (Esc/F3)");
-            B.SetToolTip(Button_FastForward, "1 秒送り (F4)");
-            B.SetToolTip(Button_Rewind, "1 秒戻し (F2)");
-            B.SetToolTip(Button_SizeUp, "横サイズ拡大");
-            B.SetToolTip(Button_SizeDown, "横サイズ縮小");
+            Tip.SetToolTip(Button_TopMost, "常に最前面に表示");
+            Tip.SetToolTip(Button_AutoScroll, "自動スクロール");
+            Tip.SetToolTip(Button_Play, "コンパイル・再生 (F5)");
+            Tip.SetToolTip(Button_Stop, "停止 (Esc/F3)");
+            Tip.SetToolTip(Button_FastForward, "1 秒送り (F4)");
+            Tip.SetToolTip(Button_Rewind, "1 秒戻し (F2)");
+            Tip.SetToolTip(Button_SizeUp, "横サイズ拡大");
+            Tip.SetToolTip(Button_SizeDown, "横サイズ縮小");
             PlayTimeLabel = new Label();
             PlayTimeLabel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             PlayTimeLabel.Size = new Size(Evveto.N(80), Evveto.N(13));
@@ -369,10 +369,10 @@ namespace evveto
         }
         void DropDown_Frame_SelectedIndexChanged(object sender, EventArgs e)
         {
-            var T = sender as ComboBox;
-            if (T != null)
+            var DropDown = sender as ComboBox;
+            if (DropDown != null)
             {
-                EvvetoForm.FrameRate = T.SelectedIndex;
+                EvvetoForm.FrameRate = DropDown.SelectedIndex;
                 EvvetoForm.SetFrameRate();
             }
         }
@@ -446,9 +446,9 @@ namespace evveto
         {
             p.SetNotes(Notes);
         }
-        public void SetBars(List<PianoRollNote> Notes)
+        public void SetBars(List<PianoRollNote> Bars)
         {
-            p.SetBars(Notes);
+            p.SetBars(Bars);
         }
         public void SetPosition(double PlayTime)
         {
