@@ -49,15 +49,15 @@ namespace evveto
                 Pitch[i].BorderStyle = BorderStyle.None;
                 Pitch[i].Text = c.PitchTable[i].ToString();
                 Controls.Add(Pitch[i]);
-                System.Windows.Forms.Label B = new System.Windows.Forms.Label();
-                B.Location = new System.Drawing.Point(N(X), N(Y));
-                B.Size = new System.Drawing.Size(N(40), N(16));
-                B.ForeColor = System.Drawing.Color.Black;
-                B.BackColor = System.Drawing.Color.White;
+                System.Windows.Forms.Label NoteLabel = new System.Windows.Forms.Label();
+                NoteLabel.Location = new System.Drawing.Point(N(X), N(Y));
+                NoteLabel.Size = new System.Drawing.Size(N(40), N(16));
+                NoteLabel.ForeColor = System.Drawing.Color.Black;
+                NoteLabel.BackColor = System.Drawing.Color.White;
                 // The note label takes 2 characters per semitone from this 24-character string, so
                 // index 1 reads "C+". The octave label starts at o1.
-                B.Text = "o" + ((i / 12) + 1).ToString() + " " + "C C+D D+E F F+G G+A A+B ".Substring((i % 12) * 2, 2);
-                Controls.Add(B);
+                NoteLabel.Text = "o" + ((i / 12) + 1).ToString() + " " + "C C+D D+E F F+G G+A A+B ".Substring((i % 12) * 2, 2);
+                Controls.Add(NoteLabel);
             }
             ResumeLayout();
             PerformLayout();
