@@ -11,10 +11,10 @@ public static class MessageBoxHelper
     /// <summary>
     /// Must be called before Show, because Show dereferences the first form without a null check.
     /// </summary>
-    public static void SetTopMostForm(Form form1,Form form2)
+    public static void SetTopMostForm(Form evvetoForm,Form topMostWindow)
     {
-        EvvetoForm = form1;
-        topMostForm = form2;
+        EvvetoForm = evvetoForm;
+        topMostForm = topMostWindow;
     }
 
     public static DialogResult Show(string text,string caption = "EVVETO",MessageBoxButtons buttons = MessageBoxButtons.OK,MessageBoxIcon icon = MessageBoxIcon.Information)
