@@ -16,10 +16,10 @@ public class PlaylistMessageBox : Form
     public const string CombineFile = "全曲分をひとつのプレイリストにまとめる";
     public const string SeparateFiles = "1 曲ずつ別のプレイリストに分割する";
 
-    private RadioButton btnCustom1;
-    private RadioButton btnCustom2;
-    private RadioButton btnCustom3;
-    private RadioButton btnCustom4;
+    private RadioButton rbShiftJiS;
+    private RadioButton rbUTF8;
+    private RadioButton rbCombineFile;
+    private RadioButton rbSeparateFiles;
     private Label lblMessage;
     private Button btnOK;
 
@@ -69,7 +69,7 @@ public class PlaylistMessageBox : Form
 
         // The two radio buttons in each group box are exclusive only within that box, so encoding
         // and file option are chosen independently.
-        btnCustom1 = new RadioButton
+        rbShiftJiS = new RadioButton
         {
             Text = ShiftJiS,
             Left = N(10),
@@ -78,7 +78,7 @@ public class PlaylistMessageBox : Form
             Checked = true
         };
 
-        btnCustom2 = new RadioButton
+        rbUTF8 = new RadioButton
         {
             Text = UTF8,
             Left = N(10),
@@ -86,8 +86,8 @@ public class PlaylistMessageBox : Form
             Top = N(40)
         };
 
-        grpEncoding.Controls.Add(btnCustom1);
-        grpEncoding.Controls.Add(btnCustom2);
+        grpEncoding.Controls.Add(rbShiftJiS);
+        grpEncoding.Controls.Add(rbUTF8);
 
         // ファイルオプショングループボックスとその配置
         GroupBox grpFileOption = new GroupBox
@@ -101,7 +101,7 @@ public class PlaylistMessageBox : Form
         };
 
         // Checked by default, so the combined playlist is picked unless the user changes it.
-        btnCustom3 = new RadioButton
+        rbCombineFile = new RadioButton
         {
             Text = CombineFile,
             Left = N(10),
@@ -110,7 +110,7 @@ public class PlaylistMessageBox : Form
             Checked = true
         };
 
-        btnCustom4 = new RadioButton
+        rbSeparateFiles = new RadioButton
         {
             Text = SeparateFiles,
             Left = N(10),
@@ -118,8 +118,8 @@ public class PlaylistMessageBox : Form
             Top = N(40)
         };
 
-        grpFileOption.Controls.Add(btnCustom3);
-        grpFileOption.Controls.Add(btnCustom4);
+        grpFileOption.Controls.Add(rbCombineFile);
+        grpFileOption.Controls.Add(rbSeparateFiles);
 
         // OKボタンのみ表示
         btnOK = new Button
@@ -144,14 +144,14 @@ public class PlaylistMessageBox : Form
     {
         // One button per group is always checked by default, so each property gets one of the
         // named constants here.
-        if (btnCustom1.Checked)
+        if (rbShiftJiS.Checked)
             SelectedEncoding = ShiftJiS;
-        else if (btnCustom2.Checked)
+        else if (rbUTF8.Checked)
             SelectedEncoding = UTF8;
 
-        if (btnCustom3.Checked)
+        if (rbCombineFile.Checked)
             SelectedFileOption = CombineFile;
-        else if (btnCustom4.Checked)
+        else if (rbSeparateFiles.Checked)
             SelectedFileOption = SeparateFiles;
 
         // Setting DialogResult to OK is what makes Show return the selection instead of the cancel
