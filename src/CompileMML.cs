@@ -1125,7 +1125,7 @@ namespace evveto
                 c.Slur[c.TrackIndex] = false;
 
                 // アルペジオ内の :（スタート）が登録された作成した heap 位置
-                var Z4_FAdr_ = new List<int>();
+                var NoteAddresses = new List<int>();
 
                 var NoteArray = 0;
                 var Plus = 1;
@@ -1235,7 +1235,7 @@ namespace evveto
                         }
                         else
                         {
-                            Z4_FAdr_.Add(KeyOnPostProcess(c.ArpeggioNoteNumber[c.TrackIndex][NoteArray], LengthD));
+                            NoteAddresses.Add(KeyOnPostProcess(c.ArpeggioNoteNumber[c.TrackIndex][NoteArray], LengthD));
                         }
 
                         c.AddTrackFrame(NL);
@@ -1339,20 +1339,20 @@ namespace evveto
                 var Count = 0;
                 if (c.ArpeggioRest[c.TrackIndex] < 0)
                 {
-                    foreach (var ZA in Z4_FAdr_)
+                    foreach (var NoteAddress in NoteAddresses)
                     {
                         Count++;
-                        if (Count > Z4_FAdr_.Count + c.ArpeggioRest[c.TrackIndex])
-                            c.BGMData[ZA] = 0x00;
+                        if (Count > NoteAddresses.Count + c.ArpeggioRest[c.TrackIndex])
+                            c.BGMData[NoteAddress] = 0x00;
                     }
                 }
                 else if (c.ArpeggioRest[c.TrackIndex] > 0)
                 {
-                    foreach (var ZA in Z4_FAdr_)
+                    foreach (var NoteAddress in NoteAddresses)
                     {
                         Count++;
                         if (Count > c.ArpeggioRest[c.TrackIndex])
-                            c.BGMData[ZA] = 0x00;   // ミュートモードによるための処置は不要
+                            c.BGMData[NoteAddress] = 0x00;   // ミュートモードによるための処置は不要
                     }
                 }
 
