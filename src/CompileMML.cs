@@ -1127,7 +1127,7 @@ namespace evveto
                 // アルペジオ内の :（スタート）が登録された作成した heap 位置
                 var NoteAddresses = new List<int>();
 
-                var NoteArray = 0;
+                var NoteIndex = 0;
                 var Plus = 1;
 
                 // 0.5 遷移での使用
@@ -1139,17 +1139,17 @@ namespace evveto
                     case 0:
                     case 2:
                     case 5:
-                        NoteArray = 0;
+                        NoteIndex = 0;
                         Plus = 1;
                         break;
                     case 1:
                     case 3:
                     case 6:
-                        NoteArray = c.ArpeggioNoteNumber[c.TrackIndex].Count - 1;
+                        NoteIndex = c.ArpeggioNoteNumber[c.TrackIndex].Count - 1;
                         Plus = -1;
                         break;
                     case 4:
-                        NoteArray = c.RandomParam.Next(0, c.ArpeggioNoteNumber[c.TrackIndex].Count);
+                        NoteIndex = c.RandomParam.Next(0, c.ArpeggioNoteNumber[c.TrackIndex].Count);
                         break;
                 }
 
@@ -1235,7 +1235,7 @@ namespace evveto
                         }
                         else
                         {
-                            NoteAddresses.Add(KeyOnPostProcess(c.ArpeggioNoteNumber[c.TrackIndex][NoteArray], LengthD));
+                            NoteAddresses.Add(KeyOnPostProcess(c.ArpeggioNoteNumber[c.TrackIndex][NoteIndex], LengthD));
                         }
 
                         c.AddTrackFrame(NL);
@@ -1244,24 +1244,24 @@ namespace evveto
                     // ループポイントの終了時は飛ばす
                     if (c.ArpeggioMode[c.TrackIndex] == 0)
                     {
-                        if (NoteArray == c.ArpeggioPoint1[c.TrackIndex])
+                        if (NoteIndex == c.ArpeggioPoint1[c.TrackIndex])
                         {
                             c.ArpeggioCount1[c.TrackIndex]--;
                             if (c.ArpeggioCount1[c.TrackIndex] > 0)
-                                NoteArray = -1;
+                                NoteIndex = -1;
                         }
-                        if (NoteArray == c.ArpeggioPoint2[c.TrackIndex])
+                        if (NoteIndex == c.ArpeggioPoint2[c.TrackIndex])
                         {
                             c.ArpeggioCount2[c.TrackIndex]--;
                             if (c.ArpeggioCount2[c.TrackIndex] > 0)
-                                NoteArray = c.ArpeggioPoint1[c.TrackIndex];
+                                NoteIndex = c.ArpeggioPoint1[c.TrackIndex];
                         }
-                        if (NoteArray == c.ArpeggioNoteNumber[c.TrackIndex].Count - 1)
+                        if (NoteIndex == c.ArpeggioNoteNumber[c.TrackIndex].Count - 1)
                         {
                             if (c.ArpeggioPoint2[c.TrackIndex] < 0)
-                                NoteArray = c.ArpeggioPoint1[c.TrackIndex];
+                                NoteIndex = c.ArpeggioPoint1[c.TrackIndex];
                             else
-                                NoteArray = c.ArpeggioPoint2[c.TrackIndex];
+                                NoteIndex = c.ArpeggioPoint2[c.TrackIndex];
                         }
                     }
 
@@ -1271,38 +1271,38 @@ namespace evveto
                     switch (c.ArpeggioMode[c.TrackIndex])
                     {
                         case 0:
-                            NoteArray += Plus;
-                            if (NoteArray >= c.ArpeggioNoteNumber[c.TrackIndex].Count)
-                                NoteArray = 0;
+                            NoteIndex += Plus;
+                            if (NoteIndex >= c.ArpeggioNoteNumber[c.TrackIndex].Count)
+                                NoteIndex = 0;
                             break;
                         case 1:
-                            NoteArray += Plus;
-                            if (NoteArray < 0)
-                                NoteArray = c.ArpeggioNoteNumber[c.TrackIndex].Count - 1;
+                            NoteIndex += Plus;
+                            if (NoteIndex < 0)
+                                NoteIndex = c.ArpeggioNoteNumber[c.TrackIndex].Count - 1;
                             break;
                         case 2:
                         case 3:
-                            NoteArray += Plus;
-                            if (NoteArray <= 0)
+                            NoteIndex += Plus;
+                            if (NoteIndex <= 0)
                             {
-                                NoteArray = 0;
+                                NoteIndex = 0;
                                 Plus = 1;
                             }
-                            if (NoteArray >= c.ArpeggioNoteNumber[c.TrackIndex].Count - 1)
+                            if (NoteIndex >= c.ArpeggioNoteNumber[c.TrackIndex].Count - 1)
                             {
-                                NoteArray = c.ArpeggioNoteNumber[c.TrackIndex].Count - 1;
+                                NoteIndex = c.ArpeggioNoteNumber[c.TrackIndex].Count - 1;
                                 Plus = -1;
                             }
                             break;
                         case 4:
-                            NoteArray = c.RandomParam.Next(0, c.ArpeggioNoteNumber[c.TrackIndex].Count);
+                            NoteIndex = c.RandomParam.Next(0, c.ArpeggioNoteNumber[c.TrackIndex].Count);
                             break;
                         case 5:
                         case 6:
-                            NoteArray += Plus;
-                            if (NoteArray <= 0)
+                            NoteIndex += Plus;
+                            if (NoteIndex <= 0)
                             {
-                                NoteArray = 0;
+                                NoteIndex = 0;
                                 if (!AltFlag)
                                 {
                                     Plus = 0;
@@ -1314,9 +1314,9 @@ namespace evveto
                                     AltFlag = false;
                                 }
                             }
-                            if (NoteArray >= c.ArpeggioNoteNumber[c.TrackIndex].Count - 1)
+                            if (NoteIndex >= c.ArpeggioNoteNumber[c.TrackIndex].Count - 1)
                             {
-                                NoteArray = c.ArpeggioNoteNumber[c.TrackIndex].Count - 1;
+                                NoteIndex = c.ArpeggioNoteNumber[c.TrackIndex].Count - 1;
                                 if (!AltFlag)
                                 {
                                     Plus = 0;
