@@ -599,25 +599,25 @@ namespace evveto
                 c.PortamentoStartNote[c.TrackIndex] = 0;
             }
 
-            var Ai = c.GlissStartNote[c.TrackIndex];
-            if (Ai > 0)
+            var GlissNote = c.GlissStartNote[c.TrackIndex];
+            if (GlissNote > 0)
             {
                 ProcessF3 = false;
                 var Analyze = "グリッサンド展開 : ";
-                c.AddPianoRollNote(NoteNumber, LengthData, 0, 0, Ai);
+                c.AddPianoRollNote(NoteNumber, LengthData, 0, 0, GlissNote);
                 var NL = LengthData.Sum((f) => f);
-                var NumA = Math.Abs(Ai - NoteNumber) + 1;
-                var Dec = (decimal) NL / NumA;
-                if (Dec > 254)
+                var StepCount = Math.Abs(GlissNote - NoteNumber) + 1;
+                var StepLength = (decimal) NL / StepCount;
+                if (StepLength > 254)
                 {
                     // 音長の制約
                     c.Message = "グリッサンドで 1 音あたりの長さが 254 フレームを超えています。\n音長を短くする、遷移の高低を広くする、などの対処が必要です。";
                     c.ErrorString = "\'";
                     return;
                 }
-                var Int = (int) Dec;
-                var Dec2 = Dec - Int;
-                var Dec3 = 0.0m;
+                var StepFrames = (int) StepLength;
+                var StepFraction = StepLength - StepFrames;
+                var FractionSum = 0.0m;
                 var Tot = 0;
 
                 // 音を重複させる場合の条件がややこしいので別で処理
@@ -626,10 +626,10 @@ namespace evveto
                     c.DataWrite(0x85);
                     Analyze += "(";
                 }
-                for (var i = 0; i < NumA; i++)
+                for (var i = 0; i < StepCount; i++)
                 {
                     // 最後の音・余り処理
-                    if (i == NumA - 1)
+                    if (i == StepCount - 1)
                     {
                         if (GlissSlur)
                         {
@@ -646,45 +646,45 @@ namespace evveto
                             c.DataWrite(0x84);
                             Analyze += ")";
                         }
-                        Tot += Int;
+                        Tot += StepFrames;
                         if (Tot < NL)
                         {
-                            Int += NL - Tot;
-                            Dec2 = 0;
-                            Dec3 = 0;
+                            StepFrames += NL - Tot;
+                            StepFraction = 0;
+                            FractionSum = 0;
                         }
                     }
-                    Dec3 += Dec2;
-                    if (Dec3 < 1)
+                    FractionSum += StepFraction;
+                    if (FractionSum < 1)
                     {
-                        Tot += Int;
-                        if (Int > 0)
+                        Tot += StepFrames;
+                        if (StepFrames > 0)
                         {
                             // HENV有効かつ周期設定済みならば周期を切り替える
-                            if (c.HardwareEnvelopeAuto[c.TrackIndex] && Ai > 0)
-                                SetHardwareEnvempolePeriod(NoteNumberToHardwareEnvelopePeriod(Ai - 1));
+                            if (c.HardwareEnvelopeAuto[c.TrackIndex] && GlissNote > 0)
+                                SetHardwareEnvempolePeriod(NoteNumberToHardwareEnvelopePeriod(GlissNote - 1));
                             // ミュート中はノートを「R」に置換
-                            c.DataWrite(c.Mute[c.TrackIndex] ? 0 : Ai);
-                            c.DataWrite(Int);
-                            Analyze = Analyze + GetMMLFromNoteNumber(Ai).Trim() + "%" + Int.ToString() + " ";
+                            c.DataWrite(c.Mute[c.TrackIndex] ? 0 : GlissNote);
+                            c.DataWrite(StepFrames);
+                            Analyze = Analyze + GetMMLFromNoteNumber(GlissNote).Trim() + "%" + StepFrames.ToString() + " ";
                         }
                     }
                     else
                     {
-                        Tot += Int + 1;
+                        Tot += StepFrames + 1;
                         // HENV有効かつ周期設定済みならば周期を切り替える
-                        if (c.HardwareEnvelopeAuto[c.TrackIndex] && Ai > 0)
-                            SetHardwareEnvempolePeriod(NoteNumberToHardwareEnvelopePeriod(Ai - 1));
+                        if (c.HardwareEnvelopeAuto[c.TrackIndex] && GlissNote > 0)
+                            SetHardwareEnvempolePeriod(NoteNumberToHardwareEnvelopePeriod(GlissNote - 1));
                         // ミュート中はノートを「R」に置換
-                        c.DataWrite(c.Mute[c.TrackIndex] ? 0 : Ai);
-                        c.DataWrite(Int + 1);
-                        Analyze = Analyze + GetMMLFromNoteNumber(Ai).Trim() + "%" + (Int + 1).ToString() + " ";
-                        Dec3--;
+                        c.DataWrite(c.Mute[c.TrackIndex] ? 0 : GlissNote);
+                        c.DataWrite(StepFrames + 1);
+                        Analyze = Analyze + GetMMLFromNoteNumber(GlissNote).Trim() + "%" + (StepFrames + 1).ToString() + " ";
+                        FractionSum--;
                     }
-                    if (Ai < NoteNumber)
-                        Ai++;
-                    else if (Ai > NoteNumber)
-                        Ai--;
+                    if (GlissNote < NoteNumber)
+                        GlissNote++;
+                    else if (GlissNote > NoteNumber)
+                        GlissNote--;
                 }
                 c.FrameAnalyzeNote[c.TrackIndex] = -c.GlissStartNote[c.TrackIndex];
                 c.FrameAnalyzeLength[c.TrackIndex] = -NL;
