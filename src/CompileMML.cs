@@ -255,7 +255,7 @@ namespace evveto
                 c.Index++;
                 var NoteOn = false;
                 var Continue = true;
-                var FrameInc = 0;
+                var AccidentalType = 0;
 
                 while (Continue)
                 {
@@ -269,32 +269,32 @@ namespace evveto
                     switch (CC)
                     {
                         case '-':
-                            if (FrameInc > 0 && FrameInc != 1)
+                            if (AccidentalType > 0 && AccidentalType != 1)
                                 Continue = false;
                             else
                             {
                                 Key--;
-                                FrameInc = 1;
+                                AccidentalType = 1;
                             }
                             break;
                         case '+':
-                            if (FrameInc > 0 && FrameInc != 2)
+                            if (AccidentalType > 0 && AccidentalType != 2)
                                 Continue = false;
                             else
                             {
                                 Key++;
-                                FrameInc = 2;
+                                AccidentalType = 2;
                             }
                             break;
                         case '#':
                             if (!c.SharpFrameMode)
                             {
-                                if (FrameInc > 0 && FrameInc != 3)
+                                if (AccidentalType > 0 && AccidentalType != 3)
                                     Continue = false;
                                 else
                                 {
                                     Key++;
-                                    FrameInc = 3;
+                                    AccidentalType = 3;
                                 }
                             }
                             else
@@ -420,7 +420,7 @@ namespace evveto
                 c.Index--;
             }
 
-            bool ProcessF3 = true;
+            bool PostProcess = true;
             var PortamentoStartNote = c.PortamentoStartNote[c.TrackIndex];
             if (PortamentoStartNote > 0 && CheckUseHardwareEnvelopeVolumeHarf("ポルタメント", "通常の音符に置換"))
             {
@@ -459,7 +459,7 @@ namespace evveto
                     {
                         var Analyze = "疑似ポルタメント展開 : ";
                         c.DetunePortamentoMode[c.TrackIndex] = false;
-                        ProcessF3 = false;
+                        PostProcess = false;
                         if (c.PortamentoCommandSet[c.TrackIndex])
                         {
                             c.DataWrite(0x88);
@@ -602,7 +602,7 @@ namespace evveto
             var GlissNote = c.GlissStartNote[c.TrackIndex];
             if (GlissNote > 0)
             {
-                ProcessF3 = false;
+                PostProcess = false;
                 var Analyze = "グリッサンド展開 : ";
                 c.AddPianoRollNote(NoteNumber, LengthData, 0, 0, GlissNote);
                 var NL = LengthData.Sum((f) => f);
@@ -693,7 +693,7 @@ namespace evveto
                 ProcessF3Sub(NoteNumber, LengthData);
             }
             else
-                KeyOnPostProcess(NoteNumber, LengthData, ProcessF3);
+                KeyOnPostProcess(NoteNumber, LengthData, PostProcess);
         }
 
         int KeyOnPostProcess(int NoteNumber, List<byte> LengthData, bool PostProcess = true)
