@@ -502,12 +502,12 @@ namespace evveto
                                 var DT = (int) (CT + c.Detune[c.TrackIndex]);
                                 if (DT < -127 || DT > 127)
                                 {
-                                    var NM2 = (short) CT + c.Detune[c.TrackIndex];
+                                    var WordDetune = (short) CT + c.Detune[c.TrackIndex];
 
                                     c.DataWrite(0x8e);
-                                    c.DataWrite(NM2 & 0xff);
-                                    c.DataWrite(NM2 >> 8);
-                                    Analyze = Analyze + " \\" + (-NM2).ToString();
+                                    c.DataWrite(WordDetune & 0xff);
+                                    c.DataWrite(WordDetune >> 8);
+                                    Analyze = Analyze + " \\" + (-WordDetune).ToString();
                                 }
                                 else
                                 {
@@ -534,12 +534,12 @@ namespace evveto
                         // 最後に true のデチューン値を出力
                         if (c.Detune[c.TrackIndex] < -127 || c.Detune[c.TrackIndex] > 127)
                         {
-                            var NM2 = (short) c.Detune[c.TrackIndex];
+                            var WordDetune = (short) c.Detune[c.TrackIndex];
 
                             c.DataWrite(0x8e);
-                            c.DataWrite(NM2 & 0xff);
-                            c.DataWrite(NM2 >> 8);
-                            Analyze = Analyze + " \\" + (-NM2).ToString();
+                            c.DataWrite(WordDetune & 0xff);
+                            c.DataWrite(WordDetune >> 8);
+                            Analyze = Analyze + " \\" + (-WordDetune).ToString();
                         }
                         else
                         {
@@ -2978,11 +2978,11 @@ namespace evveto
                     c.ErrorParameter("\\", Param);
                     return;
                 }
-                var NM2 = (short) -Param;
+                var WordDetune = (short) -Param;
                 c.Detune[c.TrackIndex] -= Param;
                 c.DataWrite(0x89);
-                c.DataWrite(NM2 & 0xff);
-                c.DataWrite(NM2 >> 8);
+                c.DataWrite(WordDetune & 0xff);
+                c.DataWrite(WordDetune >> 8);
                 return;
             }
 
@@ -2994,11 +2994,11 @@ namespace evveto
                     c.ErrorParameter("\\", Param);
                     return;
                 }
-                var NM2 = (short) -Param;
+                var WordDetune = (short) -Param;
                 c.Detune[c.TrackIndex] = -Param;
                 c.DataWrite(0x8e);
-                c.DataWrite(NM2 & 0xff);
-                c.DataWrite(NM2 >> 8);
+                c.DataWrite(WordDetune & 0xff);
+                c.DataWrite(WordDetune >> 8);
                 return;
             }
 
