@@ -1537,15 +1537,15 @@ namespace evveto
             while (Loop)
             {
                 c.Index++;
-                var c2 = c.Read1();
-                if ("0123456789+-^.%# \t".IndexOf(c2) < 0)
+                var Ch = c.Read1();
+                if ("0123456789+-^.%# \t".IndexOf(Ch) < 0)
                 {
                     c.Index--;
                     Loop = false;
                 }
                 else
                 {
-                    AddString += c2.ToString();
+                    AddString += Ch.ToString();
                 }
             }
             return AddString;
@@ -4329,11 +4329,11 @@ namespace evveto
                 c.Index++;
                 while (true)
                 {
-                    var Me = c.Read1();
+                    var Ch = c.Read1();
                     c.Index++;
-                    if (Me < '0' || (Me > '9' && Me < 'A') || Me > 'Z' || c.Index > c.LineBuffer.Length)
+                    if (Ch < '0' || (Ch > '9' && Ch < 'A') || Ch > 'Z' || c.Index > c.LineBuffer.Length)
                         break;
-                    Name += Me.ToString();
+                    Name += Ch.ToString();
                 }
                 c.Index--;
                 if (Name != "" && !c.StepMacroMML.ContainsKey(Name))
