@@ -3127,7 +3127,7 @@ namespace evveto
                         RF = c.RepeatFrame1[c.TrackIndex, R, RM] + c.RepeatFrame2[c.TrackIndex, R, RM];
                     }
                 }
-                var MF = (double) (c.TrackFrame[c.TrackIndex, 0] + Math.Max(c.BeforeLoopFrame[c.TrackIndex, 0], 0) + RF) / 59.94;
+                var MF = (c.TrackFrame[c.TrackIndex, 0] + Math.Max(c.BeforeLoopFrame[c.TrackIndex, 0], 0) + RF) / 59.94;
 
                 if (c.SeekMarker.ContainsKey(M))
                 {
@@ -3183,7 +3183,7 @@ namespace evveto
                         RF = c.RepeatFrame1[c.TrackIndex, R, RM] + c.RepeatFrame2[c.TrackIndex, R, RM];
                     }
                 }
-                c.JumpStartTime[Param] = (double)(c.TrackFrame[c.TrackIndex, 0] + Math.Max(c.BeforeLoopFrame[c.TrackIndex, 0], 0) + RF) / 59.94;
+                c.JumpStartTime[Param] = (c.TrackFrame[c.TrackIndex, 0] + Math.Max(c.BeforeLoopFrame[c.TrackIndex, 0], 0) + RF) / 59.94;
                 c.JumpStartLine[Param] = c.LineNumber;
             }
         }
