@@ -195,8 +195,7 @@ namespace evveto
                                 default:
                                     c.Message = "文法エラーです。";
                                     c.ErrorString = c.Read1().ToString();
-                                    var ci = "0123456789+-.^%# \t".IndexOf(c.ErrorString);
-                                    if (c.GetTimeCompile && ci >= 0)
+                                    if (c.GetTimeCompile && "0123456789+-.^%# \t".IndexOf(c.ErrorString) >= 0)
                                     {
                                         c.Index = c.LineBuffer.IndexOf("\0", c.Index);
                                         if (c.Index >= 0)
@@ -223,8 +222,7 @@ namespace evveto
             {
                 c.LinePlayLineNumber[c.TrackIndex].Add(c.LineNumber);
                 var BL = c.BeforeLoopFrame[c.TrackIndex, c.SoundId];
-                var LT = (BL > 0 ? BL : 0) + c.TrackFrame[c.TrackIndex, c.SoundId];
-                c.LinePlayTime[c.TrackIndex].Add(LT / 59.94);
+                c.LinePlayTime[c.TrackIndex].Add(((BL > 0 ? BL : 0) + c.TrackFrame[c.TrackIndex, c.SoundId]) / 59.94);
             }
             c.Index += 4;
         }
@@ -1851,8 +1849,7 @@ namespace evveto
             c.SkipSpace();
             c.Index++;
 
-            var C1 = c.Read1();
-            switch (C1)
+            switch (c.Read1())
             {
                 case '+':
                     {
@@ -2156,8 +2153,7 @@ namespace evveto
             {
                 if (c.CheckNextCharacter('L'))
                 {
-                    var Lg = c.SetNoteLength(false);
-                    Param2 = Lg.Sum(fr => fr);
+                    Param2 = c.SetNoteLength(false).Sum(fr => fr);
                     c.AddInfoText("Sコマンド第2パラメータ置換 : S" + Param.ToString() + "," + Param2.ToString());
                 }
                 else
@@ -3641,8 +3637,7 @@ namespace evveto
                 int Param2 = 0;
                 if (c.CheckNextCharacter('L'))
                 {
-                    var Lg = c.SetNoteLength(false);
-                    Param2 = Lg.Sum(fr => fr);
+                    Param2 = c.SetNoteLength(false).Sum(fr => fr);
                     c.AddInfoText("@RDコマンド第2パラメータ置換 : @RD" + Param.ToString() + "," + Param2.ToString());
                 }
                 else
@@ -4431,8 +4426,7 @@ namespace evveto
 
         public bool CheckUseHardwareEnvelopeVolumeHarf(string Name, string ProcessText = "スキップ")
         {
-            var CV = c.VoiceNumber[c.TrackIndex] < 0 ? 0 : c.VoiceNumber[c.TrackIndex];
-            if (c.VoiceDataUseHENVHarfVolume[CV])
+            if (c.VoiceDataUseHENVHarfVolume[c.VoiceNumber[c.TrackIndex] < 0 ? 0 : c.VoiceNumber[c.TrackIndex]])
             {
                 c.AddInfoText("H-を含む音色と" + Name + "は併用できないため、" + ProcessText + "しました。");
                 return true;
