@@ -3495,93 +3495,93 @@ namespace evveto
         void SetReleaseAfter()
         {
             c.RangeNotice("@RA コマンド", 0, 15, "-1～15、+1～15 で @R コマンド や @RV コマンドからの相対値となります。」");
-            var Param2 = 0;
+            var Param = 0;
             if (c.CheckNextCharacter('+'))
             {
-                Param2 = c.NumberRead(true);
-                if (Param2 < 0 || Param2 > 15)
+                Param = c.NumberRead(true);
+                if (Param < 0 || Param > 15)
                 {
-                    c.ErrorParameter("@RA+", Param2);
+                    c.ErrorParameter("@RA+", Param);
                     return;
                 }
-                Param2 += c.ReleaseVolume[c.TrackIndex] + c.ReleaseVolumeOffset[c.TrackIndex];
-                if (Param2 < 0)
-                    Param2 = 0;
-                if (Param2 > 15)
-                    Param2 = 15;
+                Param += c.ReleaseVolume[c.TrackIndex] + c.ReleaseVolumeOffset[c.TrackIndex];
+                if (Param < 0)
+                    Param = 0;
+                if (Param > 15)
+                    Param = 15;
             }
             else if (c.CheckNextCharacter('-'))
             {
-                Param2 = c.NumberRead(true);
-                if (Param2 < 0 || Param2 > 15)
+                Param = c.NumberRead(true);
+                if (Param < 0 || Param > 15)
                 {
-                    c.ErrorParameter("@RA-", Param2);
+                    c.ErrorParameter("@RA-", Param);
                     return;
                 }
-                Param2 = c.ReleaseVolume[c.TrackIndex] + c.ReleaseVolumeOffset[c.TrackIndex] - Param2;
-                if (Param2 < 0)
-                    Param2 = 0;
-                if (Param2 > 15)
-                    Param2 = 15;
+                Param = c.ReleaseVolume[c.TrackIndex] + c.ReleaseVolumeOffset[c.TrackIndex] - Param;
+                if (Param < 0)
+                    Param = 0;
+                if (Param > 15)
+                    Param = 15;
             }
             else
             {
-                Param2 = c.NumberRead(true);
-                if (Param2 < 0 || Param2 > 15)
+                Param = c.NumberRead(true);
+                if (Param < 0 || Param > 15)
                 {
-                    c.ErrorParameter("@RA", Param2);
+                    c.ErrorParameter("@RA", Param);
                     return;
                 }
             }
-            c.ReleaseVolumeAfter[c.TrackIndex] = Param2;
+            c.ReleaseVolumeAfter[c.TrackIndex] = Param;
             c.DataWrite(0x8d);
-            c.DataWrite(15 - Param2);
+            c.DataWrite(15 - Param);
             c.Message = null;
             c.ErrorString = null;
         }
         void SetReleaseLevel()
         {
             c.RangeNotice("@RL コマンド", 0, 15, "-1～15、+1～15 で @R コマンド や @RV コマンドからの相対値となります。」");
-            var Param2 = 0;
+            var Param = 0;
             if (c.CheckNextCharacter('+'))
             {
-                Param2 = c.NumberRead(true);
-                if (Param2 < 0 || Param2 > 15)
+                Param = c.NumberRead(true);
+                if (Param < 0 || Param > 15)
                 {
-                    c.ErrorParameter("@RL+", Param2);
+                    c.ErrorParameter("@RL+", Param);
                     return;
                 }
-                Param2 += c.ReleaseVolume[c.TrackIndex] + c.ReleaseVolumeOffset[c.TrackIndex];
-                if (Param2 < 0)
-                    Param2 = 0;
-                if (Param2 > 15)
-                    Param2 = 15;
+                Param += c.ReleaseVolume[c.TrackIndex] + c.ReleaseVolumeOffset[c.TrackIndex];
+                if (Param < 0)
+                    Param = 0;
+                if (Param > 15)
+                    Param = 15;
             }
             else if (c.CheckNextCharacter('-'))
             {
-                Param2 = c.NumberRead(true);
-                if (Param2 < 0 || Param2 > 15)
+                Param = c.NumberRead(true);
+                if (Param < 0 || Param > 15)
                 {
-                    c.ErrorParameter("@RL-", Param2);
+                    c.ErrorParameter("@RL-", Param);
                     return;
                 }
-                Param2 = c.ReleaseVolume[c.TrackIndex] + c.ReleaseVolumeOffset[c.TrackIndex] - Param2;
-                if (Param2 < 0)
-                    Param2 = 0;
-                if (Param2 > 15)
-                    Param2 = 15;
+                Param = c.ReleaseVolume[c.TrackIndex] + c.ReleaseVolumeOffset[c.TrackIndex] - Param;
+                if (Param < 0)
+                    Param = 0;
+                if (Param > 15)
+                    Param = 15;
             }
             else
             {
-                Param2 = c.NumberRead(true);
-                if (Param2 < 0 || Param2 > 15)
+                Param = c.NumberRead(true);
+                if (Param < 0 || Param > 15)
                 {
-                    c.ErrorParameter("@RL", Param2);
+                    c.ErrorParameter("@RL", Param);
                     return;
                 }
             }
             c.DataWrite(0x8d);
-            c.DataWrite(Param2 + 128);
+            c.DataWrite(Param + 128);
             c.Message = null;
             c.ErrorString = null;
         }
