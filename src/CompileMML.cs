@@ -2832,7 +2832,7 @@ namespace evveto
             var i = c.TrackIndex;
             var sg = c.TrackCode[i];
             c.ParameterText.Add("\n;====== " + c.TrackName[i] + " (" + ((c.BeforeLoopFrame[i, c.SoundId] < 0 ? 0 : c.BeforeLoopFrame[i, c.SoundId]) + c.TrackFrame[i, c.SoundId]).ToString() + "フレーム目) ======\n");
-            var sg2 = sg + "\tt" + c.Tempo[i].ToString();
+            var TempoLine = sg + "\tt" + c.Tempo[i].ToString();
             if (i > 0)
             {
                 // 移調設定
@@ -2849,11 +2849,11 @@ namespace evveto
                     j++;
                 }
                 if (aks != "")
-                    sg2 += " ks-" + aks;
+                    TempoLine += " ks-" + aks;
                 if (bks != "")
-                    sg2 += " ks+" + bks;
+                    TempoLine += " ks+" + bks;
             }
-            c.ParameterText.Add(sg2);
+            c.ParameterText.Add(TempoLine);
 
             if (i > 0)
             {
@@ -2921,25 +2921,25 @@ namespace evveto
             }
 
             c.ParameterText.Add(";\t【エフェクト】");
-            var sg3 = sg + "\t" + (c.PitchEnvelopeNumber[i] < 0 ? "@p- @m-" : "@" + (c.PitchEnvelopeType[c.PitchEnvelopeNumber[i]] == 1 ? "p" : "m") + c.PitchEnvelopeNumber[i].ToString());
-            sg3 += " @n" + (c.NoteEnvelopeNumber[i] < 0 ? "-" : c.NoteEnvelopeNumber[i].ToString());
-            sg3 += " @rd" + (c.ReleaseDelay[i] < 1 ? "-" : c.ReleaseDelay[i].ToString() + (c.ReleaseDelayFrame[i] < 0 ? "" : "," + c.ReleaseDelayFrame[i].ToString()));
-            sg3 += " @d" + (c.SelfDelayCount[i] < 255 ? c.SelfDelayCount[i].ToString() + "," + c.SelfDelayVolume[i].ToString() : "-");
-            c.ParameterText.Add(sg3);
+            var EffectLine = sg + "\t" + (c.PitchEnvelopeNumber[i] < 0 ? "@p- @m-" : "@" + (c.PitchEnvelopeType[c.PitchEnvelopeNumber[i]] == 1 ? "p" : "m") + c.PitchEnvelopeNumber[i].ToString());
+            EffectLine += " @n" + (c.NoteEnvelopeNumber[i] < 0 ? "-" : c.NoteEnvelopeNumber[i].ToString());
+            EffectLine += " @rd" + (c.ReleaseDelay[i] < 1 ? "-" : c.ReleaseDelay[i].ToString() + (c.ReleaseDelayFrame[i] < 0 ? "" : "," + c.ReleaseDelayFrame[i].ToString()));
+            EffectLine += " @d" + (c.SelfDelayCount[i] < 255 ? c.SelfDelayCount[i].ToString() + "," + c.SelfDelayVolume[i].ToString() : "-");
+            c.ParameterText.Add(EffectLine);
             c.ParameterText.Add(sg + "\t@r" + c.ReleaseVolume[i].ToString() + "," + c.ReleaseRate[i].ToString() + "; (@rv" + c.ReleaseVolume[i].ToString() + " @rr" + c.ReleaseRate[i].ToString() + ")");
 
             c.ParameterText.Add("\n;\t【シーケンス】");
             c.ParameterText.Add(sg + "\tvs" + (c.VolumeSequenceNumber[i] < 255 ? c.VolumeSequenceNumber[i].ToString() : "-") + " qs" + (c.QuantizeSequenceNumber[i] < 255 ? c.QuantizeSequenceNumber[i].ToString() : "-") + " @qs" + (c.AtQuantizeSequenceNumber[i] < 255 ? c.AtQuantizeSequenceNumber[i].ToString() : "-"));
 
             c.ParameterText.Add("\n;\t【アルペジオ】");
-            var sg5 = sg + "\tla";
+            var ArpeggioLengthLine = sg + "\tla";
             foreach (var lne in c.ArpeggioDefaultLength[i])
             {
                 if (lne == -1)
                     break;
-                sg5 = sg5 + (lne < 1000 ? lne.ToString() : "%" + (lne - 1000).ToString()) + ",";
+                ArpeggioLengthLine = ArpeggioLengthLine + (lne < 1000 ? lne.ToString() : "%" + (lne - 1000).ToString()) + ",";
             }
-            c.ParameterText.Add(sg5.Substring(0, sg5.Length - 1));
+            c.ParameterText.Add(ArpeggioLengthLine.Substring(0, ArpeggioLengthLine.Length - 1));
             c.ParameterText.Add(sg + "\t@as" + (c.ArpeggioLegato[i] ? "1" : "0") + " @ar" + c.ArpeggioRest[i].ToString());
             c.ParameterText.Add(sg + "\tva" + (c.ArpeggioVolumeSequenceNumber[i] < 255 ? c.ArpeggioVolumeSequenceNumber[i].ToString() : "-") + " qa" + (c.ArpeggioQuantizeSequenceNumber[i] < 255 ? c.ArpeggioQuantizeSequenceNumber[i].ToString() : "-") + " @qa" + (c.ArpeggioAtQuantizeSequenceNumber[i] < 255 ? c.ArpeggioAtQuantizeSequenceNumber[i].ToString() + (c.ArpeggioEndAtQuantize[c.TrackIndex] < 255 ? "," + c.ArpeggioEndAtQuantize[c.TrackIndex].ToString() : "") : "-"));
 
