@@ -3763,20 +3763,20 @@ namespace evveto
 
             if (c.CheckNextCharacter(','))
             {
-                var grv = c.DecimalNumberRead();
+                var Timebase = c.DecimalNumberRead();
                 if (T < 1 || T > 64)
                 {
                     c.RangeNotice("@T<n>,<m> の n は音長です。範囲", 1, 64, "\nパラメータを 2 つ指定することにより、任意の音長に対するフレーム数を定義できます。この値によって自動的にテンポが決まり、たとえば @T4,32 なら T112.5 を設定したことになります。");
-                    c.ErrorParameter("@T" + T.ToString() + ", ", grv);
+                    c.ErrorParameter("@T" + T.ToString() + ", ", Timebase);
                     return true;
                 }
-                if (grv < 1 || grv > 100)
+                if (Timebase < 1 || Timebase > 100)
                 {
                     c.RangeNotice("@T<n>,<m> の m はタイムベース値です。範囲", 1, 100, "\nパラメータを 2 つ指定することにより、任意の音長に対するフレーム数を定義できます。この値によって自動的にテンポが決まり、たとえば @T4,32 なら T112.5 を設定したことになります。");
-                    c.ErrorParameter("@T" + T.ToString() + ", ", grv);
+                    c.ErrorParameter("@T" + T.ToString() + ", ", Timebase);
                     return true;
                 }
-                c.Tempo[c.TrackIndex] = (14400 / T) / grv;
+                c.Tempo[c.TrackIndex] = (14400 / T) / Timebase;
             }
             else
             {
@@ -4376,17 +4376,17 @@ namespace evveto
                 if (!c.CheckNextCharacter(','))
                     break;
             }
-            int mfs = 0;
+            int UncalledMacros = 0;
             for (int i = 2; i >= 0; i--)
             {
                 if (c.SelectStepMacroName[c.TrackIndex, i] == null)
-                    mfs++;
+                    UncalledMacros++;
                 else
                 {
                     var SN = c.SelectStepMacroName[c.TrackIndex, i];
                     if (!c.StepMacroMML.ContainsKey(SN))
                     {
-                        mfs++;
+                        UncalledMacros++;
                         continue;
                     }
                     var j = c.Index;
@@ -4404,7 +4404,7 @@ namespace evveto
                     c.Index = j - 1;
                 }
             }
-            if (mfs > 2)
+            if (UncalledMacros > 2)
             {
                 c.Message = "ステップマクロが呼び出されていません。\nXコマンドを実行する前に 「 ?＜マクロ名＞ 」 でステップマクロを選択してください。";
                 c.ErrorString = "X";
