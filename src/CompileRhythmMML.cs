@@ -121,9 +121,9 @@ namespace evveto {
 			foreach(byte Byte in LengthBytes)
 				c.DataWrite(Byte);
 			if(c.FrameAnalyzeCount[c.TrackIndex] > 0) {
-				int CB = LengthBytes.Sum(i => i);
+				int Frames = LengthBytes.Sum(i => i);
 				string Text = "\t" + (NoteNumber < 0 ? 'R' : c.StoreRhythmCode[NoteNumber]);
-				Text += " % " + CB + "\n";
+				Text += " % " + Frames + "\n";
 				c.FrameAnalyzeText[c.TrackIndex] += Text;
 				c.FrameAnalyzeCount[c.TrackIndex]++;
 				// The analysis text stays active for 8 more events, then the counter resets to 0
@@ -168,8 +168,8 @@ namespace evveto {
 					c.Message = "V" + Char + " コマンドの値が指定されていません。";
 					return;
 				}
-				char Char2 = c.Read1(-1);
-				if(Char2 == '+') {
+				char Next = c.Read1(-1);
+				if(Next == '+') {
 					//	Vr+n
 					Volume = c.NumberRead(true, true);
 					// A negative read is treated as a step of 1.
@@ -179,7 +179,7 @@ namespace evveto {
 					// relative down 64+index, absolute 160+index, each followed by one value byte.
 					c.DataWrite(Index + 96);
 					c.RhythmVolume[Index] += Volume;
-				} else if(Char2 == '-') {
+				} else if(Next == '-') {
 					//	Vr-n
 					Volume = c.NumberRead(true, true);
 					if(Volume < 0)
@@ -220,10 +220,10 @@ namespace evveto {
 				// Whole-kit forms use single opcodes (127 up, 95 down, 191 absolute); unlike the
 				// per-voice forms, the tracked volumes here are clamped to 0..15.
 				c.DataWrite(127);
-				for(int i2 = 0; i2 < c.RhythmVolume.Length; i2++) {
-					c.RhythmVolume[i2] += Volume;
-					if(c.RhythmVolume[i2] > 15)
-						c.RhythmVolume[i2] = 15;
+				for(int i = 0; i < c.RhythmVolume.Length; i++) {
+					c.RhythmVolume[i] += Volume;
+					if(c.RhythmVolume[i] > 15)
+						c.RhythmVolume[i] = 15;
 				}
 			} else if(Char3 == '-') {
 				//	V-n
@@ -231,10 +231,10 @@ namespace evveto {
 				if(Volume < 0)
 					Volume = 1;
 				c.DataWrite(95);
-				for(int i2 = 0; i2 < c.RhythmVolume.Length; i2++) {
-					c.RhythmVolume[i2] -= Volume;
-					if(c.RhythmVolume[i2] < 0)
-						c.RhythmVolume[i2] = 0;
+				for(int i = 0; i < c.RhythmVolume.Length; i++) {
+					c.RhythmVolume[i] -= Volume;
+					if(c.RhythmVolume[i] < 0)
+						c.RhythmVolume[i] = 0;
 				}
 			} else {
 				//	V
@@ -247,8 +247,8 @@ namespace evveto {
 				}
 				Volume = 15 - Volume;
 				c.DataWrite(191);
-				for(int i2 = 0; i2 < c.RhythmVolume.Length; i2++)
-					c.RhythmVolume[i2] = 15 - Volume;
+				for(int i = 0; i < c.RhythmVolume.Length; i++)
+					c.RhythmVolume[i] = 15 - Volume;
 			}
 			c.DataWrite(Volume);
 		}
