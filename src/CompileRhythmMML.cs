@@ -206,13 +206,12 @@ namespace evveto {
 			}
 			// Reached only when the character after V is not a defined rhythm voice, so any letter
 			// here is an undefined voice name.
-			char Char3 = c.Read1(-1);
-			if(Char3 >= 'A' && Char3 <= 'Z') {
-				c.Message = "「 " + Char3 + " 」 はリズム音色名として定義されていません。";
-				c.ErrorString = "V" + Char3;
+			if(Char >= 'A' && Char <= 'Z') {
+				c.Message = "「 " + Char + " 」 はリズム音色名として定義されていません。";
+				c.ErrorString = "V" + Char;
 				return;
 			}
-			if(Char3 == '+') {
+			if(Char == '+') {
 				//	V+n
 				Volume = c.NumberRead(true, true);
 				if(Volume < 0)
@@ -225,7 +224,7 @@ namespace evveto {
 					if(c.RhythmVolume[i] > 15)
 						c.RhythmVolume[i] = 15;
 				}
-			} else if(Char3 == '-') {
+			} else if(Char == '-') {
 				//	V-n
 				Volume = c.NumberRead(true, true);
 				if(Volume < 0)
