@@ -341,12 +341,12 @@ namespace evveto
 			}
 
 
-			int gi = 0;
-			foreach (int SEAddress in c.SEUseAddress)
+			int i = 0;
+			foreach (int UseAddress in c.SEUseAddress)
 			{
-				c.LineNumber = c.SEUseLine[gi];
+				c.LineNumber = c.SEUseLine[i];
 				// [SE番号] を SEAddres テーブルから探す 番号指定
-				int Number = c.SEUseNumber[gi];
+				int Number = c.SEUseNumber[i];
 				c.ErrorParameter("!S", Number);
 
 				// SE numbers are limited to 1..99, and an SEAddress entry below 0 means undefined.
@@ -364,10 +364,10 @@ namespace evveto
 
 				int s = c.SEAddress[Number] + SEAddressOffset;
 
-				c.BGMData[SEAddress + 1] = (byte)(s & 255);
-				c.BGMData[SEAddress + 2] = (byte)(s / 256);
+				c.BGMData[UseAddress + 1] = (byte)(s & 255);
+				c.BGMData[UseAddress + 2] = (byte)(s / 256);
 
-				gi++;
+				i++;
 			}
 		}
 
