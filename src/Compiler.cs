@@ -470,10 +470,10 @@ namespace evveto
 			{
 				MacroPointData LastPoint = c.MacroPoint[c.MacroPoint.Count - 1];
 
-				int EndPosition = MacroPosition + IndexOffset;
+				int StartPosition = MacroPosition + IndexOffset;
 				// An expansion that starts inside the last recorded span on the same track extends
 				// that span instead of adding a new one.
-				if (LastPoint.TrackNumber == TrackNumber && LastPoint.StartIndex <= EndPosition && LastPoint.EndIndex > EndPosition + 1)
+				if (LastPoint.TrackNumber == TrackNumber && LastPoint.StartIndex <= StartPosition && LastPoint.EndIndex > StartPosition + 1)
 				{
 					int AddLength = MacroMML.Length - 1 - Symbol.Length;
 					c.MacroPoint[c.MacroPoint.Count - 1].EndIndex += AddLength;
