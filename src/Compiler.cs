@@ -866,14 +866,14 @@ namespace evveto
 			for (int i = 0; i < 16 && i < FileLines.Length; i++)
 			{
 				string[] Items = FileLines[i].Split(',');
-				int l0, l1;
-				if (Items.Length < 3 || !int.TryParse(Items[0], out l0) || !int.TryParse(Items[1], out l1))
+				int LoopStart, LoopEnd;
+				if (Items.Length < 3 || !int.TryParse(Items[0], out LoopStart) || !int.TryParse(Items[1], out LoopEnd))
 				{
 					c.Message = "音色ファイル 「 " + FileName + " 」 が壊れています。";
 					return;
 				}
-				string Data = Items[2].Trim().PadRight(Math.Max(l0, l1) + 1, '0');
-				c.VoiceMMLFromFile.Add("@" + i + "=" + Data.Substring(0, Math.Min(l0, l1)) + "L" + Data.Substring(Math.Min(l0, l1), Math.Abs(l1 - l0) + 1));
+				string Data = Items[2].Trim().PadRight(Math.Max(LoopStart, LoopEnd) + 1, '0');
+				c.VoiceMMLFromFile.Add("@" + i + "=" + Data.Substring(0, Math.Min(LoopStart, LoopEnd)) + "L" + Data.Substring(Math.Min(LoopStart, LoopEnd), Math.Abs(LoopEnd - LoopStart) + 1));
 			}
 		}
 
