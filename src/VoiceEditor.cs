@@ -584,34 +584,33 @@ namespace evveto
             // ReadVoiceDataFromText assume exactly 16 entries.
             SetPresetData(new int[] { 15, 14, 14, 13, 13, 12, 12, 12, 12, 12, 27 }, Frame);
             SetPresetData(new int[] { 12, 14, 15, 14, 14, 13, 13, 12, 12, 12, 12, 27 }, Frame);
-            // Span is 10, so in these tables it stands for volume 10.
-            SetPresetData(new int[] { 15, 13, 13, 12, 12, 12, 11, 11, 11, 11, Span, Span, Span, Span, Span,
+            SetPresetData(new int[] { 15, 13, 13, 12, 12, 12, 11, 11, 11, 11, 10, 10, 10, 10, 10,
       9, 9, 9, 9, 9, 9, 8, 8, 8, 8, 8, 8, 8, 7, 7, 7, 7, 7, 7, 7, 7, 6, 6, 6, 6, 6, 6, 6, 6, 5, 5, 5, 5, 5, 5, 5, 5,
       4, 4, 4, 4, 4, 4, 4, 4, 3, 3, 3, 3, 3, 3, 3, 3, 2, 2, 2, 2, 2, 2, 2, 2, 1, 1, 1, 1, 1, 1, 1, 1, 16 }, Frame);
             SetPresetData(new int[] {
-      15, 14, 13, 12, 12, 11, 11, 11, Span, Span, Span, 9, 9, 9, 9, 8, 8, 8, 8, 7, 7, 7, 7, 7, 6, 6, 6, 6, 6, 5,
+      15, 14, 13, 12, 12, 11, 11, 11, 10, 10, 10, 9, 9, 9, 9, 8, 8, 8, 8, 7, 7, 7, 7, 7, 6, 6, 6, 6, 6, 5,
       5, 5, 5, 5, 4, 4, 4, 4, 4, 3, 3, 3, 3, 3, 2, 2, 2, 2, 2, 2, 1, 1, 1, 1, 1, 1, 16 }, Frame);
-            SetPresetData(new int[] { 15, 13, 12, 11, Span, 9, 9, 8, 7, 7, 6, 5, 5, 4, 3, 3, 2, 2, 1, 1, 1, 16 }, Frame);
-            // TopMargin is 28 here, so it acts as volume 12 with a loop start at index 5; in the
-            // last preset it is a one-frame voice at volume 12 that loops on itself.
-            SetPresetData(new int[] { 13, 14, 15, 14, 13, TopMargin, 12, 12, 11, 11, 11, 12, 12, 12, 13, 13, 13 }, Frame);
-            SetPresetData(new int[] { 15, 13, 27, 11, 11, Span, Span, Span, 11, 11, 11, 12, 12, 12 }, Frame);
+            SetPresetData(new int[] { 15, 13, 12, 11, 10, 9, 9, 8, 7, 7, 6, 5, 5, 4, 3, 3, 2, 2, 1, 1, 1, 16 }, Frame);
+            // 28 is volume 12 with a loop start at index 5; in the last preset it is a one-frame
+            // voice at volume 12 that loops on itself.
+            SetPresetData(new int[] { 13, 14, 15, 14, 13, 28, 12, 12, 11, 11, 11, 12, 12, 12, 13, 13, 13 }, Frame);
+            SetPresetData(new int[] { 15, 13, 27, 11, 11, 10, 10, 10, 11, 11, 11, 12, 12, 12 }, Frame);
             SetPresetData(new int[] { 11, 11, 12, 12, 13, 13, 14, 14, 15, 14, 14, 13, 13, 12, 12, 27 }, Frame);
-            SetPresetData(new int[] { 15, 14, 13, 12, 11, 11, 11, 11, 11, 12, 12, 12, 12, 11, Span, Span, Span, Span,
-            11, 11, 11, 11, Span, 9, 9, 9, 9, 9, Span, Span, Span, Span, 9, 8, 8, 8, 8, 8, 9, 9, 9, 9, 8, 7, 7, 7, 7,
+            SetPresetData(new int[] { 15, 14, 13, 12, 11, 11, 11, 11, 11, 12, 12, 12, 12, 11, 10, 10, 10, 10,
+            11, 11, 11, 11, 10, 9, 9, 9, 9, 9, 10, 10, 10, 10, 9, 8, 8, 8, 8, 8, 9, 9, 9, 9, 8, 7, 7, 7, 7,
             7, 8, 8, 8, 8, 7, 6, 6, 6, 6, 6, 7, 7, 7, 7, 6, 5, 5, 5, 5, 5, 6, 6, 6, 6, 5, 4, 4, 4, 4, 4, 5, 5, 5, 5,
             4, 19, 3, 3, 4, 4, 4 }, Frame);
-            SetPresetData(new int[] { 15, 9, 14, 9, 13, 9, 12, 8, 12, 8, 12, 8, 11, 7, 11, 7, 11, 7, Span, 6, Span, 6,
-            Span, 6, 9, 5, 9, 5, 9, 5, 8, 5, 8, 4, 8, 4, 7, 4, 7, 4, 7, 3, 6, 3, 6, 3, 6, 3, 5, 2, 5, 2, 5, 2, 4, 2,
+            SetPresetData(new int[] { 15, 9, 14, 9, 13, 9, 12, 8, 12, 8, 12, 8, 11, 7, 11, 7, 11, 7, 10, 6, 10, 6,
+            10, 6, 9, 5, 9, 5, 9, 5, 8, 5, 8, 4, 8, 4, 7, 4, 7, 4, 7, 3, 6, 3, 6, 3, 6, 3, 5, 2, 5, 2, 5, 2, 4, 2,
             4, 2, 4, 1, 4, 1, 3, 1, 3, 1, 3, 1, 3, 0, 2, 0, 2, 0, 2, 0, 2, 0, 2, 0, 17, 0 }, Frame);
-            SetPresetData(new int[] { 15, 13, 12, Span, 9, 13, 12, 11, 9, 8, 12, 11, Span, 8, 7, 11, Span, 25 }, Frame);
-            SetPresetData(new int[] { 15, 14, 13, Span, 9, 8, 13, 12, 11, 8, 7, 6, 11, Span, 9, 6, 5, 4, 9, 8, 7, 5,
+            SetPresetData(new int[] { 15, 13, 12, 10, 9, 13, 12, 11, 9, 8, 12, 11, 10, 8, 7, 11, 10, 25 }, Frame);
+            SetPresetData(new int[] { 15, 14, 13, 10, 9, 8, 13, 12, 11, 8, 7, 6, 11, 10, 9, 6, 5, 4, 9, 8, 7, 5,
             4, 3, 7, 6, 5, 4, 3, 2, 6, 5, 4, 3, 2, 1, 5, 4, 3, 2, 1, 0, 4, 3, 2, 1, 16 }, Frame);
-            SetPresetData(new int[] { 15, 8, 0, 0, 14, 7, 0, 0, 13, 7, 0, 0, 12, 6, 0, 0, 11, 6, 0, 0, Span, 5,
+            SetPresetData(new int[] { 15, 8, 0, 0, 14, 7, 0, 0, 13, 7, 0, 0, 12, 6, 0, 0, 11, 6, 0, 0, 10, 5,
             0, 0, 9, 5, 0, 0, 8, 4, 0, 0, 7, 4, 0, 0, 6, 3, 0, 0, 5, 3, 0, 0, 4, 2, 0, 0, 3, 2, 0, 0, 1, 16 }, Frame);
             SetPresetData(new int[] { 11, 14, 14, 29 }, Frame);
-            SetPresetData(new int[] { 3, 5, 8, Span, 12, 14, 15, 14, 13, 12, 11, Span, 9, 8, 7, 6, 5, 4, 3, 2, 1, 16 }, Frame);
-            SetPresetData(new int[] { TopMargin }, Frame);
+            SetPresetData(new int[] { 3, 5, 8, 10, 12, 14, 15, 14, 13, 12, 11, 10, 9, 8, 7, 6, 5, 4, 3, 2, 1, 16 }, Frame);
+            SetPresetData(new int[] { 28 }, Frame);
 
             SetTitle();
             SetGraph();
