@@ -369,7 +369,7 @@ namespace evveto
                         return;
                     }
 
-                    if (Data[Data.Count - 1] == 160L)
+                    if (Data[Data.Count - 1] == 160)
                     {
                         if ((iVal + 1) == Data.Count)
                         {
@@ -1109,11 +1109,11 @@ namespace evveto
                     {
                         // Codes 161 to 174 interrupt the step count for the next byte, so a
                         // command's parameter byte is not treated as a level.
-                        if (refByt > 160L && refByt < 175L)
+                        if (refByt > 160 && refByt < 175)
                         {
                             isNext = false;
                         }
-                        else if (refByt < 16L || !isNext)
+                        else if (refByt < 16 || !isNext)
                         {
                             if (isNext)
                             {
@@ -1158,7 +1158,7 @@ namespace evveto
                         }
 
                         TempData2.Add((byte)(refByt));
-                        if (LevVal < 0 && refByt == 0L)
+                        if (LevVal < 0 && refByt == 0)
                         {
                             break;
                         }
@@ -1171,7 +1171,7 @@ namespace evveto
                 while (TempData2.Count > 2)
                 {
                     int refByt = TempData2[TempData2.Count - 2];
-                    if (refByt <= 160L || refByt >= 175L)
+                    if (refByt <= 160 || refByt >= 175)
                     {
                         break;
                     }
@@ -1246,7 +1246,7 @@ namespace evveto
             }
 
             // A terminator of exactly 240 means L came with no data after it.
-            if (Data[Data.Count - 1] == 240L)
+            if (Data[Data.Count - 1] == 240)
             {
                 c.Message = VoiceNumber.ToString() + " 番の音色データ内の L コマンド以降にデータがありません。";
                 c.ErrorString = "@" + VoiceNumber.ToString() + " = ... L";
