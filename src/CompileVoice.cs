@@ -100,7 +100,7 @@ namespace evveto
                             }
                             else
                                 Count = nRepeat;
-                            for (int RepCnt = 0, loopTo = Count - 1; RepCnt <= loopTo; RepCnt++)
+                            for (int RepCnt = 0; RepCnt <= Count - 1; RepCnt++)
                                 Line = Line + sRepeat.Replace(',', ' ') + " ";
                             break;
                         }
@@ -473,7 +473,7 @@ namespace evveto
                     // the same integer level merge into one byte, up to 10 frames.
                     decimal Each = (decimal)(nNoteLen - volume) / Length;
                     decimal Value = nNoteLen;
-                    for (int x = 0, loopTo1 = Length - 1; x <= loopTo1; x++)
+                    for (int x = 0; x <= Length - 1; x++)
                     {
                         Value -= Each;
                         // A byte is emitted when the level changes or when the run already spans
@@ -840,7 +840,7 @@ namespace evveto
                             }
                         }
 
-                        for (int RCmdCnt = 0, loopTo2 = Length - 1; RCmdCnt <= loopTo2; RCmdCnt++)
+                        for (int RCmdCnt = 0; RCmdCnt <= Length - 1; RCmdCnt++)
                         {
                             Data.Add((byte)(160));
                             if (Loop)
@@ -1063,7 +1063,7 @@ namespace evveto
                     {
                         int Count;
                         Count = item / 16 + 1;
-                        for (int RAddLoop = 0, loopTo3 = Count - 1; RAddLoop <= loopTo3; RAddLoop++)
+                        for (int RAddLoop = 0; RAddLoop <= Count - 1; RAddLoop++)
                         {
                             TempData.Add((byte)((item & 0xF)));
                             Clock += 1;
@@ -1535,7 +1535,7 @@ namespace evveto
             double rvalue = 0d;
             // The attack rises from 0 to 15 over 64 - 2*AR frames, truncated per frame. AR 31
             // gives 2 frames (7, 15), and AR 1 gives 62.
-            for (int i = 0, loopTo = 64 - (AttackRate * 2) - 1; i <= loopTo; i++)
+            for (int i = 0; i <= 64 - (AttackRate * 2) - 1; i++)
             {
                 rvalue += 15d / (64 - (AttackRate * 2));
                 Data.Add((byte)(rvalue));
@@ -1552,7 +1552,7 @@ namespace evveto
             // the decay and holds at the peak.
             if (DecayRate > 0)
             {
-                for (int i = 0, loopTo1 = 128 - (DecayRate * 4) - 1; i <= loopTo1; i++)
+                for (int i = 0; i <= 128 - (DecayRate * 4) - 1; i++)
                 {
                     rvalue -= 15d / (128 - (DecayRate * 4));
                     if (rvalue < SustainLevel)
@@ -1970,7 +1970,7 @@ namespace evveto
                         }
                     }
 
-                    for (int i = 0, loopTo = Length - 1; i <= loopTo; i++)
+                    for (int i = 0; i <= Length - 1; i++)
                     {
                         // Pitches are stored with the sign flipped, so -Pitch of a positive value
                         // is written as its two's-complement byte.
@@ -2197,18 +2197,18 @@ namespace evveto
                             a = -a;
                         }
 
-                        for (int Rep = 0, loopTo = DAddCount - 1; Rep <= loopTo; Rep++)
+                        for (int Rep = 0; Rep <= DAddCount - 1; Rep++)
                         {
                             double b = 0d;
-                            for (int i = 0, loopTo1 = Frame - 1; i <= loopTo1; i++)
+                            for (int i = 0; i <= Frame - 1; i++)
                             {
                                 b += a;
                                 Data.Add((byte)(b));
                             }
 
-                            for (int i = 0, loopTo2 = 1; i <= loopTo2; i++)
+                            for (int i = 0; i <= 1; i++)
                             {
-                                for (int j = 0, loopTo3 = Frame - 1; j <= loopTo3; j++)
+                                for (int j = 0; j <= Frame - 1; j++)
                                 {
                                     b -= a;
                                     Data.Add((byte)(b));
@@ -2220,7 +2220,7 @@ namespace evveto
                                 }
                             }
 
-                            for (int i = 0, loopTo4 = Frame - 1; i <= loopTo4; i++)
+                            for (int i = 0; i <= Frame - 1; i++)
                             {
                                 b += a;
                                 Data.Add((byte)(b));
@@ -2284,13 +2284,13 @@ namespace evveto
                         }
 
                         Data.Add((byte)(Depth / 2 + 1));
-                        for (int i = 0, loopTo5 = Frame - 1; i <= loopTo5; i++)
+                        for (int i = 0; i <= Frame - 1; i++)
                         {
                             Data.Add(0);
                         }
 
                         Data.Add((byte)(-Depth));
-                        for (int i = 0, loopTo6 = Frame - 1; i <= loopTo6; i++)
+                        for (int i = 0; i <= Frame - 1; i++)
                         {
                             Data.Add(0);
                         }
@@ -2313,16 +2313,16 @@ namespace evveto
                             a = -a;
                         }
 
-                        for (int Rep = 0, loopTo7 = DAddCount - 1; Rep <= loopTo7; Rep++)
+                        for (int Rep = 0; Rep <= DAddCount - 1; Rep++)
                         {
                             double b = 0d;
-                            for (int i = 0, loopTo8 = Frame - 1; i <= loopTo8; i++)
+                            for (int i = 0; i <= Frame - 1; i++)
                             {
                                 b += a;
                                 Data.Add((byte)(b));
                             }
 
-                            for (int i = 0, loopTo9 = Frame - 1; i <= loopTo9; i++)
+                            for (int i = 0; i <= Frame - 1; i++)
                             {
                                 b -= a;
                                 Data.Add((byte)(b));
@@ -2382,13 +2382,13 @@ namespace evveto
                         }
 
                         Data.Add((byte)Depth);
-                        for (int i = 0, loopTo10 = Frame - 1; i <= loopTo10; i++)
+                        for (int i = 0; i <= Frame - 1; i++)
                         {
                             Data.Add(0);
                         }
 
                         Data.Add((byte)(-Depth));
-                        for (int i = 0, loopTo11 = Frame - 1; i <= loopTo11; i++)
+                        for (int i = 0; i <= Frame - 1; i++)
                         {
                             Data.Add(0);
                         }
@@ -2406,10 +2406,10 @@ namespace evveto
                         // cycle is 2*(Frame+1) samples. Type 9 inverts it.
                         Frame += 1;
                         double a = Math.PI / Frame;
-                        for (int Rep = 0, loopTo12 = DAddCount - 1; Rep <= loopTo12; Rep++)
+                        for (int Rep = 0; Rep <= DAddCount - 1; Rep++)
                         {
                             double b = 0d;
-                            for (int i = 0, loopTo13 = (Frame * 2) - 1; i <= loopTo13; i++)
+                            for (int i = 0; i <= (Frame * 2) - 1; i++)
                             {
                                 double wave = Math.Sin(b) * Depth;
                                 if (Type == 8)
@@ -2470,10 +2470,10 @@ namespace evveto
                         // at 3π/2 so the wave begins at 0, and the amplitude is Depth/2 around
                         // Depth/2.
                         Depth /= 2;
-                        for (int Rep = 0, loopTo14 = DAddCount - 1; Rep <= loopTo14; Rep++)
+                        for (int Rep = 0; Rep <= DAddCount - 1; Rep++)
                         {
                             double b = (3d * Math.PI) / 2d;
-                            for (int i = 0, loopTo15 = (Frame * 2) - 1; i <= loopTo15; i++)
+                            for (int i = 0; i <= (Frame * 2) - 1; i++)
                             {
                                 double wave = (Math.Sin(b) * Depth) + Depth;
                                 if (Type == 10)
@@ -3259,7 +3259,7 @@ namespace evveto
                     {
                         // The log line is found by text search. "@1=" cannot match "@11=" because
                         // the '=' must follow the number directly.
-                        for (int i = 0, loopTo = c.VoiceInfoMML.Count - 1; i <= loopTo; i++)
+                        for (int i = 0; i <= c.VoiceInfoMML.Count - 1; i++)
                         {
                             string x = c.VoiceInfoMML[i];
                             if (x.Contains("@" + item.Index.ToString() + "="))
