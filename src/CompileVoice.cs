@@ -3261,8 +3261,7 @@ namespace evveto
                         // the '=' must follow the number directly.
                         for (int i = 0; i <= c.VoiceInfoMML.Count - 1; i++)
                         {
-                            string x = c.VoiceInfoMML[i];
-                            if (x.Contains("@" + item.Index.ToString() + "="))
+                            if (c.VoiceInfoMML[i].Contains("@" + item.Index.ToString() + "="))
                             {
                                 c.VoiceInfoText.Add(c.VoiceInfoMML[i]);
                                 break;
