@@ -541,13 +541,13 @@ namespace evveto
                             interval = interval | 128;
                         }
 
-                        Data.Add((byte)(165));
+                        Data.Add(165);
                         Data.Add((byte)interval);
                         // The first VI also puts a "165, 0" pair at the front, which resets the
                         // interval when the instrument starts.
                         if (!hasVIdata)
                         {
-                            Data.Insert(0, (byte)165);
+                            Data.Insert(0, 165);
                             Data.Insert(1, 0);
                             hasVIdata = true;
                         }
@@ -726,7 +726,7 @@ namespace evveto
                                             // starts.
                                             if (!hasPitData)
                                             {
-                                                Data.Insert(0, (byte)(162));
+                                                Data.Insert(0, 162);
                                                 Data.Insert(1, 0);
                                                 hasPitData = true;
                                             }
@@ -842,7 +842,7 @@ namespace evveto
 
                         for (int RCmdCnt = 0; RCmdCnt <= Length - 1; RCmdCnt++)
                         {
-                            Data.Add((byte)(160));
+                            Data.Add(160);
                             if (Loop)
                                 Point++;
                         }
@@ -1772,7 +1772,7 @@ namespace evveto
                                 return;
                             }
 
-                            Data.Add((byte)(6));
+                            Data.Add(6);
                             Data.Add((byte)(Frequency));
                             break;
                         }
@@ -1787,7 +1787,7 @@ namespace evveto
                                 return;
                             }
 
-                            Data.Add((byte)(1));
+                            Data.Add(1);
                             Data.Add((byte)(Volume));
                             break;
                         }
@@ -1804,10 +1804,10 @@ namespace evveto
 
                             // Setting the shape is followed by "1, 16", which writes 16 to index
                             // 1.
-                            Data.Add((byte)(13));
+                            Data.Add(13);
                             Data.Add((byte)(EnvType));
-                            Data.Add((byte)(1));
-                            Data.Add((byte)(16));
+                            Data.Add(1);
+                            Data.Add(16);
                             break;
                         }
 
@@ -1821,9 +1821,9 @@ namespace evveto
                                 return;
                             }
 
-                            Data.Add((byte)(11));
+                            Data.Add(11);
                             Data.Add((byte)(EnvTime & 255));
-                            Data.Add((byte)(12));
+                            Data.Add(12);
                             Data.Add((byte)(EnvTime / 256));
                             break;
                         }
@@ -1857,7 +1857,7 @@ namespace evveto
                 return;
             }
 
-            Data.Add((byte)(255));
+            Data.Add(255);
             if (storeIndex < 0)
             {
                 c.RhythmVoiceData.Add(Data.ToArray());
