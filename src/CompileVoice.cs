@@ -37,7 +37,7 @@ namespace evveto
             // LineBuffer keeps the '=' and everything after it, so the bracket expansion below
             // works only on the data part and never touches the name.
             c.LineBuffer = Line.Substring(sp[0].Length);
-            bool objRepeat = false;
+            bool inRepeat = false;
             // If no count follows '[', the count defaults to 2.
             int nRepeat = 2;
             string sRepeat = "";
@@ -51,14 +51,14 @@ namespace evveto
                 {
                     case '[':
                         {
-                            if (objRepeat)
+                            if (inRepeat)
                             {
                                 c.Message = "音色定義内ではリピートのネストはできません。";
                                 c.ErrorLine = ++LineNumber;
                                 return;
                             }
 
-                            objRepeat = true;
+                            inRepeat = true;
                             // A NumberRead result of -32769 or less means "no number written".
                             // That lets the repeat count come either right after '[' or right
                             // after ']'.
@@ -74,14 +74,14 @@ namespace evveto
                                 break;
                             }
 
-                            if (!objRepeat)
+                            if (!inRepeat)
                             {
                                 c.Message = "「 [ 」の外で「 ] 」が使用されています。";
                                 c.ErrorLine = ++LineNumber;
                                 return;
                             }
 
-                            objRepeat = false;
+                            inRepeat = false;
                             int Count;
                             // This is the form with no count after '['. A count after ']' is read
                             // here, it must be 0 to 255, and it defaults to 2 when absent. A count
@@ -107,7 +107,7 @@ namespace evveto
 
                     default:
                         {
-                            if (objRepeat)
+                            if (inRepeat)
                                 sRepeat += chr.ToString();
                             else
                                 Line += chr.ToString();
