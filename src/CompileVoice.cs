@@ -300,10 +300,9 @@ namespace evveto
             c.Index++;
             c.ErrorString += " =";
             int volume = -1;
-            // nNoteLen holds the last emitted volume level, which is the start point for '=' ramps
-            // and the fallback level at the end of the line. Despite its name, it is a level and
-            // not a length.
-            int nNoteLen = 15;
+            // LastLevel holds the last emitted volume level, which is the start point for '=' ramps
+            // and the fallback level at the end of the line.
+            int LastLevel = 15;
             // CurrentVol counts extra frames of the same level (0 to 9) that have not been written
             // yet. volume is the pending level, or -1 when there is none.
             int CurrentVol = 0;
@@ -336,7 +335,7 @@ namespace evveto
                     {
                         if (volume < 0)
                         {
-                            volume = nNoteLen;
+                            volume = LastLevel;
                         }
 
                         if (volume < 0)
@@ -441,7 +440,7 @@ namespace evveto
                     Data.Add((byte)((Count * 16 + volume) & 255));
                     if (Loop)
                         Point++;
-                    nNoteLen = volume;
+                    LastLevel = volume;
                     volume = -1;
                 }
                 else if (chr == '=')
@@ -464,27 +463,27 @@ namespace evveto
                         return;
                     }
 
-                    if (nNoteLen < 0)
+                    if (LastLevel < 0)
                     {
-                        nNoteLen = 0;
+                        LastLevel = 0;
                     }
 
                     // This is the step per frame, as a decimal fraction. Frames that truncate to
                     // the same integer level merge into one byte, up to 10 frames.
-                    decimal Each = (decimal)(nNoteLen - volume) / Length;
-                    decimal Value = nNoteLen;
+                    decimal Each = (decimal)(LastLevel - volume) / Length;
+                    decimal Value = LastLevel;
                     for (int x = 0; x <= Length - 1; x++)
                     {
                         Value -= Each;
                         // A byte is emitted when the level changes or when the run already spans
                         // 10 frames (CurrentVol above 8).
-                        if (nNoteLen != (int)Value || CurrentVol > 8)
+                        if (LastLevel != (int)Value || CurrentVol > 8)
                         {
-                            Data.Add((byte)((CurrentVol * 16) + nNoteLen & 255));
+                            Data.Add((byte)((CurrentVol * 16) + LastLevel & 255));
                             if (Loop)
                                 Point++;
                             CurrentVol = 0;
-                            nNoteLen = (int)Value;
+                            LastLevel = (int)Value;
                         }
                         else
                         {
@@ -502,7 +501,7 @@ namespace evveto
                         if (volume > -1)
                         {
                             Data.Add((byte)((CurrentVol * 16 + volume) & 255));
-                            nNoteLen = volume;
+                            LastLevel = volume;
                             volume = -1;
                         }
 
@@ -623,7 +622,7 @@ namespace evveto
                             Data.Add((byte)(volume & 255));
                             if (Loop)
                                 Point++;
-                            nNoteLen = volume;
+                            LastLevel = volume;
                         }
 
                         volume = -1;
@@ -865,7 +864,7 @@ namespace evveto
                                 Point++;
                         }
 
-                        nNoteLen = volume;
+                        LastLevel = volume;
                         volume = -1;
                         c.Index -= 1;
                         int noise = c.NumberRead();
@@ -944,7 +943,7 @@ namespace evveto
                                 Point++;
                         }
 
-                        nNoteLen = volume;
+                        LastLevel = volume;
                         volume = -1;
                         c.Index -= 1;
                         int mixer = c.NumberRead();
@@ -984,9 +983,9 @@ namespace evveto
                                 Point++;
                         }
 
-                        // nNoteLen becomes -1, so the end-of-line flush falls back to a rest byte
+                        // LastLevel becomes -1, so the end-of-line flush falls back to a rest byte
                         // (160) unless a level is given later.
-                        nNoteLen = -1;
+                        LastLevel = -1;
                         volume = -1;
                         c.Index -= 1;
                         if (c.CheckNextCharacter('+'))
@@ -1025,7 +1024,7 @@ namespace evveto
                             if (Index == volume && CurrentVol < 9)
                             {
                                 CurrentVol++;
-                                nNoteLen = volume;
+                                LastLevel = volume;
                             }
                             else
                             {
@@ -1034,7 +1033,7 @@ namespace evveto
                                     Data.Add((byte)((CurrentVol * 16) + volume & 255));
                                     if (Loop)
                                         Point++;
-                                    nNoteLen = volume;
+                                    LastLevel = volume;
                                 }
                                 CurrentVol = 0;
                             }
