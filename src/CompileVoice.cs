@@ -303,9 +303,9 @@ namespace evveto
             // LastLevel holds the last emitted volume level, which is the start point for '=' ramps
             // and the fallback level at the end of the line.
             int LastLevel = 15;
-            // CurrentVol counts extra frames of the same level (0 to 9) that have not been written
+            // ExtraFrames counts extra frames of the same level (0 to 9) that have not been written
             // yet. volume is the pending level, or -1 when there is none.
-            int CurrentVol = 0;
+            int ExtraFrames = 0;
             // The position of a character in this string is its value. 0 to 15 are volume levels.
             // The separators at 16 and above are accepted and ignored.
             string Notes = "0123456789ABCDEF,.|/ ";
@@ -344,7 +344,7 @@ namespace evveto
                         }
                         else
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                         }
 
                         if (Loop)
@@ -410,12 +410,12 @@ namespace evveto
 
                     // A pending run of the same level is flushed first, less its last frame, which
                     // is the level held for n frames.
-                    if (CurrentVol > 0)
+                    if (ExtraFrames > 0)
                     {
-                        Data.Add((byte)(((CurrentVol - 1) * 16 + volume) & 255));
+                        Data.Add((byte)(((ExtraFrames - 1) * 16 + volume) & 255));
                         if (Loop)
                             Point++;
-                        CurrentVol = 0;
+                        ExtraFrames = 0;
                     }
 
                     int Count = c.NumberRead();
@@ -446,12 +446,12 @@ namespace evveto
                 else if (chr == '=')
                 {
                     c.ErrorString += " … =";
-                    if (CurrentVol > 0)
+                    if (ExtraFrames > 0)
                     {
-                        Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                        Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                         if (Loop)
                             Point++;
-                        CurrentVol = 0;
+                        ExtraFrames = 0;
                     }
 
                     int Length = c.NumberRead();
@@ -476,18 +476,18 @@ namespace evveto
                     {
                         Value -= Each;
                         // A byte is emitted when the level changes or when the run already spans
-                        // 10 frames (CurrentVol above 8).
-                        if (LastLevel != (int)Value || CurrentVol > 8)
+                        // 10 frames (ExtraFrames above 8).
+                        if (LastLevel != (int)Value || ExtraFrames > 8)
                         {
-                            Data.Add((byte)((CurrentVol * 16) + LastLevel & 255));
+                            Data.Add((byte)((ExtraFrames * 16) + LastLevel & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                             LastLevel = (int)Value;
                         }
                         else
                         {
-                            CurrentVol++;
+                            ExtraFrames++;
                         }
                     }
                 }
@@ -500,14 +500,14 @@ namespace evveto
                     {
                         if (volume > -1)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             LastLevel = volume;
                             volume = -1;
                         }
 
                         Point = 0;
                         Loop = true;
-                        CurrentVol = 0;
+                        ExtraFrames = 0;
                     }
                     else if (chr == 'V')
                     {
@@ -517,12 +517,12 @@ namespace evveto
                             return;
                         }
 
-                        if (CurrentVol > 0)
+                        if (ExtraFrames > 0)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                             volume = -1;
                         }
 
@@ -565,12 +565,12 @@ namespace evveto
                     }
                     else if (chr == 'I')
                     {
-                        if (CurrentVol > 0)
+                        if (ExtraFrames > 0)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                             volume = -1;
                         }
 
@@ -608,12 +608,12 @@ namespace evveto
                     }
                     else if (chr == '@')
                     {
-                        if (CurrentVol > 0)
+                        if (ExtraFrames > 0)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                         }
                         else if (volume > -1)
                         {
@@ -810,12 +810,12 @@ namespace evveto
                     }
                     else if (chr == 'R')
                     {
-                        if (CurrentVol > 0)
+                        if (ExtraFrames > 0)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                         }
                         else if (volume > -1)
                         {
@@ -850,12 +850,12 @@ namespace evveto
                     }
                     else if (chr == 'N')
                     {
-                        if (CurrentVol > 0)
+                        if (ExtraFrames > 0)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                         }
                         else if (volume > -1)
                         {
@@ -892,12 +892,12 @@ namespace evveto
                     }
                     else if (chr == 'S')
                     {
-                        if (CurrentVol > 0)
+                        if (ExtraFrames > 0)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                         }
                         else if (volume > -1)
                         {
@@ -929,12 +929,12 @@ namespace evveto
                     }
                     else if (chr == '*')
                     {
-                        if (CurrentVol > 0)
+                        if (ExtraFrames > 0)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                         }
                         else if (volume > -1)
                         {
@@ -969,12 +969,12 @@ namespace evveto
                     }
                     else if (chr == 'H')
                     {
-                        if (CurrentVol > 0)
+                        if (ExtraFrames > 0)
                         {
-                            Data.Add((byte)((CurrentVol * 16 + volume) & 255));
+                            Data.Add((byte)((ExtraFrames * 16 + volume) & 255));
                             if (Loop)
                                 Point++;
-                            CurrentVol = 0;
+                            ExtraFrames = 0;
                         }
                         else if (volume > -1)
                         {
@@ -1020,22 +1020,22 @@ namespace evveto
                         if (Index <= 15)
                         {
                             // Repeating the same level adds to the run, up to 10 frames
-                            // (CurrentVol 9). After that a new byte starts.
-                            if (Index == volume && CurrentVol < 9)
+                            // (ExtraFrames 9). After that a new byte starts.
+                            if (Index == volume && ExtraFrames < 9)
                             {
-                                CurrentVol++;
+                                ExtraFrames++;
                                 LastLevel = volume;
                             }
                             else
                             {
                                 if (volume > -1)
                                 {
-                                    Data.Add((byte)((CurrentVol * 16) + volume & 255));
+                                    Data.Add((byte)((ExtraFrames * 16) + volume & 255));
                                     if (Loop)
                                         Point++;
                                     LastLevel = volume;
                                 }
-                                CurrentVol = 0;
+                                ExtraFrames = 0;
                             }
 
                             volume = Index;
