@@ -308,7 +308,7 @@ namespace evveto
             int ExtraFrames = 0;
             // The position of a character in this string is its value. 0 to 15 are volume levels.
             // The separators at 16 and above are accepted and ignored.
-            string Notes = "0123456789ABCDEF,.|/ ";
+            string LevelCharacters = "0123456789ABCDEF,.|/ ";
             var Data = new List<byte>();
             bool Loop = false;
             // Point is the number of bytes from the L marker to the end, and it goes into the
@@ -1008,7 +1008,7 @@ namespace evveto
                     }
                     else
                     {
-                        int Index = Notes.IndexOf(chr);
+                        int Index = LevelCharacters.IndexOf(chr);
                         if (Index < 0)
                         {
                             c.Message = "音色定義の文法エラーです。";
