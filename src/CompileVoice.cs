@@ -647,32 +647,32 @@ namespace evveto
 
                         if (@Type > ' ')
                         {
-                            int Device;
+                            int EnvelopeNumber;
                             int EnvelopeType = 0;
                             int Option = 0;
                             if (c.CheckNextCharacter('-'))
                             {
                                 // '-' or 255 turns the envelope off. (255+1) & 255 gives a
                                 // parameter byte of 0.
-                                Device = 255;
+                                EnvelopeNumber = 255;
                                 c.ErrorString = "@-";
                             }
                             else
                             {
-                                Device = c.NumberRead();
+                                EnvelopeNumber = c.NumberRead();
                                 // With DefaultOn, a missing number means off.
-                                if (c.DefaultOn && Device <= -32769)
-                                    Device = 255;
-                                if (Device < 255)
+                                if (c.DefaultOn && EnvelopeNumber <= -32769)
+                                    EnvelopeNumber = 255;
+                                if (EnvelopeNumber < 255)
                                 {
-                                    c.ErrorParameter("@" + @Type.ToString(), Device);
+                                    c.ErrorParameter("@" + @Type.ToString(), EnvelopeNumber);
                                 }
                                 else
                                 {
                                     c.ErrorString = "@";
                                 }
 
-                                if (Device < 0 || Device > 15 && Device != 255)
+                                if (EnvelopeNumber < 0 || EnvelopeNumber > 15 && EnvelopeNumber != 255)
                                 {
                                     c.Message = "@" + @Type.ToString() + " コマンドの値は 0 ～ 15、「 - 」 または 255 です。" + "\n" + "「 - 」 または 255 で指定が解除されます。";
                                     return;
@@ -684,14 +684,14 @@ namespace evveto
                                 case 'A':
                                 case 'N':
                                     {
-                                        if (Device < 255)
+                                        if (EnvelopeNumber < 255)
                                         {
                                             // The Use* flags choose which envelopes
                                             // GenerateBinaryVoice writes out.
-                                            c.UseNoteEnvelope[Device] = true;
-                                            if (c.NoteEnvelopeData[Device].Length == 0)
+                                            c.UseNoteEnvelope[EnvelopeNumber] = true;
+                                            if (c.NoteEnvelopeData[EnvelopeNumber].Length == 0)
                                             {
-                                                c.Message = Device.ToString() + " 番のノートエンベロープは定義されていません。";
+                                                c.Message = EnvelopeNumber.ToString() + " 番のノートエンベロープは定義されていません。";
                                                 return;
                                             }
                                         }
@@ -702,21 +702,21 @@ namespace evveto
 
                                 case 'P':
                                     {
-                                        if (Device < 255)
+                                        if (EnvelopeNumber < 255)
                                         {
-                                            c.UsePitchEnvelope[Device] = true;
+                                            c.UsePitchEnvelope[EnvelopeNumber] = true;
                                             // PitchEnvelopeType is 0 when undefined, 1 for a pitch
                                             // envelope and 2 for a vibrato. @P and @M each reject
                                             // the other kind that shares the same number.
-                                            if (c.PitchEnvelopeType[Device] == 0)
+                                            if (c.PitchEnvelopeType[EnvelopeNumber] == 0)
                                             {
-                                                c.Message = "@" + @Type.ToString() + Device + " は定義されていません。";
+                                                c.Message = "@" + @Type.ToString() + EnvelopeNumber + " は定義されていません。";
                                                 return;
                                             }
 
-                                            if (c.PitchEnvelopeType[Device] == 2)
+                                            if (c.PitchEnvelopeType[EnvelopeNumber] == 2)
                                             {
-                                                c.Message = Device.ToString() + " 番はビブラートとして定義されています。";
+                                                c.Message = EnvelopeNumber.ToString() + " 番はビブラートとして定義されています。";
                                                 return;
                                             }
 
@@ -732,9 +732,9 @@ namespace evveto
                                         }
 
                                         Data.Add(162);
-                                        if (Device < 16)
+                                        if (EnvelopeNumber < 16)
                                         {
-                                            EnvelopeType = c.PitchEnvelopeShapeType[Device] * 32;
+                                            EnvelopeType = c.PitchEnvelopeShapeType[EnvelopeNumber] * 32;
                                         }
 
                                         // VoiceDataUsePM records 1 for @P and 2 for @M for this
@@ -745,26 +745,26 @@ namespace evveto
 
                                 case 'M':
                                     {
-                                        if (Device < 255)
+                                        if (EnvelopeNumber < 255)
                                         {
-                                            c.UsePitchEnvelope[Device] = true;
-                                            if (c.PitchEnvelopeType[Device] == 0)
+                                            c.UsePitchEnvelope[EnvelopeNumber] = true;
+                                            if (c.PitchEnvelopeType[EnvelopeNumber] == 0)
                                             {
-                                                c.Message = "@" + @Type.ToString() + Device + " は定義されていません。";
+                                                c.Message = "@" + @Type.ToString() + EnvelopeNumber + " は定義されていません。";
                                                 return;
                                             }
 
-                                            if (c.PitchEnvelopeType[Device] == 1)
+                                            if (c.PitchEnvelopeType[EnvelopeNumber] == 1)
                                             {
-                                                c.Message = Device.ToString() + " 番はピッチエンベロープとして定義されています。";
+                                                c.Message = EnvelopeNumber.ToString() + " 番はピッチエンベロープとして定義されています。";
                                                 return;
                                             }
                                         }
 
                                         Data.Add(162);
-                                        if (Device < 16)
+                                        if (EnvelopeNumber < 16)
                                         {
-                                            EnvelopeType = c.PitchEnvelopeShapeType[Device] * 32;
+                                            EnvelopeType = c.PitchEnvelopeShapeType[EnvelopeNumber] * 32;
                                         }
 
                                         c.VoiceDataUsePM[VoiceNumber] = 2;
@@ -795,7 +795,7 @@ namespace evveto
                                 }
                             }
 
-                            Data.Add((byte)(((Device + 1 & 255) + EnvelopeType) + Option));
+                            Data.Add((byte)(((EnvelopeNumber + 1 & 255) + EnvelopeType) + Option));
                             if (Loop)
                                 Point += 2;
                             c.Index += 1;
