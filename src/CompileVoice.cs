@@ -627,25 +627,25 @@ namespace evveto
 
                         volume = -1;
                         c.Index -= 1;
-                        char @Type = default;
+                        char Type = default;
                         if (c.CheckNextCharacter('P'))
                         {
-                            @Type = 'P';
+                            Type = 'P';
                         }
                         else if (c.CheckNextCharacter('M'))
                         {
-                            @Type = 'M';
+                            Type = 'M';
                         }
                         else if (c.CheckNextCharacter('N'))
                         {
-                            @Type = 'N';
+                            Type = 'N';
                         }
                         else if (c.CheckNextCharacter('A'))
                         {
-                            @Type = 'A';
+                            Type = 'A';
                         }
 
-                        if (@Type > ' ')
+                        if (Type > ' ')
                         {
                             int EnvelopeNumber;
                             int EnvelopeType = 0;
@@ -665,7 +665,7 @@ namespace evveto
                                     EnvelopeNumber = 255;
                                 if (EnvelopeNumber < 255)
                                 {
-                                    c.ErrorParameter("@" + @Type.ToString(), EnvelopeNumber);
+                                    c.ErrorParameter("@" + Type.ToString(), EnvelopeNumber);
                                 }
                                 else
                                 {
@@ -674,12 +674,12 @@ namespace evveto
 
                                 if (EnvelopeNumber < 0 || EnvelopeNumber > 15 && EnvelopeNumber != 255)
                                 {
-                                    c.Message = "@" + @Type.ToString() + " コマンドの値は 0 ～ 15、「 - 」 または 255 です。" + "\n" + "「 - 」 または 255 で指定が解除されます。";
+                                    c.Message = "@" + Type.ToString() + " コマンドの値は 0 ～ 15、「 - 」 または 255 です。" + "\n" + "「 - 」 または 255 で指定が解除されます。";
                                     return;
                                 }
                             }
 
-                            switch (@Type)
+                            switch (Type)
                             {
                                 case 'A':
                                 case 'N':
@@ -710,7 +710,7 @@ namespace evveto
                                             // the other kind that shares the same number.
                                             if (c.PitchEnvelopeType[EnvelopeNumber] == 0)
                                             {
-                                                c.Message = "@" + @Type.ToString() + EnvelopeNumber + " は定義されていません。";
+                                                c.Message = "@" + Type.ToString() + EnvelopeNumber + " は定義されていません。";
                                                 return;
                                             }
 
@@ -750,7 +750,7 @@ namespace evveto
                                             c.UsePitchEnvelope[EnvelopeNumber] = true;
                                             if (c.PitchEnvelopeType[EnvelopeNumber] == 0)
                                             {
-                                                c.Message = "@" + @Type.ToString() + EnvelopeNumber + " は定義されていません。";
+                                                c.Message = "@" + Type.ToString() + EnvelopeNumber + " は定義されていません。";
                                                 return;
                                             }
 
@@ -779,14 +779,14 @@ namespace evveto
 
                             if (c.CheckNextCharacter(','))
                             {
-                                if (@Type == 'M' || @Type == 'P')
+                                if (Type == 'M' || Type == 'P')
                                 {
                                     // Bit 7 of the parameter asks for the pitch to be restored at
                                     // key-off. Only 0 and 1 are accepted.
                                     Option = c.NumberRead();
                                     if (Option < 0 || Option > 1)
                                     {
-                                        c.Message = "@" + @Type.ToString() + " の第 2 パラメータには 0 か 1 を指定してください。" + "\n" + "\n" + "キーオフ時にピッチを戻すかどうかの指定となります。" + "\n" + "(0: 戻さない 1: 戻す)";
+                                        c.Message = "@" + Type.ToString() + " の第 2 パラメータには 0 か 1 を指定してください。" + "\n" + "\n" + "キーオフ時にピッチを戻すかどうかの指定となります。" + "\n" + "(0: 戻さない 1: 戻す)";
                                         c.ErrorParameter(c.ErrorString += ",", Option);
                                         return;
                                     }
