@@ -320,7 +320,7 @@ namespace evveto
             bool isVin = false;   // VIコマンド直後から次のコマンド解析までの間に追記を行わないようにするためのフラグ
             bool hasVIdata = false;
             int vIntervalValue = 0;
-            int iVal = -1;
+            int iStart = -1;
             bool hasPitData = false;
             while (Read)
             {
@@ -370,7 +370,7 @@ namespace evveto
 
                     if (Data[Data.Count - 1] == 160)
                     {
-                        if ((iVal + 1) == Data.Count)
+                        if ((iStart + 1) == Data.Count)
                         {
                             bool notReplaced = true;
                             for (int i = Data.Count - 2; i >= 0; i -= 1)
@@ -583,7 +583,7 @@ namespace evveto
                             return;
                         }
 
-                        if (iVal >= 0)
+                        if (iStart >= 0)
                         {
                             c.Message = "I コマンドはひとつの音色定義内で 1 回のみ使用できます。" + "\n" + "2回以上は VI コマンドを使用してください。";
                             return;
@@ -594,12 +594,12 @@ namespace evveto
                             vIntervalValue = iValue;
                             if (Loop)
                             {
-                                // Inside a loop, iVal is measured from the loop start.
-                                iVal = Data.Count() - Point;   // 音量数ではなくデータ数になります
+                                // Inside a loop, iStart is measured from the loop start.
+                                iStart = Data.Count() - Point;   // 音量数ではなくデータ数になります
                             }
                             else
                             {
-                                iVal = Data.Count();
+                                iStart = Data.Count();
                             }
                         }
 
@@ -1044,7 +1044,7 @@ namespace evveto
                 }
             }
 
-            if (iVal >= 0)
+            if (iStart >= 0)
             {
                 int Clock = 0;
                 var TempData = new List<byte>();
@@ -1052,7 +1052,7 @@ namespace evveto
                 bool isParam = false;
                 foreach (var item in Data)
                 {
-                    if (Clock < iVal || item > 159 || isParam)
+                    if (Clock < iStart || item > 159 || isParam)
                     {
                         isParam = !isParam && (item == 162 || item == 164 || item == 165);
                         TempData.Add(item);
@@ -1099,7 +1099,7 @@ namespace evveto
                     }
 
                     int refByt = TempData[Clock];
-                    if (Clock < (iVal - 1))
+                    if (Clock < (iStart - 1))
                     {
                         TempData2.Add((byte)refByt);
                         Clock += 1;
