@@ -1047,7 +1047,7 @@ namespace evveto
             if (iStart >= 0)
             {
                 int Clock = 0;
-                var TempData = new List<byte>();
+                var ExpandedData = new List<byte>();
                 int RepCnt = Data.Last() & 0xF;
                 bool isParam = false;
                 foreach (var item in Data)
@@ -1055,7 +1055,7 @@ namespace evveto
                     if (Clock < iStart || item > 159 || isParam)
                     {
                         isParam = !isParam && (item == 162 || item == 164 || item == 165);
-                        TempData.Add(item);
+                        ExpandedData.Add(item);
                         Clock += 1;
                     }
                     else if (item < 160)
@@ -1064,7 +1064,7 @@ namespace evveto
                         Count = item / 16 + 1;
                         for (int RAddLoop = 0; RAddLoop <= Count - 1; RAddLoop++)
                         {
-                            TempData.Add((byte)((item & 0xF)));
+                            ExpandedData.Add((byte)((item & 0xF)));
                             Clock += 1;
                         }
 
@@ -1082,8 +1082,8 @@ namespace evveto
                 int LevVal = 0;
                 int i;
                 bool isNext = true;
-                var TempData2 = new List<byte>();
-                int outOfIndex = TempData.Count - 2;
+                var SteppedData = new List<byte>();
+                int outOfIndex = ExpandedData.Count - 2;
                 while (true)
                 {
                     if (Clock > outOfIndex)
@@ -1098,10 +1098,10 @@ namespace evveto
                         Clock = 0;
                     }
 
-                    int refByt = TempData[Clock];
+                    int refByt = ExpandedData[Clock];
                     if (Clock < (iStart - 1))
                     {
-                        TempData2.Add((byte)refByt);
+                        SteppedData.Add((byte)refByt);
                         Clock += 1;
                     }
                     else
@@ -1156,7 +1156,7 @@ namespace evveto
                             }
                         }
 
-                        TempData2.Add((byte)(refByt));
+                        SteppedData.Add((byte)(refByt));
                         if (LevVal < 0 && refByt == 0)
                         {
                             break;
@@ -1167,50 +1167,50 @@ namespace evveto
                 }
 
                 // Trailing parameterised command pairs with nothing after them are dropped.
-                while (TempData2.Count > 2)
+                while (SteppedData.Count > 2)
                 {
-                    int refByt = TempData2[TempData2.Count - 2];
+                    int refByt = SteppedData[SteppedData.Count - 2];
                     if (refByt <= 160 || refByt >= 175)
                     {
                         break;
                     }
 
-                    TempData2.RemoveAt(TempData2.Count - 1);
-                    TempData2.RemoveAt(TempData2.Count - 1);
+                    SteppedData.RemoveAt(SteppedData.Count - 1);
+                    SteppedData.RemoveAt(SteppedData.Count - 1);
                 }
 
                 // Third pass: consecutive equal levels are packed back into run-length bytes of up
                 // to 10 frames. The extra 255 appended at the start acts as a sentinel so that the
                 // last real byte is flushed.
-                var TempData3 = new List<byte>();
+                var PackedData = new List<byte>();
                 Point = 0;
                 isNext = false;
-                uint temp = 255;
-                TempData2.Add(255);
-                foreach (byte item in TempData2)
+                uint Previous = 255;
+                SteppedData.Add(255);
+                foreach (byte item in SteppedData)
                 {
-                    if (temp < 255)
+                    if (Previous < 255)
                     {
-                        if (temp < 16)
+                        if (Previous < 16)
                         {
-                            if (isNext && temp == item)
+                            if (isNext && Previous == item)
                             {
                                 Point += 1;
                                 if (Point > 9)
                                 {
                                     Point = 0;
-                                    TempData3.Add((byte)(temp + 144));
+                                    PackedData.Add((byte)(Previous + 144));
                                 }
                             }
                             else
                             {
                                 if (isNext)
                                 {
-                                    TempData3.Add((byte)(Point * 16 + temp));
+                                    PackedData.Add((byte)(Point * 16 + Previous));
                                 }
                                 else
                                 {
-                                    TempData3.Add((byte)(temp));
+                                    PackedData.Add((byte)(Previous));
                                 }
 
                                 Point = 0;
@@ -1219,18 +1219,18 @@ namespace evveto
                         }
                         else
                         {
-                            TempData3.Add((byte)(temp));
+                            PackedData.Add((byte)(Previous));
                             isNext = false;
                         }
                     }
 
-                    temp = item;
+                    Previous = item;
                 }
 
                 // The expanded data never loops. 241 means loop length 1, so the last level is
                 // held.
-                TempData3.Add(241);
-                Data = TempData3;
+                PackedData.Add(241);
+                Data = PackedData;
                 if (Data.Count > 255)
                 {
                     c.Message = "I コマンドの影響により、" + VoiceNumber.ToString() + " 番の音色データが 255 バイトを超えています。" + "\n" + "I コマンドの値を小さくする、または VI コマンドの使用で対策可能です。";
