@@ -1269,21 +1269,21 @@ namespace evveto
             bool isPitchT;
             int PitchOption;
             t = "[" + (LineNumber > 0 ? LineNumber + "行目" : "ボイスエディタ") + "] 音色定義 : @" + VoiceNumber.ToString() + "=";
-            int EffectLiLentg = 0;
+            int BytePosition = 0;
             isVin = false;
             isPerMode = false;
             isPitchT = false;
             int PType = 1;
-            int ELine;
-            // Terminators above 241 carry a loop. ELine is the 1-based byte index where 'L' is
+            int LoopPosition;
+            // Terminators above 241 carry a loop. LoopPosition is the 1-based byte index where 'L' is
             // printed.
             if (VoiceData[VoiceData.Count - 1] > 241)
             {
-                ELine = VoiceData.Count - (VoiceData[VoiceData.Count - 1] & 0xF);
+                LoopPosition = VoiceData.Count - (VoiceData[VoiceData.Count - 1] & 0xF);
             }
             else
             {
-                ELine = -1;
+                LoopPosition = -1;
             }
 
             foreach (var Data in VoiceData)
@@ -1350,8 +1350,8 @@ namespace evveto
                 }
                 else
                 {
-                    EffectLiLentg += 1;
-                    if (EffectLiLentg == ELine)
+                    BytePosition += 1;
+                    if (BytePosition == LoopPosition)
                     {
                         t += "L";
                     }
