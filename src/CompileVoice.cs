@@ -1587,7 +1587,7 @@ namespace evveto
                 Data.Add(0);
             }
 
-            var Data2 = new List<byte>();
+            var PackedData = new List<byte>();
             var prev = Data[0];
             // prevCnt starts at 255 so that the first increment wraps to 0. Data[0] always equals
             // prev at that point.
@@ -1601,29 +1601,29 @@ namespace evveto
                     // each.
                     if (prevCnt > 10)
                     {
-                        Data2.Add((byte)((144 + prev)));
+                        PackedData.Add((byte)((144 + prev)));
                         prevCnt -= 10;
                     }
                 }
                 else
                 {
-                    Data2.Add((byte)(prevCnt * 16 + prev));
+                    PackedData.Add((byte)(prevCnt * 16 + prev));
                     prevCnt = 0;
                     prev = Value;
                 }
             }
 
-            Data2.Add((byte)(prevCnt * 16 + prev));
+            PackedData.Add((byte)(prevCnt * 16 + prev));
             // 241 means loop length 1, so the envelope holds its last level.
-            Data2.Add(241);
-            if (Data2.Count > 255)
+            PackedData.Add(241);
+            if (PackedData.Count > 255)
             {
                 c.Message = "エンベロープ " + EnvelopeNumber.ToString() + " 番のデータが 255 バイトを超えています。";
                 return;
             }
 
-            c.VoiceData[EnvelopeNumber] = Data2.ToArray();
-            VoiceDataOutputLog(Data2, LineNumber, EnvelopeNumber);
+            c.VoiceData[EnvelopeNumber] = PackedData.ToArray();
+            VoiceDataOutputLog(PackedData, LineNumber, EnvelopeNumber);
             c.ErrorLine = -1;
         }
 
