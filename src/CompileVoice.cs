@@ -2573,9 +2573,9 @@ namespace evveto
             c.SkipSpace();
             // Empty fields are rejected here instead of being filled with 0 as in the pitch and
             // volume sequences.
-            foreach (string TabCmp in new[] { "", " ", "\t", "|", ".", "/" })
+            foreach (string Separator in new[] { "", " ", "\t", "|", ".", "/" })
             {
-                if (c.LineBuffer.Contains("," + TabCmp + ","))
+                if (c.LineBuffer.Contains("," + Separator + ","))
                 {
                     c.Message = "ノートエンベロープでは、カンマを複数並べることはできません。";
                     c.ErrorString += ",,";
@@ -3334,9 +3334,9 @@ namespace evveto
         /// </summary>
         private void ProcessDoubleComma(string ReplaceString = "0")
         {
-            foreach (string TabCmp in new[] { "", " ", "\t", "|", ".", "/" })
+            foreach (string Separator in new[] { "", " ", "\t", "|", ".", "/" })
             {
-                string gap = TabCmp;
+                string gap = Separator;
                 for (int count = 1; count <= 4; count++)
                 {
                     // Replace skips overlapping matches: ",,," turns into ",0,," after one pass.
@@ -3346,7 +3346,7 @@ namespace evveto
                         c.LineBuffer = c.LineBuffer.Replace("," + gap + ",", "," + ReplaceString + ",");
                     }
 
-                    gap += TabCmp;
+                    gap += Separator;
                 }
             }
         }
