@@ -320,9 +320,7 @@ namespace evveto
 			this.SubMenu_VoiceEdit = new ToolStripMenuItem();
 			this.SubMenu_VoiceEdit.Name = "SubMenu_VoiceEdit";
 			this.SubMenu_VoiceEdit.Text = "ボイスエディタを開く(&V)";
-			// Keys.LButton | Keys.ShiftKey | Keys.Space is 1 | 16 | 32 = 49, the same value as
-			// Keys.D1, so this shortcut is Alt+1.
-			this.SubMenu_VoiceEdit.ShortcutKeys = Keys.LButton | Keys.ShiftKey | Keys.Space | Keys.Alt;
+			this.SubMenu_VoiceEdit.ShortcutKeys = Keys.D1 | Keys.Alt;
 			this.SubMenu_VoiceEdit.ShowShortcutKeys = true;  // ショートカットキーを表示
 			this.SubMenu_VoiceEdit.Click += new EventHandler(this.Click_VoiceEdit);
 
@@ -330,9 +328,7 @@ namespace evveto
 			this.SubMenu_RhythmVoiceEdit = new ToolStripMenuItem();
 			this.SubMenu_RhythmVoiceEdit.Name = "SubMenu_RhythmVoiceEdit";
 			this.SubMenu_RhythmVoiceEdit.Text = "リズムボイスエディタを開く(&R)";
-			// Keys.RButton | Keys.ShiftKey | Keys.Space is 2 | 16 | 32 = 50, the value of Keys.D2,
-			// so this shortcut is Alt+2.
-			this.SubMenu_RhythmVoiceEdit.ShortcutKeys = Keys.RButton | Keys.ShiftKey | Keys.Space | Keys.Alt;
+			this.SubMenu_RhythmVoiceEdit.ShortcutKeys = Keys.D2 | Keys.Alt;
 			this.SubMenu_RhythmVoiceEdit.ShowShortcutKeys = true;  // ショートカットキーを表示
 			this.SubMenu_RhythmVoiceEdit.Click += new EventHandler(this.Click_RhythmVoiceEdit);
 
@@ -346,9 +342,7 @@ namespace evveto
 			this.SubMenu_Information = new ToolStripMenuItem();
 			this.SubMenu_Information.Name = "SubMenu_Information";
 			this.SubMenu_Information.Text = "情報モニタを表示(&I)";
-			// Keys.LButton | Keys.MButton | Keys.ShiftKey | Keys.Space is 1 | 4 | 16 | 32 = 53,
-			// the value of Keys.D5, so this shortcut is Alt+5.
-			this.SubMenu_Information.ShortcutKeys = Keys.LButton | Keys.MButton | Keys.ShiftKey | Keys.Space | Keys.Alt;
+			this.SubMenu_Information.ShortcutKeys = Keys.D5 | Keys.Alt;
 			this.SubMenu_Information.ShowShortcutKeys = true;  // ショートカットキーを表示
 			this.SubMenu_Information.Click += new EventHandler(this.Click_Information);
 
@@ -371,9 +365,7 @@ namespace evveto
 			this.SubMenu_PianoRoll = new ToolStripMenuItem();
 			this.SubMenu_PianoRoll.Name = "SubMenu_PianoRoll";
 			this.SubMenu_PianoRoll.Text = "ピアノロールを開く(&P)";
-			// Keys.RButton | Keys.MButton | Keys.ShiftKey | Keys.Space is 2 | 4 | 16 | 32 = 54,
-			// the value of Keys.D6, so this shortcut is Alt+6.
-			this.SubMenu_PianoRoll.ShortcutKeys = Keys.RButton | Keys.MButton | Keys.ShiftKey | Keys.Space | Keys.Alt;
+			this.SubMenu_PianoRoll.ShortcutKeys = Keys.D6 | Keys.Alt;
 			this.SubMenu_PianoRoll.ShowShortcutKeys = true;  // ショートカットキーを表示
 			this.SubMenu_PianoRoll.Click += new EventHandler(this.Click_PianoRoll);
 
@@ -396,9 +388,7 @@ namespace evveto
 			ToolStripMenuItem tsmi_WinampInfo = new ToolStripMenuItem();
 			tsmi_WinampInfo.Name = "SubMenu_WinampInfo";
 			tsmi_WinampInfo.Text = "MSXplug のダイアログを開く(&M)";
-			// Keys.LButton | Keys.RButton | Keys.ShiftKey | Keys.Space is 1 | 2 | 16 | 32 = 51,
-			// the value of Keys.D3, so this shortcut is Alt+3.
-			tsmi_WinampInfo.ShortcutKeys = Keys.LButton | Keys.RButton | Keys.ShiftKey | Keys.Space | Keys.Alt;
+			tsmi_WinampInfo.ShortcutKeys = Keys.D3 | Keys.Alt;
 			tsmi_WinampInfo.ShowShortcutKeys = true;  // ショートカットキーを表示
 			tsmi_WinampInfo.Click += new EventHandler(this.Click_WinampInfo);
 
@@ -406,9 +396,7 @@ namespace evveto
 			ToolStripMenuItem tsmi_SubMMLWindow = new ToolStripMenuItem();
 			tsmi_SubMMLWindow.Name = "SubMenu_SubMMLWindow";
 			tsmi_SubMMLWindow.Text = "編集中の MML をサブ MML ビューアで参照(&D)";
-			// The same sum as the information monitor's keys (53, Keys.D5), but with Control, so
-			// this shortcut is Ctrl+5.
-			tsmi_SubMMLWindow.ShortcutKeys = Keys.LButton | Keys.MButton | Keys.ShiftKey | Keys.Space | Keys.Control;
+			tsmi_SubMMLWindow.ShortcutKeys = Keys.D5 | Keys.Control;
 			tsmi_SubMMLWindow.ShowShortcutKeys = true;  // ショートカットキーを表示
 			tsmi_SubMMLWindow.Click += new EventHandler(this.Click_SubMMLWindow);
 
@@ -416,8 +404,7 @@ namespace evveto
 			ToolStripMenuItem tsmi_SandboxMMLEditor = new ToolStripMenuItem();
 			tsmi_SandboxMMLEditor.Name = "SubMenu_SandboxMMLEditor";
 			tsmi_SandboxMMLEditor.Text = "MML 用サンドボックスウィンドウを開く(&S)";
-			// 54 is Keys.D6, so with Control this shortcut is Ctrl+6.
-			tsmi_SandboxMMLEditor.ShortcutKeys = Keys.RButton | Keys.MButton | Keys.ShiftKey | Keys.Space | Keys.Control;
+			tsmi_SandboxMMLEditor.ShortcutKeys = Keys.D6 | Keys.Control;
 			tsmi_SandboxMMLEditor.ShowShortcutKeys = true;  // ショートカットキーを表示
 			tsmi_SandboxMMLEditor.Click += new EventHandler(this.Click_ShowSandbox);
 
@@ -475,9 +462,9 @@ namespace evveto
 			SubMenu_DualEditor = new ToolStripMenuItem();
 			SubMenu_DualEditor.Name = "SubMenu_DualEditMode";
 			SubMenu_DualEditor.Text = "2 画面編集モード";
-			// 49 is Keys.D1, so the registered shortcut is Ctrl+1. The display string below shows
-			// the wider Ctrl+1 to 4 range instead of the generated text.
-			SubMenu_DualEditor.ShortcutKeys = Keys.LButton | Keys.ShiftKey | Keys.Space | Keys.Control;
+			// The display string below shows the wider Ctrl+1 to 4 range instead of the generated
+			// text.
+			SubMenu_DualEditor.ShortcutKeys = Keys.D1 | Keys.Control;
 			SubMenu_DualEditor.ShowShortcutKeys = true;  // ショートカットキーを表示
 			SubMenu_DualEditor.ShortcutKeyDisplayString = "Ctrl+1～4";
 			SubMenu_DualEditor.Click += new EventHandler(this.Click_DualEditor);
@@ -675,9 +662,7 @@ namespace evveto
 			this.SubMenu_WithoutCompile = new ToolStripMenuItem();
 			this.SubMenu_WithoutCompile.Name = "SubMenu_WithoutCompile";
 			this.SubMenu_WithoutCompile.Text = "再生時にコンパイルを行わない(&O)";
-			// Keys.ShiftKey | Keys.Space is 16 | 32 = 48, the value of Keys.D0, so this shortcut
-			// is Alt+0.
-			this.SubMenu_WithoutCompile.ShortcutKeys = Keys.ShiftKey | Keys.Space | Keys.Alt;
+			this.SubMenu_WithoutCompile.ShortcutKeys = Keys.D0 | Keys.Alt;
 			this.SubMenu_WithoutCompile.ShowShortcutKeys = true;  // ショートカットキーを表示
 			this.SubMenu_WithoutCompile.Click += new EventHandler(this.Click_WithoutCompile);
 
